@@ -1,0 +1,85 @@
+/*
+ * Keeps one shared list of corpse colliders. When a corpse joins, each of its colliders is told to
+ * ignore every collider already listed, and then its own colliders are appended. When it leaves,
+ * the pairs are switched back on and its colliders are dropped from the list. corpsenapzzz joins
+ * corpses, and the revive path in whendudesdieee makes them leave.
+ */
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace myfpsmodd
+{
+    // the dead corpse with its collider still in the world bumps the other corpses in the pile apart.
+    // my way to fiixxx it? ignoring collision.
+    // while a unit is dead its own colliders get ignored for every
+    // unit that was already dead with a collider. when that unit
+    // comes back every pair the patch turned off gets switched back on
+
+    internal static class stopcolondead
+    {
+        /// <summary>
+        /// Counts colliders, not units.
+        /// </summary>
+        static readonly List<Collider> allcorpsecolliderzzz = new List<Collider>();
+        static readonly ConditionalWeakTable<DataHandler, object> whojoinedddd = new ConditionalWeakTable<DataHandler, object>();
+        /// <summary>
+        /// The cap is checked before adding, so the list can run past 120 by one unit's colliders.
+        /// Once it is reached, new corpses keep colliding normally.
+        /// </summary>
+        const int maxtrackedzzz = 120;
+
+        public static void jointheclubbb(HealthHandler deadonezzz, DataHandler datazzz)
+        {
+            if (allcorpsecolliderzzz.Count >= maxtrackedzzz) return;
+            // The weak table doubles as a membership set, so a unit never adds its pairs twice. A
+            // destroyed DataHandler drops out of it on its own.
+            if (whojoinedddd.TryGetValue(datazzz, out _)) return;
+            whojoinedddd.Add(datazzz, new object());
+
+            Collider[] myccc = deadonezzz.GetComponentsInChildren<Collider>();
+            for (int i = 0; i < myccc.Length; i++)
+            {
+                Collider me = myccc[i];
+                if (me == null) continue;
+                for (int j = 0; j < allcorpsecolliderzzz.Count; j++)
+                {
+                    Collider other = allcorpsecolliderzzz[j];
+                    if (other == null) continue;
+                    // dont collide against the other corpse.
+                    Physics.IgnoreCollision(me, other, true);
+                }
+            }
+            // The colliders are added after the loop, so a corpse's own colliders never get told
+            // to ignore each other.
+            allcorpsecolliderzzz.AddRange(myccc);
+        }
+
+        public static void leavetheclubbb(DataHandler datazzz)
+        {
+            if (!whojoinedddd.TryGetValue(datazzz, out _)) return;
+            whojoinedddd.Remove(datazzz);
+            Collider[] theircolliderzzz = datazzz.GetComponentsInChildren<Collider>();
+            // put the pairs back when you revive them.
+            for (int i = 0; i < theircolliderzzz.Length; i++)
+            {
+                Collider me = theircolliderzzz[i];
+                if (me == null) continue;
+                for (int j = 0; j < allcorpsecolliderzzz.Count; j++)
+                {
+                    Collider other = allcorpsecolliderzzz[j];
+                    // Skips the collider itself. Every other listed pair, including pairs within
+                    // the same body, is set back to colliding.
+                    if (other == null || other == me) continue;
+                    Physics.IgnoreCollision(me, other, false);
+                }
+            }
+            // One pass removes this unit's colliders along with any destroyed (Unity-null)
+            // entries.
+            allcorpsecolliderzzz.RemoveAll(x => x == null || System.Array.IndexOf(theircolliderzzz, x) >= 0);
+        }
+    }
+}
