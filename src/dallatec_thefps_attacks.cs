@@ -4,7 +4,7 @@
  * active, and skips the game's method. Its Postfix records new results. The hitthecacheee flag
  * carries a cache hit from Prefix to Postfix within one call. boomreeew keeps, per rigidbody, the
  * root, unit, DataHandler and Damagable lookups for a limb, and refreshes them when they are older
- * than one second.
+ * than one second. Its Prefix replaces Explode with the same pushes and damage using those lookups.
  */
 using System;
 using System.Collections.Generic;
@@ -165,6 +165,49 @@ namespace myfpsmodd
                 memmmm.stampp = Time.time;
             }
             return memmmm;
+        }
+
+        // same checks pushes and damage as the game's Explode but the limb lookups come from memory
+        static bool Prefix(Explosion __instance)
+        {
+            // an explosion set off inside another one goes to the game's method, the buffer and
+            // the sets are still in use by the outer one
+            if (!configcacheframeyyy.boomcachehhh || depthhh > 0) return true;
+            depthhh++;
+            try
+            {
+                Vector3 centerrr = __instance.transform.position;
+                int howmanyyy = Physics.OverlapSphereNonAlloc(centerrr, __instance.radius, bufferrr, __instance.layerMask);
+                List<Damagable> damagedddd = new List<Damagable>();
+                for (int i = 0; i < howmanyyy; i++)
+                {
+                    Rigidbody rigzzz = bufferrr[i].attachedRigidbody;
+                    // cleared right away so the buffer does not keep colliders alive
+                    bufferrr[i] = null;
+                    if (rigzzz == null || !oncepereigzzz.Add(rigzzz)) continue;
+
+                    limbmemoryzzz memmmm = rememberlimbbb(rigzzz);
+                    if (memmmm.unitzzz != null && memmmm.unitzzz.IsInPool) continue;
+                    if (__instance.ignoreTeam && memmmm.dataaa != null && memmmm.dataaa.team == __instance.team) continue;
+                    rigzzz.AddForce((rigzzz.transform.position - centerrr).normalized * __instance.force, ForceMode.Impulse);
+
+                    // every limb of a unit shares one Damagable, it only gets hurt once
+                    Damagable damagableee = memmmm.damagableee;
+                    if (damagableee == null || alreadylistedddd.Contains(damagableee)) continue;
+                    if (memmmm.damagabledataaa != null && memmmm.damagabledataaa.Dead) continue;
+                    alreadylistedddd.Add(damagableee);
+                    damagedddd.Add(damagableee);
+                    damagableee.TakeDamage(__instance.damage);
+                }
+                checkachievementzzz(__instance, damagedddd);
+            }
+            finally
+            {
+                oncepereigzzz.Clear();
+                alreadylistedddd.Clear();
+                depthhh--;
+            }
+            return false;
         }
     }
 }
