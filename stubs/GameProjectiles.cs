@@ -405,11 +405,11 @@ namespace TFBGames
     public class SoundPlayer : MonoBehaviour
     {
         // how many sounds were started
-        public int started;
+        public int starts;
 
         public AudioPlayer PlaySoundEffectNonAlloc(AudioPathData audioPathData, Vector3 position)
         {
-            started++;
+            starts++;
             return new AudioPlayer { playing = audioPathData };
         }
     }

@@ -169,7 +169,7 @@ namespace UnityEngine
             Vector3 dir = direction.normalized;
             foreach (Collider c in Collider.all)
             {
-                if (!c.live || !inmask(c, mask)) continue;
+                if (!inmask(c, mask) || !c.live) continue;
                 if (!c.enter(origin, dir, radius, out float t, out Vector3 n) || t > maxDistance) continue;
                 hits.Add(new RaycastHit { point = origin + dir * t - n * radius, normal = n, distance = t, collider = c });
             }
@@ -191,7 +191,7 @@ namespace UnityEngine
         {
             var found = new List<Collider>();
             foreach (Collider c in Collider.all)
-                if (c.live && inmask(c, layerMask) && c.overlaps(position, radius)) found.Add(c);
+                if (inmask(c, layerMask) && c.live && c.overlaps(position, radius)) found.Add(c);
             return found.ToArray();
         }
 
@@ -199,7 +199,7 @@ namespace UnityEngine
         {
             int n = 0;
             foreach (Collider c in Collider.all)
-                if (n < results.Length && c.live && inmask(c, layerMask) && c.overlaps(position, radius)) results[n++] = c;
+                if (n < results.Length && inmask(c, layerMask) && c.live && c.overlaps(position, radius)) results[n++] = c;
             return n;
         }
     }

@@ -1,0 +1,72 @@
+// Starts the plugin once for the whole run, as the example starts it, after saving one setting in
+// its config file so that the start can be seen to read it. Tests run one at a time: the plugin's
+// state is static and Harmony's patches are process-wide.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Configuration;
+using myfpsmodd;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class GameTest : IDisposable
+{
+    public const int SavedSoundCap = 5;
+    public static readonly string ConfigPath = Path.Combine("BepInEx", "config", "lanretro.morefps.cfg");
+    static bool started;
+    readonly List<Action> undo = new List<Action>();
+    readonly List<GameObject> made = new List<GameObject>();
+
+    protected GameTest()
+    {
+        if (started) return;
+        started = true;
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+        File.WriteAllText(ConfigPath, "[Performance]\nHit sound spam cap amount = " + SavedSoundCap + "\n");
+        Battle.Start();
+        Host.Frame();
+    }
+
+    // sets a setting until the test ends
+    protected void Set<T>(ConfigEntry<T> entry, T value)
+    {
+        T old = entry.Value;
+        entry.Value = value;
+        undo.Add(() => entry.Value = old);
+    }
+
+    // every throttle on whatever the unit count, with the multiplier of a small battle
+    protected void Throttled()
+    {
+        Set(modconfiggg.tinybattleunitszzz, 0);
+        Host.Frame();
+    }
+
+    // a game object that goes when the test ends
+    protected GameObject Make(string name, Vector3 position, params Type[] components)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.position = position;
+        foreach (Type t in components) go.AddComponent(t);
+        made.Add(go);
+        return go;
+    }
+
+    protected T Keep<T>(T part) where T : Component
+    {
+        made.Add(part.transform.root.gameObject);
+        return part;
+    }
+
+    protected Landfall.TABS.Unit Unit(Vector3 position, int team = 0) => Keep(Battle.MakeUnit(position, team));
+
+    public void Dispose()
+    {
+        for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
+        foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
+        // lets the destroys happen and the unit count refresh
+        Host.Frames(31);
+    }
+}
