@@ -66,8 +66,9 @@ public class ProjectileHit : MonoBehaviour
     public bool IsManagedByPool;
     public Action ReleaseSelf;
     bool spawned;
-    // what the last hit struck, and the surface effect found under it
+    // what the last hit struck, the surface effect found under it and how many objects it spawned
     public int hits;
+    public int spawns;
     public Collider lastCollider;
     public ProjectileSurfaceEffect lastSurface;
 
@@ -93,7 +94,11 @@ public class ProjectileHit : MonoBehaviour
     {
         if (objectToSpawn.spawnOnce && spawned) return;
         if (objectToSpawn.spawnOnce) spawned = true;
-        if (objectToSpawn.objectToSpawn != null) Instantiate(objectToSpawn.objectToSpawn, transform.position, Quaternion.identity);
+        if (objectToSpawn.objectToSpawn != null)
+        {
+            spawns++;
+            Instantiate(objectToSpawn.objectToSpawn, transform.position, Quaternion.identity);
+        }
         if (!objectToSpawn.destroy) return;
         if (IsManagedByPool)
         {
