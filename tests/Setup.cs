@@ -62,11 +62,17 @@ public abstract class GameTest : IDisposable
 
     protected Landfall.TABS.Unit Unit(Vector3 position, int team = 0) => Keep(Battle.MakeUnit(position, team));
 
+    // removes what the test made so far; the destroys happen and the unit count refreshes
+    protected void Clear()
+    {
+        foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
+        made.Clear();
+        Host.Frames(31);
+    }
+
     public void Dispose()
     {
         for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
-        foreach (GameObject go in made) UnityEngine.Object.Destroy(go);
-        // lets the destroys happen and the unit count refresh
-        Host.Frames(31);
+        Clear();
     }
 }
