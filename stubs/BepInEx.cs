@@ -98,8 +98,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath => path;
-
         // the saved value when the file has one that parses, else the default; the file is then
         // written with every bound entry
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -149,10 +147,9 @@ namespace BepInEx.Logging
 
     public sealed class LogEventArgs : EventArgs
     {
-        public LogEventArgs(object data, LogLevel level) { Data = data; Level = level; }
+        public LogEventArgs(object data) { Data = data; }
 
         public object Data { get; }
-        public LogLevel Level { get; }
     }
 
     public class ManualLogSource
@@ -165,7 +162,7 @@ namespace BepInEx.Logging
         void log(LogLevel level, object data)
         {
             Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
-            LogEvent?.Invoke(this, new LogEventArgs(data, level));
+            LogEvent?.Invoke(this, new LogEventArgs(data));
         }
 
         public void LogError(object data) { log(LogLevel.Error, data); }

@@ -18,15 +18,15 @@ namespace Unity.Jobs
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Persistent }
 
-    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+    public enum NativeArrayOptions { UninitializedMemory }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {
         T[] items;
 
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
+        public NativeArray(int length, Allocator allocator, NativeArrayOptions options)
         {
             items = new T[length];
         }
@@ -49,12 +49,9 @@ namespace Unity.Collections
 
 namespace Unity.Entities
 {
-    public struct Entity : IEquatable<Entity>
+    public struct Entity
     {
         public int Index;
-
-        public bool Equals(Entity other) => Index == other.Index;
-        public override int GetHashCode() => Index;
     }
 
     public class EntityManager

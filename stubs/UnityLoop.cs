@@ -146,7 +146,7 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
-    public enum KeyCode { None = 0, Space = 32, F1 = 282, F2, F3, F4, F5 }
+    public enum KeyCode { F3 = 284, F4 = 285 }
 
     public static class Input
     {
@@ -201,7 +201,7 @@ namespace UnityEngine
         public bool emitting = true;
     }
 
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemCullingMode { Automatic, Pause, AlwaysSimulate }
 
     public class ParticleSystem : Component
     {

@@ -103,7 +103,6 @@ namespace UnityEngine
             attach(transform);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => activeself;
         public bool activeInHierarchy => activeself && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -236,10 +235,6 @@ namespace UnityEngine
 
         public Transform parent { get => parenttr; set => SetParent(value); }
         public Transform root => parenttr == null ? this : parenttr.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
-        public Vector3 localPosition { get => localpos; set => localpos = value; }
 
         public Vector3 position
         {
