@@ -14,6 +14,8 @@ namespace UnityEngine
         public static float FrameTime = 1f / 60f;
         // the labels and boxes drawn by OnGUI in the last frame
         public static readonly List<string> Drawn = new List<string>();
+        // exceptions thrown by messages; like Unity's loop it logs them and goes on
+        public static readonly List<Exception> Exceptions = new List<Exception>();
 
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<Object> pendingdestroy = new List<Object>();
@@ -47,7 +49,11 @@ namespace UnityEngine
             MethodInfo mi = messages(mb.GetType())[message];
             if (mi == null) return;
             try { mi.Invoke(mb, null); }
-            catch (TargetInvocationException e) { Console.Error.WriteLine("Exception in " + mb.GetType().Name + "." + messagenames[message] + ": " + e.InnerException); }
+            catch (TargetInvocationException e)
+            {
+                Exceptions.Add(e.InnerException);
+                Console.Error.WriteLine("Exception in " + mb.GetType().Name + "." + messagenames[message] + ": " + e.InnerException);
+            }
         }
 
         internal static void add(MonoBehaviour mb)

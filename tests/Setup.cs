@@ -74,5 +74,6 @@ public abstract class GameTest : IDisposable
     {
         for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
         Clear();
+        Assert.Empty(Host.Exceptions);
     }
 }
