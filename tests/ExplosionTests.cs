@@ -8,8 +8,6 @@ using Xunit;
 
 public class ExplosionTests : GameTest
 {
-    static string r(Vector3 v) => v.x.ToString("R") + "," + v.y.ToString("R") + "," + v.z.ToString("R");
-
     // the same scene each time: two units, one of the explosion's own team, a dead one, and a
     // barrel whose breaking sets off a second explosion next to a fifth unit
     string explode(bool rewrite, out Rigidbody[] rigs)

@@ -98,8 +98,6 @@ public class ProjectileTests : GameTest
         Assert.Equal(SavedSoundCap + 2, player.starts);
     }
 
-    static string r(Vector3 v) => v.x.ToString("R") + "," + v.y.ToString("R") + "," + v.z.ToString("R");
-
     string shotsetup(bool cache)
     {
         Set(modconfiggg.shotsetupzzz, cache);

@@ -29,6 +29,9 @@ public abstract class GameTest : IDisposable
         Host.Frame();
     }
 
+    // a vector to the last bit, for comparing two runs
+    protected static string r(Vector3 v) => v.x.ToString("R") + "," + v.y.ToString("R") + "," + v.z.ToString("R");
+
     // sets a setting until the test ends
     protected void Set<T>(ConfigEntry<T> entry, T value)
     {
