@@ -107,6 +107,8 @@ namespace myfpsmodd
         // stop the corpse once it has been dead for a moment. check each waiting corpse every tick, freeze the ones who waited and are calm
         public static void tickk()
         {
+            // A destroyed unit's frozen record is dropped too, so the count only holds live corpses.
+            corpsesalreadyfrozenn.RemoveAll(entzzz => entzzz.dataaa == null);
             if (corpsesstillwaitinn.Count == 0) return;
             float nowww = Time.time;
             float theconfigggg = configcacheframeyyy.corpsestiffensecondszzz;
@@ -122,7 +124,8 @@ namespace myfpsmodd
                 }
                 // Example with a setting of 3 seconds and a death at 10.0: at 12.5 the corpse
                 // keeps waiting, and at 13.0 it goes on to the calm check.
-                if (nowww - entzzz.whentheydiedd < theconfigggg) continue;
+                // While the setting is off nothing is frozen; the record keeps waiting.
+                if (!configcacheframeyyy.corpsestiffenzzz || nowww - entzzz.whentheydiedd < theconfigggg) continue;
 
                 // only freeze it when every part is calm
                 bool calmmm = true;

@@ -227,6 +227,23 @@ public class UnitTests : GameTest
         Set(modconfiggg.corpsestiffenzzz, false);
         Assert.All(b.GetComponent<RigidbodyHolder>().AllRigs, r => Assert.False(r.isKinematic));
         Assert.Equal(0, corpsestiffennn.howmanyfrozennn());
+
+        // switched off half a second after a death, nothing is frozen once the delay is over
+        Set(modconfiggg.corpsestiffenzzz, true);
+        Unit c = Unit(new Vector3(8f, 0f, 5f));
+        Host.Frame();
+        kill(c);
+        Host.Seconds(0.5f);
+        Set(modconfiggg.corpsestiffenzzz, false);
+        Host.Seconds(1.1f);
+        Assert.All(c.GetComponent<RigidbodyHolder>().AllRigs, r => Assert.False(r.isKinematic));
+
+        // back on, the corpse freezes; its unit destroyed, it leaves the count
+        Set(modconfiggg.corpsestiffenzzz, true);
+        Host.Seconds(0.6f);
+        Assert.Equal(1, corpsestiffennn.howmanyfrozennn());
+        Clear();
+        Assert.Equal(0, corpsestiffennn.howmanyfrozennn());
     }
 
     [Fact]
