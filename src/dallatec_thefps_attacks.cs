@@ -178,6 +178,9 @@ namespace myfpsmodd
             {
                 Vector3 centerrr = __instance.transform.position;
                 int howmanyyy = Physics.OverlapSphereNonAlloc(centerrr, __instance.radius, bufferrr, __instance.layerMask);
+                // a full buffer may have left colliders out, so a blast that big goes to the game's
+                // method
+                if (howmanyyy >= buffman) { Array.Clear(bufferrr, 0, howmanyyy); return true; }
                 List<Damagable> damagedddd = new List<Damagable>();
                 for (int i = 0; i < howmanyyy; i++)
                 {

@@ -48,5 +48,14 @@ public class ExplosionTests : GameTest
         object memory = AccessTools.Field(typeof(boomreeew), "limbmemoryyy").GetValue(null);
         var tryget = memory.GetType().GetMethod("TryGetValue");
         Assert.True((bool)tryget.Invoke(memory, new object[] { rigs[0], null }));
+
+        // colliders that fill the buffer send the blast to the game's method, which reaches the
+        // unit past them, and the buffer is cleared
+        Clear();
+        for (int i = 0; i < 2048; i++) Make("Rock", new Vector3(0f, 0f, 30f), typeof(BoxCollider));
+        Damagable past = Unit(new Vector3(0f, 0f, 30f)).gameObject.AddComponent<Damagable>();
+        Make("Boom", new Vector3(0f, 1f, 30f), typeof(Explosion)).GetComponent<Explosion>().Explode();
+        Assert.Equal(50f, past.health);
+        Assert.All((Collider[])AccessTools.Field(typeof(boomreeew), "bufferrr").GetValue(null), Assert.Null);
     }
 }
