@@ -152,7 +152,10 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
-    public enum KeyCode { F3 = 284, F4 = 285 }
+    public enum KeyCode
+    {
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15
+    }
 
     public static class Input
     {

@@ -1,5 +1,5 @@
-// Starts the plugin once for the whole run, as the example starts it, after saving one setting in
-// its config file so that the start can be seen to read it. Tests run one at a time: the plugin's
+// Starts the plugin once for the whole run, as the example starts it, after saving two settings in
+// its config file so that the start can be seen to read them. Tests run one at a time: the plugin's
 // state is static and Harmony's patches are process-wide.
 using System;
 using System.Collections.Generic;
@@ -14,6 +14,7 @@ using Xunit;
 public abstract class GameTest : IDisposable
 {
     public const int SavedSoundCap = 5;
+    public const KeyCode SavedStatsKey = KeyCode.F6;
     public static readonly string ConfigPath = Path.Combine("BepInEx", "config", "lanretro.morefps.cfg");
     static bool started;
     readonly List<Action> undo = new List<Action>();
@@ -24,7 +25,7 @@ public abstract class GameTest : IDisposable
         if (started) return;
         started = true;
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-        File.WriteAllText(ConfigPath, "[Performance]\nHit sound spam cap amount = " + SavedSoundCap + "\n");
+        File.WriteAllText(ConfigPath, "[Performance]\nHit sound spam cap amount = " + SavedSoundCap + "\n[Debug]\nStats key = " + SavedStatsKey + "\n");
         Battle.Start();
         Host.Frame();
     }

@@ -19,7 +19,7 @@ public class StartTests : GameTest
         Assert.Contains("Foot ik throttle = true", cfg);
         Assert.Contains("# Default value: 8\nHit sound spam cap amount = " + SavedSoundCap, cfg);
         Assert.Contains("[Debug]", cfg);
-        Assert.Contains("Stats key = F3", cfg);
+        Assert.Contains("Stats key = " + SavedStatsKey, cfg);
 
         foreach (System.Type patch in typeof(Plugin).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), true)))
         {
@@ -37,6 +37,7 @@ public class StartTests : GameTest
     public void SavedValuesAreUsedAndChangesReachTheCache()
     {
         Assert.Equal(SavedSoundCap, modconfiggg.soundcapamountzzz.Value);
+        Assert.Equal(SavedStatsKey, modconfiggg.statskeyzzz.Value);
 
         foreach (FieldInfo entryField in typeof(modconfiggg).GetFields().Where(f => f.FieldType == typeof(ConfigEntry<bool>)))
         {

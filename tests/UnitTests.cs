@@ -318,12 +318,12 @@ public class UnitTests : GameTest
     [Fact]
     public void StatsKeyTogglesTheBox()
     {
-        Host.PressKey(KeyCode.F3);
+        Host.PressKey(SavedStatsKey);
         Host.Frames(31);
         string box = string.Join("\n", Host.Drawn);
         foreach (string shown in new[] { "fps", "units", "throttl", "physics", " hz", "trails", "frozen arrows", "frozen corpses", "muscle groups" })
             Assert.Contains(shown, box);
-        Host.PressKey(KeyCode.F3);
+        Host.PressKey(SavedStatsKey);
         Host.Frame();
         Assert.Empty(Host.Drawn);
     }
