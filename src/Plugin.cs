@@ -379,6 +379,7 @@ namespace myfpsmodd
         const int maxtrackedzzz = 120;
         public static void jointheclubbb(HealthHandler deadonezzz, DataHandler datazzz)
         {
+            allcorpsecolliderzzz.RemoveAll(x => x == null);
             if (allcorpsecolliderzzz.Count >= maxtrackedzzz)
             {
                 return;

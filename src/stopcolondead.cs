@@ -28,12 +28,14 @@ namespace myfpsmodd
         static readonly ConditionalWeakTable<DataHandler, object> whojoinedddd = new ConditionalWeakTable<DataHandler, object>();
         /// <summary>
         /// The cap is checked before adding, so the list can run past 120 by one unit's colliders.
-        /// Once it is reached, new corpses keep colliding normally.
+        /// Destroyed colliders are dropped first; once it is reached, new corpses keep colliding
+        /// normally.
         /// </summary>
         const int maxtrackedzzz = 120;
 
         public static void jointheclubbb(HealthHandler deadonezzz, DataHandler datazzz)
         {
+            allcorpsecolliderzzz.RemoveAll(x => x == null);
             if (allcorpsecolliderzzz.Count >= maxtrackedzzz) return;
             // The weak table doubles as a membership set, so a unit never adds its pairs twice. A
             // destroyed DataHandler drops out of it on its own.

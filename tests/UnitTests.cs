@@ -177,6 +177,15 @@ public class UnitTests : GameTest
         Assert.False(Physics.GetIgnoreCollision(cb[0], cb[1]));
         revive(a);
         Assert.All(ca, x => Assert.All(cb, y => Assert.False(Physics.GetIgnoreCollision(x, y))));
+
+        // corpses that are destroyed after a battle make room for new ones past the cap
+        foreach (Unit u in Enumerable.Range(0, 40).Select(i => Unit(new Vector3(i * 2f, 0f, 10f)))) kill(u);
+        Clear();
+        Unit c = Unit(new Vector3(0f, 0f, 5f)), d = Unit(new Vector3(1f, 0f, 5f));
+        Host.Frame();
+        kill(c);
+        kill(d);
+        Assert.True(Physics.GetIgnoreCollision(c.GetComponent<Collider>(), d.GetComponent<Collider>()));
     }
 
     [Fact]
