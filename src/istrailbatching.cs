@@ -281,7 +281,7 @@ namespace myfpsmodd
             livezzz.CopyTo(snapzzz);
 
             // Growth keeps every old result (copyhitsss = capzzz), because slots from the last
-            // batch are read later in this loop.
+            // batch are read later in this loop. No command is copied, so every slot gets padded.
             if (cnt > capzzz)
             {
                 reallocc(
@@ -289,7 +289,7 @@ namespace myfpsmodd
                     capzzz,
                     0);
 
-                lastcountzzz = 0;
+                lastcountzzz = capzzz;
             }
 
             int jjnttz = 0;
@@ -512,7 +512,7 @@ namespace myfpsmodd
 
             // Shrinks when less than a quarter full, never below 256: capacity 1024 with 200
             // commands becomes 256. The commands just written are copied, and all old results have
-            // already been read.
+            // already been read. The slots past them get padded.
             if (
                 capzzz > mincapzzz &&
                 jjnttz * 4 < capzzz)
@@ -524,10 +524,11 @@ namespace myfpsmodd
                     0,
                     jjnttz);
 
-                lastcountzzz = jjnttz;
+                lastcountzzz = capzzz;
             }
 
-            // Only slots between this run's count and the last run's count are padded.
+            // Only slots between this run's count and the last run's count (the capacity after a
+            // reallocation) are padded.
             for (int ipad = jjnttz;
                  ipad < lastcountzzz;
                  ipad++)

@@ -84,8 +84,8 @@ namespace myfpsmodd
         private static NativeArray<RaycastHit> hitsss;
         private static int capzzz;
         /// <summary>
-        /// Number of command slots filled in the last scheduled batch, used to pad slots that go
-        /// unused this time.
+        /// Number of command slots filled in the last scheduled batch (the capacity after a
+        /// reallocation), used to pad slots that go unused this time.
         /// </summary>
         private static int lastcountzzz;
         private static JobHandle handlezzz;
@@ -238,12 +238,12 @@ namespace myfpsmodd
 
             // Growing happens before the loop and keeps every old hit, because slottt from the
             // last batch still points into hitsss. Old commands are not copied, so lastcountzzz
-            // goes to 0 and there is nothing to pad. For example, 300 trails with capacity 256
-            // reallocate to 512.
+            // goes to the new capacity and every slot past this batch gets padded. For example,
+            // 300 trails with capacity 256 reallocate to 512.
             if (countzzz > capzzz)
             {
                 reallocc(Mathf.NextPowerOfTwo(countzzz), capzzz, 0);
-                lastcountzzz = 0;
+                lastcountzzz = capzzz;
             }
 
             int goodcountttt = 0;
@@ -399,11 +399,11 @@ namespace myfpsmodd
             if (capzzz > mincapzzz && goodcountttt * 4 < capzzz)
             {
                 reallocc(Mathf.Max(mincapzzz, Mathf.NextPowerOfTwo(goodcountttt)), 0, goodcountttt);
-                lastcountzzz = goodcountttt;
+                lastcountzzz = capzzz;
             }
 
-            // Slots used in the last batch but not this one get a zero-length command with an
-            // empty mask, so they report no hit.
+            // Slots used in the last batch but not this one (every slot past this batch after a
+            // reallocation) get a zero-length command with an empty mask, so they report no hit.
             RaycastCommand padddd;
             padddd = new RaycastCommand(Vector3.zero, Vector3.up, 0f, 0, 1);
             for (int iiii = goodcountttt; iiii < lastcountzzz; iiii++)
