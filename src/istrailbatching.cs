@@ -373,9 +373,7 @@ namespace myfpsmodd
                         tzzzzz.ignoredFrames <= 0)
                     {
                         // Sphere-casting trails cast on frames divisible by 3, along the last
-                        // movement, and pass every hit to Hit. On other frames ignoredFrames is
-                        // set to 1, so the check above makes the next frame skip this trail and
-                        // re-baseline it.
+                        // movement, and pass every hit to Hit. Their ray below runs every frame.
                         if (Time.frameCount % 3 == 0)
                         {
                             RaycastHit[] arrrr =
@@ -395,10 +393,6 @@ namespace myfpsmodd
                                     hcomp.Hit(arrrr[hci], 1f);
                                 }
                             }
-                        }
-                        else
-                        {
-                            tzzzzz.ignoredFrames = 1;
                         }
                     }
 

@@ -302,8 +302,7 @@ namespace myfpsmodd
                 {
                     // When frameCount is a multiple of 3, the sphere sweep runs from lastposs
                     // along the last delta over the distance moved, and every hit goes to
-                    // ProjectileHit. On other frames ignoredFrames is set to 1, so the next call
-                    // skips this trail once; the raycast below still runs this frame.
+                    // ProjectileHit. The raycast below runs every frame.
                     if (trtrtr.useSphereCastOnUnits && trtrtr.ignoredFrames <= 0)
                     {
                         // spherecast only every third frame
@@ -317,10 +316,6 @@ namespace myfpsmodd
                                     hitrrr.Hit(arrrr[ooo], 1f);
                                 }
                             }
-                        }
-                        else
-                        {
-                            trtrtr.ignoredFrames = 1;
                         }
                     }
 

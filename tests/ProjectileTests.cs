@@ -148,6 +148,18 @@ public class ProjectileTests : GameTest
         Assert.All(arrows, a => Assert.Equal(0, a.hits));
         Host.Frame();
         Assert.All(arrows, a => Assert.True(a.hits == 1 && a.lastCollider == target));
+
+        // a sphere-casting trail's ray is kept on the frames without its sphere cast too
+        ProjectileHit[] spheres = { trail(new Vector3(-1f, 1f, 10f)), trail(new Vector3(0f, 1f, 10f)), trail(new Vector3(1f, 1f, 10f)) };
+        foreach (ProjectileHit s in spheres) s.GetComponent<RaycastTrail>().useSphereCastOnUnits = true;
+        Host.Frame();
+        foreach (ProjectileHit s in spheres)
+        {
+            s.transform.position += new Vector3(0f, 0f, 20f);
+            Host.Frame();
+        }
+        Host.Frame();
+        Assert.All(spheres, s => Assert.True(s.hits == 1 && s.lastCollider == target));
     }
 
     [Fact]
