@@ -672,6 +672,9 @@ namespace myfpsmodd
 
         static readonly System.Action<AnimationTorque> calltorquedog = AccessTools.MethodDelegate<System.Action<AnimationTorque>>(AccessTools.Method(typeof(AnimationTorque), "FixedUpdate"));
 
+        // the part the batch is calling right now: the FixedUpdate prefixes let that call through
+        public static UnityEngine.Object callingnowww;
+
         sealed class forceentryy
         {
             public AnimationForce whoo;
@@ -730,6 +733,7 @@ namespace myfpsmodd
                 {
                     continue;
                 }
+                callingnowww = entry.whoo;
                 callforceup(entry.whoo);
             }
             for (int bbihii = listoftorque.Count - 1; bbihii >= 0; bbihii--)
@@ -744,8 +748,10 @@ namespace myfpsmodd
                 {
                     continue;
                 }
+                callingnowww = entryy.whoo;
                 calltorquedog(entryy.whoo);
             }
+            callingnowww = null;
         }
     }
     [HarmonyPatch(typeof(AnimationForce), "Start")]
@@ -759,9 +765,9 @@ namespace myfpsmodd
     [HarmonyPatch(typeof(AnimationForce), "FixedUpdate")]
     static class skipitt
     {
-        static bool Prefix()
+        static bool Prefix(AnimationForce __instance)
         {
-            if (modconfiggg.musclebatchhh.Value)
+            if (modconfiggg.musclebatchhh.Value && __instance != animationbatchh.callingnowww)
             {
                 return false;
             }
@@ -779,9 +785,9 @@ namespace myfpsmodd
     [HarmonyPatch(typeof(AnimationTorque), "FixedUpdate")]
     static class dontdotorquestuff
     {
-        static bool Prefix()
+        static bool Prefix(AnimationTorque __instance)
         {
-            if (modconfiggg.musclebatchhh.Value)
+            if (modconfiggg.musclebatchhh.Value && __instance != animationbatchh.callingnowww)
             {
                 return false;
             }
