@@ -2,7 +2,7 @@
  * Runs after HealthHandler.Die, and only when Die returned true and the unit is dead. It saves
  * each rigidbody's solver iteration counts and sleep threshold once, in a weak table, then drops
  * both iteration counts to 1 and raises the sleep threshold. If collisions between corpses are
- * disabled, the corpse also joins stopcolondead. backtolifeee, called on revive, writes the saved
+ * disabled, the corpse also joins CorpseCollisions. Revive, called on revive, writes the saved
  * values back and forgets them, so the next death saves fresh originals.
  */
 using System;
@@ -21,79 +21,79 @@ namespace myfpsmodd
     // coming back to life puts back what it was.
 
     [HarmonyPatch(typeof(HealthHandler), "Die", new Type[] { typeof(Landfall.TABS.Unit) })]
-    public static class corpsenapzzz
+    public static class CorpseSolver
     {
-        sealed class oldrigstuff
+        sealed class SavedRigidbody
         {
-            public int solverrr;
-            public int velocitysolverrr;
-            public float sleeppp;
+            public int solverIterations;
+            public int solverVelocityIterations;
+            public float sleepThreshold;
         }
         // Keyed weakly by rigidbody, so destroyed bodies release their saved values.
-        static readonly ConditionalWeakTable<Rigidbody, oldrigstuff> whatitwasbeforeee
-            = new ConditionalWeakTable<Rigidbody, oldrigstuff>();
+        static readonly ConditionalWeakTable<Rigidbody, SavedRigidbody> saved
+            = new ConditionalWeakTable<Rigidbody, SavedRigidbody>();
 
-        const int lowsolverzzz = 1;
-        const float sleepythresholdzzz = 0.5f;
+        const int LowSolverIterations = 1;
+        const float MinSleepThreshold = 0.5f;
 
         static void Postfix(HealthHandler __instance, bool __result)
         {
-            if (!modconfiggg.corpsechillzzz.Value) return;
+            if (!ModConfig.corpseSolver.Value) return;
             // A false result means Die did not actually kill the unit.
             if (!__result) return;
-            DataHandler dataaaa = __instance.GetComponentInParent<DataHandler>();
-            if (dataaaa == null || !dataaaa.Dead) return;
-            RigidbodyHolder holderrr = __instance.GetComponent<RigidbodyHolder>();
-            if (holderrr == null) return;
-            Rigidbody[] rigsss = holderrr.AllRigs;
-            if (rigsss == null) return;
-            for (int i = 0; i < rigsss.Length; i++)
+            DataHandler data = __instance.GetComponentInParent<DataHandler>();
+            if (data == null || !data.Dead) return;
+            RigidbodyHolder holder = __instance.GetComponent<RigidbodyHolder>();
+            if (holder == null) return;
+            Rigidbody[] rigs = holder.AllRigs;
+            if (rigs == null) return;
+            for (int i = 0; i < rigs.Length; i++)
             {
-                Rigidbody rig = rigsss[i];
+                Rigidbody rig = rigs[i];
                 if (rig == null) continue;
 
                 // dont remember it twice if they died twice without coming back baby niceeee
-                if (!whatitwasbeforeee.TryGetValue(rig, out _))
+                if (!saved.TryGetValue(rig, out _))
                 {
-                    var oldddd = new oldrigstuff()
+                    var original = new SavedRigidbody()
                     {
-                        solverrr = rig.solverIterations,
-                        velocitysolverrr = rig.solverVelocityIterations,
-                        sleeppp = rig.sleepThreshold,
+                        solverIterations = rig.solverIterations,
+                        solverVelocityIterations = rig.solverVelocityIterations,
+                        sleepThreshold = rig.sleepThreshold,
                     };
-                    whatitwasbeforeee.Add(rig, oldddd);
+                    saved.Add(rig, original);
                 }
 
-                rig.solverIterations = lowsolverzzz;
-                rig.solverVelocityIterations = lowsolverzzz;
+                rig.solverIterations = LowSolverIterations;
+                rig.solverVelocityIterations = LowSolverIterations;
                 // nap sooner so the body settles: less floor vibrating and less squeezing up the corpse stack
-                rig.sleepThreshold = Mathf.Max(rig.sleepThreshold, sleepythresholdzzz);
+                rig.sleepThreshold = Mathf.Max(rig.sleepThreshold, MinSleepThreshold);
             }
 
-            if (configcacheframeyyy.corpsesbumpeachotherzzz) stopcolondead.jointheclubbb(__instance, dataaaa);
+            if (ConfigCache.corpsesIgnoreCorpses) CorpseCollisions.Join(__instance, data);
 
         }
 
-        // called from whendudesdieee when they come back to life
-        public static void backtolifeee(DataHandler datazzz)
+        // called from DeathAndRevive when they come back to life
+        public static void Revive(DataHandler data)
         {
-            // Here the rigidbodies come from datazzz.allRigs. Any rigidbody with no saved entry is
+            // Here the rigidbodies come from data.allRigs. Any rigidbody with no saved entry is
             // left as it is.
-            if (datazzz.allRigs == null) return;
-            Rigidbody[] rigsss = datazzz.allRigs.AllRigs;
-            if (rigsss == null) return;
-            for (int i = 0; i < rigsss.Length; i++)
+            if (data.allRigs == null) return;
+            Rigidbody[] rigs = data.allRigs.AllRigs;
+            if (rigs == null) return;
+            for (int i = 0; i < rigs.Length; i++)
             {
-                Rigidbody rig = rigsss[i];
+                Rigidbody rig = rigs[i];
                 if (rig == null) continue;
-                if (whatitwasbeforeee.TryGetValue(rig, out var old))
+                if (saved.TryGetValue(rig, out var old))
                 {
-                    rig.solverIterations = old.solverrr;
-                    rig.solverVelocityIterations = old.velocitysolverrr;
-                    rig.sleepThreshold = old.sleeppp;
+                    rig.solverIterations = old.solverIterations;
+                    rig.solverVelocityIterations = old.solverVelocityIterations;
+                    rig.sleepThreshold = old.sleepThreshold;
                     // Forgotten after restoring, so the next death records the current values
                     // again.
-                    whatitwasbeforeee.Remove(rig);
+                    saved.Remove(rig);
                 }
             }
         }

@@ -1,8 +1,8 @@
 /*
  * Freezes corpses by making their rigidbodies kinematic once they have been dead long enough and
- * have settled. justdiedd puts a per-unit record into the waiting list. tickk checks the elapsed
+ * have settled. Died puts a per-unit record into the waiting list. Tick checks the elapsed
  * time and velocities, snapshots each body's isKinematic, freezes the bodies and moves the record
- * to the frozen list. backfromdeadd, or unfreezeeveryoneee for all corpses at once, restores the
+ * to the frozen list. Revive, or UnfreezeAll for all corpses at once, restores the
  * snapshot. The flags on each record make sure it sits in at most one of the two lists.
  */
 using System.Collections.Generic;
@@ -14,24 +14,24 @@ using UnityEngine;
 namespace myfpsmodd
 {
     /// <summary>
-    /// There is one record per DataHandler, reused across deaths. wasitkinematicc is indexed like
-    /// rigzzz.
+    /// There is one record per DataHandler, reused across deaths. wasKinematic is indexed like
+    /// rigs.
     /// </summary>
-    internal sealed class deadguyinfooo
+    internal sealed class CorpseRecord
     {
-        public DataHandler dataaa;
-        public Rigidbody[] rigzzz;
-        public bool[] wasitkinematicc;
-        public float whentheydiedd;
-        public bool isfrozennn;
-        public bool iswaitinggg;
+        public DataHandler data;
+        public Rigidbody[] rigs;
+        public bool[] wasKinematic;
+        public float diedAt;
+        public bool isFrozen;
+        public bool isWaiting;
     }
 
-    internal static class corpsestiffennn
+    internal static class CorpseFreeze
     {
         #region stats loool
 
-        public static int howmanyfrozennn() { return corpsesalreadyfrozenn.Count; }
+        public static int FrozenCount() { return frozen.Count; }
 
         #endregion
 
@@ -39,122 +39,122 @@ namespace myfpsmodd
         /// Lets a repeated death find and reuse the existing record instead of queuing a second
         /// one.
         /// </summary>
-        static readonly ConditionalWeakTable<DataHandler, deadguyinfooo> whosfrozenmapp
-            = new ConditionalWeakTable<DataHandler, deadguyinfooo>();
+        static readonly ConditionalWeakTable<DataHandler, CorpseRecord> records
+            = new ConditionalWeakTable<DataHandler, CorpseRecord>();
 
         // corpses still waiting to get paused
-        static readonly List<deadguyinfooo> corpsesstillwaitinn = new List<deadguyinfooo>();
+        static readonly List<CorpseRecord> waiting = new List<CorpseRecord>();
         // corpses that already got paused so dont need to loop
-        static readonly List<deadguyinfooo> corpsesalreadyfrozenn = new List<deadguyinfooo>();
+        static readonly List<CorpseRecord> frozen = new List<CorpseRecord>();
 
-        // called from whendudesdieee when someone dies for real
-        public static void justdiedd(DataHandler dataaa)
+        // called from DeathAndRevive when someone dies for real
+        public static void Died(DataHandler data)
         {
-            if (!configcacheframeyyy.corpsestiffenzzz) return;
-            if (dataaa.allRigs == null || dataaa.allRigs.AllRigs == null) return;
+            if (!ConfigCache.corpseFreeze) return;
+            if (data.allRigs == null || data.allRigs.AllRigs == null) return;
 
-            if (!whosfrozenmapp.TryGetValue(dataaa, out deadguyinfooo entzzz))
+            if (!records.TryGetValue(data, out CorpseRecord record))
             {
-                entzzz = new deadguyinfooo();
-                entzzz.dataaa = dataaa;
-                whosfrozenmapp.Add(dataaa, entzzz);
+                record = new CorpseRecord();
+                record.data = data;
+                records.Add(data, record);
             }
 
-            entzzz.rigzzz = dataaa.allRigs.AllRigs;
+            record.rigs = data.allRigs.AllRigs;
             // A unit that dies again restarts its wait from this moment.
-            entzzz.whentheydiedd = Time.time;
+            record.diedAt = Time.time;
 
             // A corpse that is still frozen is not queued again.
-            if (!entzzz.iswaitinggg && !entzzz.isfrozennn)
+            if (!record.isWaiting && !record.isFrozen)
             {
-                entzzz.iswaitinggg = true;
-                corpsesstillwaitinn.Add(entzzz);
+                record.isWaiting = true;
+                waiting.Add(record);
             }
         }
 
-        // called from whendudesdieee when someone comes back to life
-        public static void backfromdeadd(DataHandler dataaa)
+        // called from DeathAndRevive when someone comes back to life
+        public static void Revive(DataHandler data)
         {
-            if (!whosfrozenmapp.TryGetValue(dataaa, out deadguyinfooo entzzz)) return;
-            if (entzzz.isfrozennn) unfreezeoneee(entzzz);
-            // If the record is still waiting, it is taken out of the queue so tickk never freezes
+            if (!records.TryGetValue(data, out CorpseRecord record)) return;
+            if (record.isFrozen) Unfreeze(record);
+            // If the record is still waiting, it is taken out of the queue so Tick never freezes
             // a revived unit.
-            if (entzzz.iswaitinggg) { corpsesstillwaitinn.Remove(entzzz); entzzz.iswaitinggg = false; }
+            if (record.isWaiting) { waiting.Remove(record); record.isWaiting = false; }
         }
 
         // give the body back its normal physics
-        static void unfreezeoneee(deadguyinfooo entzzz)
+        static void Unfreeze(CorpseRecord record)
         {
-            // wasitkinematicc is only set once a corpse has actually been frozen. Before that
+            // wasKinematic is only set once a corpse has actually been frozen. Before that
             // there is nothing to restore.
-            if (entzzz.rigzzz != null && entzzz.wasitkinematicc != null)
+            if (record.rigs != null && record.wasKinematic != null)
             {
-                for (int i = 0; i < entzzz.rigzzz.Length; i++)
+                for (int i = 0; i < record.rigs.Length; i++)
                 {
-                    if (entzzz.rigzzz[i] != null) entzzz.rigzzz[i].isKinematic = entzzz.wasitkinematicc[i];
+                    if (record.rigs[i] != null) record.rigs[i].isKinematic = record.wasKinematic[i];
                 }
             }
-            entzzz.isfrozennn = false;
-            corpsesalreadyfrozenn.Remove(entzzz);
+            record.isFrozen = false;
+            frozen.Remove(record);
         }
 
-        public static void unfreezeeveryoneee()
+        public static void UnfreezeAll()
         {
-            // Walks backwards because unfreezeoneee removes the entry from this same list.
-            for (int i = corpsesalreadyfrozenn.Count - 1; i >= 0; i--) unfreezeoneee(corpsesalreadyfrozenn[i]);
+            // Walks backwards because Unfreeze removes the entry from this same list.
+            for (int i = frozen.Count - 1; i >= 0; i--) Unfreeze(frozen[i]);
         }
 
         // stop the corpse once it has been dead for a moment. check each waiting corpse every tick, freeze the ones who waited and are calm
-        public static void tickk()
+        public static void Tick()
         {
             // A destroyed unit's frozen record is dropped too, so the count only holds live corpses.
-            corpsesalreadyfrozenn.RemoveAll(entzzz => entzzz.dataaa == null);
-            if (corpsesstillwaitinn.Count == 0) return;
-            float nowww = Time.time;
-            float theconfigggg = configcacheframeyyy.corpsestiffensecondszzz;
+            frozen.RemoveAll(record => record.data == null);
+            if (waiting.Count == 0) return;
+            float now = Time.time;
+            float delay = ConfigCache.corpseFreezeDelay;
             // Walks backwards so that RemoveAt(i) never skips the next record.
-            for (int i = corpsesstillwaitinn.Count - 1; i >= 0; i--)
+            for (int i = waiting.Count - 1; i >= 0; i--)
             {
-                deadguyinfooo entzzz = corpsesstillwaitinn[i];
+                CorpseRecord record = waiting[i];
                 // Unity-null check: the unit was destroyed, so its record is simply dropped from
                 // the queue.
-                if (entzzz.dataaa == null)
+                if (record.data == null)
                 {
-                    entzzz.iswaitinggg = false; corpsesstillwaitinn.RemoveAt(i); continue;
+                    record.isWaiting = false; waiting.RemoveAt(i); continue;
                 }
                 // Example with a setting of 3 seconds and a death at 10.0: at 12.5 the corpse
                 // keeps waiting, and at 13.0 it goes on to the calm check.
                 // While the setting is off nothing is frozen; the record keeps waiting.
-                if (!configcacheframeyyy.corpsestiffenzzz || nowww - entzzz.whentheydiedd < theconfigggg) continue;
+                if (!ConfigCache.corpseFreeze || now - record.diedAt < delay) continue;
 
                 // only freeze it when every part is calm
-                bool calmmm = true;
-                for (int j = 0; j < entzzz.rigzzz.Length; j++)
+                bool calm = true;
+                for (int j = 0; j < record.rigs.Length; j++)
                 {
-                    Rigidbody theonee = entzzz.rigzzz[j];
+                    Rigidbody rig = record.rigs[j];
                     // Kinematic parts are not moved by physics, so they cannot make a corpse
                     // restless.
-                    if (theonee == null || theonee.isKinematic) continue;
+                    if (rig == null || rig.isKinematic) continue;
                     // 0.25 is the squared speed, so the limit is 0.5 units per second. One faster
                     // part keeps the whole corpse waiting for a later tick.
-                    if (theonee.velocity.sqrMagnitude > 0.25f) { calmmm = false; break; }
+                    if (rig.velocity.sqrMagnitude > 0.25f) { calm = false; break; }
                 }
-                if (!calmmm) continue;
+                if (!calm) continue;
 
                 // REMEMBR how it was
-                entzzz.wasitkinematicc = new bool[entzzz.rigzzz.Length];
-                for (int j = 0; j < entzzz.rigzzz.Length; j++)
+                record.wasKinematic = new bool[record.rigs.Length];
+                for (int j = 0; j < record.rigs.Length; j++)
                 {
-                    Rigidbody theonee = entzzz.rigzzz[j];
-                    if (theonee == null) continue;
-                    entzzz.wasitkinematicc[j] = theonee.isKinematic;
-                    theonee.isKinematic = true;
+                    Rigidbody rig = record.rigs[j];
+                    if (rig == null) continue;
+                    record.wasKinematic[j] = rig.isKinematic;
+                    rig.isKinematic = true;
                 }
 
-                entzzz.isfrozennn = true;
-                entzzz.iswaitinggg = false;
-                corpsesstillwaitinn.RemoveAt(i);
-                corpsesalreadyfrozenn.Add(entzzz);
+                record.isFrozen = true;
+                record.isWaiting = false;
+                waiting.RemoveAt(i);
+                frozen.Add(record);
             }
         }
     }

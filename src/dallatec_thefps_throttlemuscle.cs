@@ -1,10 +1,10 @@
 /*
  * Moves the FixedUpdate calls of AnimationForce and AnimationTorque into one loop. The Start
  * postfixes register each component in its unit's group. With batching on, the component is then
- * disabled so Unity stops calling it, and the single persistent animberunnin calls runbatch every
+ * disabled so Unity stops calling it, and the single persistent MuscleBatchRunner calls RunBatch every
  * physics step, which invokes each component's FixedUpdate through precompiled delegates. Each
- * group also carries the dead flag kept by whendudesdieee, so runbatch can skip dead units.
- * batchgotflippedd enables or disables the registered components when the setting changes, so each
+ * group also carries the dead flag kept by DeathAndRevive, so RunBatch can skip dead units.
+ * ApplySetting enables or disables the registered components when the setting changes, so each
  * one is run either by Unity or by the batch.
  */
 using System;
@@ -17,169 +17,169 @@ using UnityEngine;
 
 namespace myfpsmodd
 {
-    internal sealed class animberunnin : MonoBehaviour
+    internal sealed class MuscleBatchRunner : MonoBehaviour
     {
         /// <summary>
-        /// Set by betterrun. A destroyed runner compares equal to null there and gets recreated.
+        /// Set by EnsureRunner. A destroyed runner compares equal to null there and gets recreated.
         /// </summary>
-        public static animberunnin onlyoneee;
-        void FixedUpdate() { animationbatchh.runbatch(); }
+        public static MuscleBatchRunner instance;
+        void FixedUpdate() { MuscleBatch.RunBatch(); }
     }
 
-    internal sealed class onepersonsmusclesss
+    internal sealed class MuscleGroup
     {
-        public DataHandler dataaa;
-        public readonly List<AnimationForce> forcebitsss = new List<AnimationForce>(16);
-        public readonly List<AnimationTorque> torquebitsss = new List<AnimationTorque>(16);
+        public DataHandler data;
+        public readonly List<AnimationForce> forces = new List<AnimationForce>(16);
+        public readonly List<AnimationTorque> torques = new List<AnimationTorque>(16);
         /// <summary>
-        /// Seeded from dataaa.Dead when the group is created, then updated by the death patch.
+        /// Seeded from data.Dead when the group is created, then updated by the death patch.
         /// </summary>
-        public bool isdeaddd;
+        public bool isDead;
     }
 
-    internal static class animationbatchh
+    internal static class MuscleBatch
     {
         /// <summary>
-        /// Maps each DataHandler to its group. allthemusclegroupss holds the same groups so
-        /// runbatch can loop over them.
+        /// Maps each DataHandler to its group. allGroups holds the same groups so
+        /// RunBatch can loop over them.
         /// </summary>
-        static readonly ConditionalWeakTable<DataHandler, onepersonsmusclesss> whosmusclesmapp
-            = new ConditionalWeakTable<DataHandler, onepersonsmusclesss>();
+        static readonly ConditionalWeakTable<DataHandler, MuscleGroup> groupsByData
+            = new ConditionalWeakTable<DataHandler, MuscleGroup>();
 
         // every muscle group ever added so the batch knows who to tick.
-        // groups whose unit is gone get dropped in runbatch
-        static readonly List<onepersonsmusclesss> allthemusclegroupss = new List<onepersonsmusclesss>();
-        public static int howmanymusclegroupsss() { return allthemusclegroupss.Count; }
+        // groups whose unit is gone get dropped in RunBatch
+        static readonly List<MuscleGroup> allGroups = new List<MuscleGroup>();
+        public static int GroupCount() { return allGroups.Count; }
 
-        static int howmanyerrorsloggeddd;
+        static int errorsLogged;
 
         // one delegate each, compiled once.
-        static readonly Action<AnimationForce> callforceup
+        static readonly Action<AnimationForce> callForceFixedUpdate
             = AccessTools.MethodDelegate<Action<AnimationForce>>(
                 AccessTools.Method(typeof(AnimationForce), "FixedUpdate"));
         /// <summary>
         /// MethodDelegate builds open-instance delegates, so one delegate serves every component
         /// and each call skips reflection.
         /// </summary>
-        static readonly Action<AnimationTorque> calltorquedog
+        static readonly Action<AnimationTorque> callTorqueFixedUpdate
             = AccessTools.MethodDelegate<Action<AnimationTorque>>(
                 AccessTools.Method(typeof(AnimationTorque), "FixedUpdate"));
 
         // starts the one runner the first time someones muscle shows up
-        public static void betterrun()
+        public static void EnsureRunner()
         {
-            if (animberunnin.onlyoneee != null) return;
-            GameObject carrrr = new GameObject("animberunnin");
+            if (MuscleBatchRunner.instance != null) return;
+            GameObject runnerObject = new GameObject("animberunnin");
             // Kept across scene loads, so it is created only once.
-            UnityEngine.Object.DontDestroyOnLoad(carrrr);
-            animberunnin.onlyoneee = carrrr.AddComponent<animberunnin>();
+            UnityEngine.Object.DontDestroyOnLoad(runnerObject);
+            MuscleBatchRunner.instance = runnerObject.AddComponent<MuscleBatchRunner>();
         }
 
         // for the dead check on tha revive side
-        public static bool trygetmusclesss(DataHandler dataaa, out onepersonsmusclesss thegangzzz)
+        public static bool TryGetGroup(DataHandler data, out MuscleGroup group)
         {
-            if (dataaa == null) { thegangzzz = null; return false; }
-            return whosmusclesmapp.TryGetValue(dataaa, out thegangzzz);
+            if (data == null) { group = null; return false; }
+            return groupsByData.TryGetValue(data, out group);
         }
 
-        static onepersonsmusclesss gimmemusclegroupp(DataHandler dataaa)
+        static MuscleGroup GetOrAddGroup(DataHandler data)
         {
-            if (whosmusclesmapp.TryGetValue(dataaa, out onepersonsmusclesss gotone)) return gotone;
-            onepersonsmusclesss newone = new onepersonsmusclesss();
-            newone.dataaa = dataaa;
+            if (groupsByData.TryGetValue(data, out MuscleGroup existing)) return existing;
+            MuscleGroup created = new MuscleGroup();
+            created.data = data;
             // A unit that is already dead when its parts start counts as dead from the beginning.
-            newone.isdeaddd = dataaa.Dead;
-            whosmusclesmapp.Add(dataaa, newone);
-            allthemusclegroupss.Add(newone);
-            return newone;
+            created.isDead = data.Dead;
+            groupsByData.Add(data, created);
+            allGroups.Add(created);
+            return created;
         }
 
-        // called from forcething once the force has started
+        // called from TakeOverForce once the force has started
         // returns true when the batch owns it from now on so the original one gets switched off
-        public static bool forcer(AnimationForce whoisit)
+        public static bool TakeForce(AnimationForce component)
         {
-            DataHandler dataaa = whoisit.GetComponentInParent<DataHandler>();
-            if (dataaa == null) return false;
-            onepersonsmusclesss group = gimmemusclegroupp(dataaa);
+            DataHandler data = component.GetComponentInParent<DataHandler>();
+            if (data == null) return false;
+            MuscleGroup group = GetOrAddGroup(data);
             // The group is created even with batching off, which lets the death patch track the
             // unit's state. Returning false leaves the component enabled and running itself.
-            if (!configcacheframeyyy.musclebatchhh) return false;
-            betterrun();
+            if (!ConfigCache.forceBatch) return false;
+            EnsureRunner();
             // Only components started while batching is on are listed here. The same holds for
-            // torquer.
-            group.forcebitsss.Add(whoisit);
+            // TakeTorque.
+            group.forces.Add(component);
             return true;
         }
 
-        public static bool torquer(AnimationTorque whoisit)
+        public static bool TakeTorque(AnimationTorque component)
         {
-            DataHandler dataaa = whoisit.GetComponentInParent<DataHandler>();
-            if (dataaa == null) return false;
-            onepersonsmusclesss group = gimmemusclegroupp(dataaa);
-            if (!configcacheframeyyy.musclebatchhh) return false;
-            betterrun();
-            group.torquebitsss.Add(whoisit);
+            DataHandler data = component.GetComponentInParent<DataHandler>();
+            if (data == null) return false;
+            MuscleGroup group = GetOrAddGroup(data);
+            if (!ConfigCache.forceBatch) return false;
+            EnsureRunner();
+            group.torques.Add(component);
             return true;
         }
 
         // the setting got flipped. hand the parts over and back so nothing runs twice and none gets left out
-        public static void batchgotflippedd()
+        public static void ApplySetting()
         {
             // On: listed components are disabled and the batch calls them. Off: they are
-            // re-enabled and runbatch returns early. Components that started while batching was
+            // re-enabled and RunBatch returns early. Components that started while batching was
             // off are not in any list, so they keep running themselves either way.
-            bool batchyy = configcacheframeyyy.musclebatchhh;
-            for (int i = 0; i < allthemusclegroupss.Count; i++)
+            bool batching = ConfigCache.forceBatch;
+            for (int i = 0; i < allGroups.Count; i++)
             {
-                onepersonsmusclesss group = allthemusclegroupss[i];
-                for (int k = 0; k < group.forcebitsss.Count; k++)
-                    if (group.forcebitsss[k] != null) group.forcebitsss[k].enabled = !batchyy;
-                for (int k = 0; k < group.torquebitsss.Count; k++)
-                    if (group.torquebitsss[k] != null) group.torquebitsss[k].enabled = !batchyy;
+                MuscleGroup group = allGroups[i];
+                for (int k = 0; k < group.forces.Count; k++)
+                    if (group.forces[k] != null) group.forces[k].enabled = !batching;
+                for (int k = 0; k < group.torques.Count; k++)
+                    if (group.torques[k] != null) group.torques[k].enabled = !batching;
             }
         }
 
         // only shouts a few times so it doesnt look spammy
-        static void ohnoerrorrr(Exception oopsiee)
+        static void LogError(Exception error)
         {
             // The cap of five warnings is shared by forces and torques for the whole session.
-            if (howmanyerrorsloggeddd >= 5 || safepatcherzzz.logzzz == null) return;
-            howmanyerrorsloggeddd++;
-            safepatcherzzz.logzzz.LogWarning("more fps saw a muscle that made an error so it got skipped: "
-                + oopsiee.GetType().Name + ": " + oopsiee.Message);
+            if (errorsLogged >= 5 || SafePatcher.log == null) return;
+            errorsLogged++;
+            SafePatcher.log.LogWarning("more fps saw a muscle that made an error so it got skipped: "
+                + error.GetType().Name + ": " + error.Message);
         }
 
-        // ticks every muscle in one loop. called from animberunnin on every physics step
-        public static void runbatch()
+        // ticks every muscle in one loop. called from MuscleBatchRunner on every physics step
+        public static void RunBatch()
         {
-            if (!configcacheframeyyy.musclebatchhh) return;
-            bool skipdeadforceee = configcacheframeyyy.deadforcesnooozee;
-            bool skipdeadtorqueee = configcacheframeyyy.deadtorquesnoozeee;
+            if (!ConfigCache.forceBatch) return;
+            bool skipDeadForces = ConfigCache.skipDeadMuscleForce;
+            bool skipDeadTorques = ConfigCache.skipDeadMuscleTorques;
 
             // Walks backwards with swap-remove. The last entry moved into slot i has already been
             // visited this pass, so no group is skipped and none runs twice.
-            for (int i = allthemusclegroupss.Count - 1; i >= 0; i--)
+            for (int i = allGroups.Count - 1; i >= 0; i--)
             {
-                onepersonsmusclesss groupp = allthemusclegroupss[i];
-                DataHandler dataaaa = groupp.dataaa;
+                MuscleGroup group = allGroups[i];
+                DataHandler data = group.data;
 
                 // the unit is gone. clean out our old group
-                if (dataaaa == null)
+                if (data == null)
                 {
-                    int lastttt = allthemusclegroupss.Count - 1;
-                    allthemusclegroupss[i] = allthemusclegroupss[lastttt];
-                    allthemusclegroupss.RemoveAt(lastttt);
+                    int last = allGroups.Count - 1;
+                    allGroups[i] = allGroups[last];
+                    allGroups.RemoveAt(last);
                     continue;
                 }
 
                 // skip the whole units forces and torques when the unit is turned off
-                if (!dataaaa.gameObject.activeInHierarchy) continue;
+                if (!data.gameObject.activeInHierarchy) continue;
 
                 // the forcess
-                List<AnimationForce> forcelist = groupp.forcebitsss;
+                List<AnimationForce> forcelist = group.forces;
                 // Forces are skipped only when the unit is dead and the dead-force setting is on.
                 // Torques follow the same rule with their own setting.
-                if (!(groupp.isdeaddd && skipdeadforceee))
+                if (!(group.isDead && skipDeadForces))
                 {
                     for (int k = 0; k < forcelist.Count; k++)
                     {
@@ -187,21 +187,21 @@ namespace myfpsmodd
                         if (force == null) continue;
                         // Each call has its own try, so one throwing component does not stop the
                         // rest of the batch.
-                        try { callforceup(force); }
-                        catch (Exception oopsiee) { ohnoerrorrr(oopsiee); }
+                        try { callForceFixedUpdate(force); }
+                        catch (Exception error) { LogError(error); }
                     }
                 }
 
                 // the torquess
-                List<AnimationTorque> torquelist = groupp.torquebitsss;
-                if (!(groupp.isdeaddd && skipdeadtorqueee))
+                List<AnimationTorque> torquelist = group.torques;
+                if (!(group.isDead && skipDeadTorques))
                 {
                     for (int k = 0; k < torquelist.Count; k++)
                     {
                         AnimationTorque torque = torquelist[k];
                         if (torque == null) continue;
-                        try { calltorquedog(torque); }
-                        catch (Exception oopsiee) { ohnoerrorrr(oopsiee); }
+                        try { callTorqueFixedUpdate(torque); }
+                        catch (Exception error) { LogError(error); }
                     }
                 }
             }
@@ -212,23 +212,23 @@ namespace myfpsmodd
 
     // runs after the original start so the batch can take the part over and switch it off
     [HarmonyPatch(typeof(AnimationForce), "Start")]
-    internal static class forcething
+    internal static class TakeOverForce
     {
         static void Postfix(AnimationForce __instance)
         {
             // This runs after Start, so the component's setup is done before the batch first calls
             // it. Disabling it stops Unity's own FixedUpdate call, so it runs once per physics
             // step.
-            if (animationbatchh.forcer(__instance)) __instance.enabled = false;
+            if (MuscleBatch.TakeForce(__instance)) __instance.enabled = false;
         }
     }
 
     [HarmonyPatch(typeof(AnimationTorque), "Start")]
-    internal static class torquestuff
+    internal static class TakeOverTorque
     {
         static void Postfix(AnimationTorque __instance)
         {
-            if (animationbatchh.torquer(__instance)) __instance.enabled = false;
+            if (MuscleBatch.TakeTorque(__instance)) __instance.enabled = false;
         }
     }
 }

@@ -7,22 +7,22 @@ using UnityEngine;
 
 namespace myfpsmodd
 {
-    internal sealed class fxentryyy
+    internal sealed class FxEntry
     {
-        public Component hitzzz;
-        public bool weaponzzz;
+        public Component component;
+        public bool isWeapon;
 
-        public TrailRenderer[] trailzzz;
-        public bool[] trailwaszzz;
+        public TrailRenderer[] trails;
+        public bool[] trailWasEmitting;
 
-        public ParticleSystem[] partzzz;
-        public bool[] partwaszzz;
+        public ParticleSystem[] particles;
+        public bool[] particleWasEmitting;
 
-        public Light[] lightzzz;
-        public bool[] lightwaszzz;
+        public Light[] lights;
+        public bool[] lightWasEnabled;
 
-        public bool culledzzz;
-        public bool inlistzzz;
-        public bool deadzzz;
+        public bool culled;
+        public bool listed;
+        public bool dead;
     }
 }

@@ -1,10 +1,10 @@
 /*
  * One behaviour runs all of the mod's per-frame work from Update. It first calls
- * skipmathhh.heynewframeee, then ticks the effect culler and the arrow parker, smooths the frame
- * time and handles hotkeys. Every 30th frame it also ticks corpsestiffennn, rechecks the physics
- * rate and rebuilds the hud text. The same file holds the patches this work serves: farmovezzzz
- * runs projectile flight less often at range, arrowparkinglottt disables settled stuck arrows and
- * wakes them when their target moves, and hitfxlimitzzz drops purely visual hit prefabs over a
+ * SkipMath.NewFrame, then ticks the effect culler and the arrow parker, smooths the frame
+ * time and handles hotkeys. Every 30th frame it also ticks CorpseFreeze, rechecks the physics
+ * rate and rebuilds the hud text. The same file holds the patches this work serves: FarProjectileSlow
+ * runs projectile flight less often at range, StuckArrowSleep disables settled stuck arrows and
+ * wakes them when their target moves, and HitEffectLimit drops purely visual hit prefabs over a
  * per-frame budget or past a distance. The static counters in these classes feed the hud and the
  * benchmark log.
  */
@@ -19,243 +19,243 @@ namespace myfpsmodd
 {
     // drives the per frame ticks, the hotkeys, the benchmark, the stats hud and the physics rate swap
     [DefaultExecutionOrder( -32000 )]
-    internal sealed class fxrunnerrr : MonoBehaviour
+    internal sealed class FrameRunner : MonoBehaviour
     {
         /// <summary>
-        /// Starting at -9999 makes the first boltrunninn call do a real lookup.
+        /// Starting at -9999 makes the first BoltRunning call do a real lookup.
         /// </summary>
-        private static int lastboltcheckframezzz = -9999;
+        private static int lastBoltCheckFrame = -9999;
         /// <summary>
-        /// The fixed step in effect when the swap began, which backtoorigg restores; it only
-        /// matters while swappedzzz is true.
+        /// The fixed step in effect when the swap began, which RestoreFixedDeltaTime restores; it only
+        /// matters while swapped is true.
         /// </summary>
-        private float origfixedzzz;
-        private bool swappedzzz;
+        private float originalFixedDeltaTime;
+        private bool swapped;
         /// <summary>
         /// Moving average of frame time in ms. It starts at 16 so the hud opens near 60 fps instead
         /// of dividing by zero.
         /// </summary>
-        private float msbutsmoothhh = 16f;
-        private string whatthehudsayzzz = "";
+        private float smoothedMs = 16f;
+        private string hudText = "";
         /// <summary>
         /// Raw frame times for one benchmark run; a capacity of 4096 covers 20 seconds at about 200
         /// fps before the list has to grow.
         /// </summary>
-        private readonly List< float > benchframetimesss = new List< float >( 4096 );
-        private static Type bolttypezzz;
-        private static bool boltlookedzzz;
-        private static bool lastboltanswerzzz;
+        private readonly List< float > benchFrameTimes = new List< float >( 4096 );
+        private static Type boltType;
+        private static bool boltLookedUp;
+        private static bool lastBoltAnswer;
 
-        private bool hudisonnn;
+        private bool hudOn;
 
         /// <summary>
         /// A run lasts from the key press until 20 real seconds later, and the peak fields below
         /// are reset each time one starts.
         /// </summary>
-        private bool benchisrunninn;
-        private float whenbenchstarteddd;
-        private int benchpeaktrailsss;
-        private long benchtrailsumzzz;
-        private int benchpeakunitsss;
-        private int benchpeakarrowsss;
-        private int benchpeakparkedd;
-        private int benchpeakcorpsesss;
+        private bool benchRunning;
+        private float benchStartTime;
+        private int benchPeakTrails;
+        private long benchTrailSum;
+        private int benchPeakUnits;
+        private int benchPeakArrows;
+        private int benchPeakParked;
+        private int benchPeakCorpses;
 
         // update + onGUI are cheap so u dont need to worry about that still feels cracked:
         private void Update()
         {
-            // Called ahead of the two ticks below, which read skipmathhh.framenowww.
-            skipmathhh.heynewframeee();
-            fxcullstuff.tickk();
-            arrowparkinglottt.tickk();
+            // Called ahead of the two ticks below, which read SkipMath.currentFrame.
+            SkipMath.NewFrame();
+            FxCuller.Tick();
+            StuckArrowSleep.Tick();
 
             // Unscaled time, so slow motion or a paused time scale does not distort the fps
             // readings.
-            float msbuttzzz = Time.unscaledDeltaTime;
+            float frameTime = Time.unscaledDeltaTime;
             // Each frame moves the average 5% toward the new sample: at a 16 ms average, one 36 ms
             // frame lifts it to 17 ms.
-            msbutsmoothhh = Mathf.Lerp( msbutsmoothhh, msbuttzzz * 1000f, 0.05f );
+            smoothedMs = Mathf.Lerp( smoothedMs, frameTime * 1000f, 0.05f );
 
-            didanykeygetpressedd( msbuttzzz);
+            HandleKeys( frameTime);
 
             // The slower work below runs on one frame in 30, about twice a second at 60 fps.
             if ( Time.frameCount % 30 != 0 ) return;
 
-            corpsestiffennn.tickk();
+            CorpseFreeze.Tick();
 
-            physratecheckk();
+            CheckPhysicsRate();
 
-            if ( hudisonnn ) makehudtexttt();
+            if ( hudOn ) MakeHudText();
         }
 
         // everything the hotkeys do live in here so the rest of update() is easier to follow
-        private void didanykeygetpressedd( float msbuttzzz )
+        private void HandleKeys( float frameTime )
         {
-            if ( Input.GetKeyDown( modconfiggg.statskeyzzz.Value ) )
-                hudisonnn = !hudisonnn;
+            if ( Input.GetKeyDown( ModConfig.statsKey.Value ) )
+                hudOn = !hudOn;
 
             // Pressing the key again during a run is ignored; it does not restart the run.
-            if ( Input.GetKeyDown( modconfiggg.fpstestkeyzzz.Value ) && !benchisrunninn )
+            if ( Input.GetKeyDown( ModConfig.fpsTestKey.Value ) && !benchRunning )
             {
-                benchisrunninn = true;
-                whenbenchstarteddd = Time.realtimeSinceStartup;
-                benchframetimesss.Clear();
-                benchpeaktrailsss = 0;
-                benchtrailsumzzz = 0;
-                benchpeakunitsss = 0;
-                benchpeakarrowsss = 0;
-                benchpeakparkedd = 0;
-                benchpeakcorpsesss = 0;
-                if ( safepatcherzzz.logzzz != null )
-                    safepatcherzzz.logzzz.LogMessage( "mfps benchmark 20secs started. units=" + battleweightstuff.howmanydudesrightnowzzz() + " trails=" + istrailbatchingggghh.howmanylivezzz() + " arrows=" + arrowparkinglottt.howmanyarrowswatcheddd() + " frozencorpses=" + corpsestiffennn.howmanyfrozennn() );
+                benchRunning = true;
+                benchStartTime = Time.realtimeSinceStartup;
+                benchFrameTimes.Clear();
+                benchPeakTrails = 0;
+                benchTrailSum = 0;
+                benchPeakUnits = 0;
+                benchPeakArrows = 0;
+                benchPeakParked = 0;
+                benchPeakCorpses = 0;
+                if ( SafePatcher.log != null )
+                    SafePatcher.log.LogMessage( "mfps benchmark 20secs started. units=" + BattleSize.UnitCount() + " trails=" + RaycastTrailBatch.LiveCount() + " arrows=" + StuckArrowSleep.TrackedCount() + " frozencorpses=" + CorpseFreeze.FrozenCount() );
             }
 
-            if ( !benchisrunninn ) return;
+            if ( !benchRunning ) return;
 
             // Every frame of the run adds a sample, the starting frame included.
-            benchframetimesss.Add( msbuttzzz * 1000f );
+            benchFrameTimes.Add( frameTime * 1000f );
             // The trail count is summed every frame so the final log can show an average next to
             // the peak.
-            int trailnowzzz = istrailbatchingggghh.howmanylivezzz();
-            benchtrailsumzzz += trailnowzzz;
-            benchpeaktrailsss = Mathf.Max( benchpeaktrailsss, trailnowzzz );
-            benchpeakunitsss = Mathf.Max( benchpeakunitsss, battleweightstuff.howmanydudesrightnowzzz() );
-            benchpeakarrowsss = Mathf.Max( benchpeakarrowsss, arrowparkinglottt.howmanyarrowswatcheddd() );
-            benchpeakparkedd = Mathf.Max( benchpeakparkedd, arrowparkinglottt.howmanyarrowsparkeddd() );
-            benchpeakcorpsesss = Mathf.Max( benchpeakcorpsesss, corpsestiffennn.howmanyfrozennn() );
+            int trailsNow = RaycastTrailBatch.LiveCount();
+            benchTrailSum += trailsNow;
+            benchPeakTrails = Mathf.Max( benchPeakTrails, trailsNow );
+            benchPeakUnits = Mathf.Max( benchPeakUnits, BattleSize.UnitCount() );
+            benchPeakArrows = Mathf.Max( benchPeakArrows, StuckArrowSleep.TrackedCount() );
+            benchPeakParked = Mathf.Max( benchPeakParked, StuckArrowSleep.ParkedCount() );
+            benchPeakCorpses = Mathf.Max( benchPeakCorpses, CorpseFreeze.FrozenCount() );
 
             // Wall-clock time, so the run lasts 20 real seconds whatever the time scale.
-            if ( Time.realtimeSinceStartup - whenbenchstarteddd < 20f ) return;
+            if ( Time.realtimeSinceStartup - benchStartTime < 20f ) return;
 
-            benchisrunninn = false;
+            benchRunning = false;
             // Sorted ascending, so the slowest frames sit at the end of the list.
-            benchframetimesss.Sort();
-            float sumzzz = 0f;
-            for ( int zz = 0; zz < benchframetimesss.Count; zz++ ) sumzzz += benchframetimesss[ zz ];
-            float avgzzz = sumzzz / Mathf.Max( 1, benchframetimesss.Count );
+            benchFrameTimes.Sort();
+            float sum = 0f;
+            for ( int i = 0; i < benchFrameTimes.Count; i++ ) sum += benchFrameTimes[ i ];
+            float average = sum / Mathf.Max( 1, benchFrameTimes.Count );
             // The 1% low is the mean of the slowest hundredth of the frames, at least one frame:
             // 2400 samples average the last 24 after sorting.
-            int tailzzz = Mathf.Max( 1, benchframetimesss.Count / 100 );
-            float tailsumzzz = 0f;
-            for ( int zz = benchframetimesss.Count - tailzzz; zz < benchframetimesss.Count; zz++ )
-                tailsumzzz += benchframetimesss[ zz ];
-            float slow1zzz = tailsumzzz / tailzzz;
-            if ( safepatcherzzz.logzzz != null )
-                safepatcherzzz.logzzz.LogMessage( "mfps benchmark end :D. framess=" + benchframetimesss.Count + " average=" + avgzzz.ToString( "F2" ) + "ms (" + ( 1000f / avgzzz ).ToString( "F1" ) + " fps) 1%low=" + slow1zzz.ToString( "F2" ) + "ms (" + ( 1000f / slow1zzz ).ToString( "F1" ) + " fps) units=" + battleweightstuff.howmanydudesrightnowzzz() + " mult=" + skipmathhh.howmuchharderrr.ToString( "F1" ) + " physHz=" + ( 1f / Time.fixedDeltaTime ).ToString( "F0" ) + " | peakunits=" + benchpeakunitsss + " trails now=" + istrailbatchingggghh.howmanylivezzz() + " peak=" + benchpeaktrailsss + " avg=" + ( (float)benchtrailsumzzz / Mathf.Max( 1, benchframetimesss.Count ) ).ToString( "F1" ) + " arrows peak=" + benchpeakarrowsss + " parkedpeak=" + benchpeakparkedd + " frozencorpsespeak=" + benchpeakcorpsesss + " musclegroups=" + animationbatchh.howmanymusclegroupsss() + " istrailbatchingggg=" + ( modconfiggg.istrailbatchinggggzzz.Value ? "on" : "off" ) );
+            int tailCount = Mathf.Max( 1, benchFrameTimes.Count / 100 );
+            float tailSum = 0f;
+            for ( int i = benchFrameTimes.Count - tailCount; i < benchFrameTimes.Count; i++ )
+                tailSum += benchFrameTimes[ i ];
+            float onePercentLow = tailSum / tailCount;
+            if ( SafePatcher.log != null )
+                SafePatcher.log.LogMessage( "mfps benchmark end :D. framess=" + benchFrameTimes.Count + " average=" + average.ToString( "F2" ) + "ms (" + ( 1000f / average ).ToString( "F1" ) + " fps) 1%low=" + onePercentLow.ToString( "F2" ) + "ms (" + ( 1000f / onePercentLow ).ToString( "F1" ) + " fps) units=" + BattleSize.UnitCount() + " mult=" + SkipMath.multiplier.ToString( "F1" ) + " physHz=" + ( 1f / Time.fixedDeltaTime ).ToString( "F0" ) + " | peakunits=" + benchPeakUnits + " trails now=" + RaycastTrailBatch.LiveCount() + " peak=" + benchPeakTrails + " avg=" + ( (float)benchTrailSum / Mathf.Max( 1, benchFrameTimes.Count ) ).ToString( "F1" ) + " arrows peak=" + benchPeakArrows + " parkedpeak=" + benchPeakParked + " frozencorpsespeak=" + benchPeakCorpses + " musclegroups=" + MuscleBatch.GroupCount() + " istrailbatchingggg=" + ( ModConfig.raycastTrailBatch.Value ? "on" : "off" ) );
         }
 
-        private void makehudtexttt()
+        private void MakeHudText()
         {
             // Rebuilt only every 30 frames, so the string concatenation does not happen every
             // frame; OnGUI just draws the cached text.
-            whatthehudsayzzz = "Quillon's MoreFPS\n" + ( 1000f / msbutsmoothhh ).ToString( "F0" ) + " fps  " + msbutsmoothhh.ToString( "F1" ) + " ms" + ( benchisrunninn ? "   [BENCHMARKINGGG :D]" : "" ) + "\nunits " + battleweightstuff.howmanydudesrightnowzzz() + ( skipmathhh.tinybattleee ? "  (small battle so no throttle)" : "  throttling :O x" + skipmathhh.howmuchharderrr.ToString( "F1" ) ) + "\nphysics " + ( 1f / Time.fixedDeltaTime ).ToString( "F0" ) + " hz" + ( swappedzzz ? " (30hz swap on)" : "" ) + "\ntrails " + istrailbatchingggghh.howmanylivezzz() + "   frozen arrows " + arrowparkinglottt.howmanyarrowsparkeddd() + "/" + arrowparkinglottt.howmanyarrowswatcheddd() + "\nfrozen corpses :O " + corpsestiffennn.howmanyfrozennn() + "   muscle groups " + animationbatchh.howmanymusclegroupsss();
+            hudText = "Quillon's MoreFPS\n" + ( 1000f / smoothedMs ).ToString( "F0" ) + " fps  " + smoothedMs.ToString( "F1" ) + " ms" + ( benchRunning ? "   [BENCHMARKINGGG :D]" : "" ) + "\nunits " + BattleSize.UnitCount() + ( SkipMath.tinyBattle ? "  (small battle so no throttle)" : "  throttling :O x" + SkipMath.multiplier.ToString( "F1" ) ) + "\nphysics " + ( 1f / Time.fixedDeltaTime ).ToString( "F0" ) + " hz" + ( swapped ? " (30hz swap on)" : "" ) + "\ntrails " + RaycastTrailBatch.LiveCount() + "   frozen arrows " + StuckArrowSleep.ParkedCount() + "/" + StuckArrowSleep.TrackedCount() + "\nfrozen corpses :O " + CorpseFreeze.FrozenCount() + "   muscle groups " + MuscleBatch.GroupCount();
         }
 
         private void OnGUI()
         {
-            if ( !hudisonnn ) return;
+            if ( !hudOn ) return;
             // The box is 340 pixels wide and starts 348 pixels from the right edge, leaving an
             // 8-pixel margin.
-            float xzzz = Screen.width - 348f;
-            GUI.Box( new Rect( xzzz, 8f, 340f, 112f ), GUIContent.none );
-            GUI.Label( new Rect( xzzz + 6f, 10f, 330f, 108f ), whatthehudsayzzz );
+            float x = Screen.width - 348f;
+            GUI.Box( new Rect( x, 8f, 340f, 112f ), GUIContent.none );
+            GUI.Label( new Rect( x + 6f, 10f, 330f, 108f ), hudText );
         }
 
         private void OnDestroy()
         {
             // If the behaviour is destroyed while the swap is active, this puts the original fixed
             // step back.
-            backtoorigg();
+            RestoreFixedDeltaTime();
         }
 
         // checks if a bolt multiplayer session is running, the answer is cached for 30 frames
-        public static bool boltrunninn()
+        public static bool BoltRunning()
         {
             // Between checks the cached answer is returned: after a lookup on frame 90, frame 100
             // reuses it and frame 120 looks again.
-            if ( Time.frameCount - lastboltcheckframezzz < 30 ) return lastboltanswerzzz;
-            lastboltcheckframezzz = Time.frameCount;
-            lastboltanswerzzz = false;
+            if ( Time.frameCount - lastBoltCheckFrame < 30 ) return lastBoltAnswer;
+            lastBoltCheckFrame = Time.frameCount;
+            lastBoltAnswer = false;
             try
             {
-                if ( !boltlookedzzz )
+                if ( !boltLookedUp )
                 {
                     // The type is looked up once. If BoltNetwork is not loaded it stays null, and
                     // every later check returns false.
-                    boltlookedzzz = true;
-                    bolttypezzz = AccessTools.TypeByName( "BoltNetwork" );
+                    boltLookedUp = true;
+                    boltType = AccessTools.TypeByName( "BoltNetwork" );
                 }
 
-                if ( bolttypezzz == null ) return false;
+                if ( boltType == null ) return false;
                 // IsRunning is tried as a static property first and then as a static field.
-                PropertyInfo propzzz = AccessTools.Property( bolttypezzz, "IsRunning" );
-                if ( propzzz != null )
+                PropertyInfo property = AccessTools.Property( boltType, "IsRunning" );
+                if ( property != null )
                 {
-                    lastboltanswerzzz = (bool)propzzz.GetValue( null, null );
-                    return lastboltanswerzzz;
+                    lastBoltAnswer = (bool)property.GetValue( null, null );
+                    return lastBoltAnswer;
                 }
 
-                FieldInfo fieldzzz = AccessTools.Field( bolttypezzz, "IsRunning" );
-                if ( fieldzzz != null ) lastboltanswerzzz = (bool)fieldzzz.GetValue( null );
+                FieldInfo field = AccessTools.Field( boltType, "IsRunning" );
+                if ( field != null ) lastBoltAnswer = (bool)field.GetValue( null );
             }
             catch ( Exception ) {}
 
             // Any reflection failure leaves the cached answer at false until the next check.
-            return lastboltanswerzzz;
+            return lastBoltAnswer;
         }
 
         // the physics rate swap doesnt turn on during multiplayer we just run at the normal rate there
-        private void physratecheckk()
+        private void CheckPhysicsRate()
         {
             // With the option off or a multiplayer session running, the original rate is restored
             // right away.
-            if ( !modconfiggg.physrateswapzzz.Value || boltrunninn() ) {backtoorigg(); return;}
+            if ( !ModConfig.dynamicPhysicsRate.Value || BoltRunning() ) {RestoreFixedDeltaTime(); return;}
 
-            int dudeszz = battleweightstuff.howmanydudesrightnowzzz();
-            int limitzz = modconfiggg.physrateunitszzz.Value;
+            int units = BattleSize.UnitCount();
+            int limit = ModConfig.dynamicPhysicsRateUnits.Value;
 
             // only swap when the physics step is faster than 0.025 so an already slow rate is left alone
-            if ( !swappedzzz && dudeszz >= limitzz )
+            if ( !swapped && units >= limit )
             {
                 // Recorded on every attempt. If the step is already 0.025 or slower, no swap
-                // happens and swappedzzz stays false, so this check repeats every 30 frames to no
+                // happens and swapped stays false, so this check repeats every 30 frames to no
                 // effect.
-                origfixedzzz = Time.fixedDeltaTime;
-                if ( origfixedzzz < 0.025f )
+                originalFixedDeltaTime = Time.fixedDeltaTime;
+                if ( originalFixedDeltaTime < 0.025f )
                 {
                     // For example, a 0.02 step (50 hz) becomes about 0.0333 (30 hz).
                     Time.fixedDeltaTime = 1f / 30f;
-                    swappedzzz = true;
+                    swapped = true;
                 }
             }
-            else if ( swappedzzz && dudeszz < limitzz * 0.8f )
+            else if ( swapped && units < limit * 0.8f )
             {
                 // The swap ends only below 80% of the threshold: with a limit of 500 it turns on
                 // at 500 units and off under 400.
-                backtoorigg(); // some hysteresis so it doesnt flicker
+                RestoreFixedDeltaTime(); // some hysteresis so it doesnt flicker
             }
         }
 
-        private void backtoorigg()
+        private void RestoreFixedDeltaTime()
         {
-            if ( !swappedzzz ) return;
-            Time.fixedDeltaTime = origfixedzzz;
-            swappedzzz = false;
+            if ( !swapped ) return;
+            Time.fixedDeltaTime = originalFixedDeltaTime;
+            swapped = false;
         }
     }
 
     // skips the flight math on the projectiles which are waaaaay into the distance since the exact arc there doesnt even matter for shooting
     // when it does run it steps all the skipped frames worth of delta time at once
     [HarmonyPatch( typeof( MoveTransform ), "Update" )]
-    internal static class farmovezzzz
+    internal static class FarProjectileSlow
     {
         /// <summary>
         /// Distances are in world units from the camera and are compared squared below.
         /// </summary>
-        private const float midrangeeee = 60f;
-        private const float farrangeeee = 130f;
-        private const int midskipzzz = 1;
-        private const int farskipzzz = 3;
+        private const float MidRange = 60f;
+        private const float FarRange = 130f;
+        private const int MidSkip = 1;
+        private const int FarSkip = 3;
 
         /// <summary>
         /// The triple-underscore parameters are Harmony's injected private fields of MoveTransform,
@@ -266,432 +266,432 @@ namespace myfpsmodd
         {
             // Before didStart, with the option off, or in a tiny battle, the original method runs
             // unchanged.
-            if ( !configcacheframeyyy.farmovethrottlezzz || !___didStart || skipmathhh.tinybattleee ) return true;
-            Vector3 camposzzz;
-            if ( !cameraaaaaa.tryposss( out camposzzz ) ) return true;
+            if ( !ConfigCache.farProjectileSlow || !___didStart || SkipMath.tinyBattle ) return true;
+            Vector3 cameraPosition;
+            if ( !CameraCache.TryGetPosition( out cameraPosition ) ) return true;
 
-            Transform trzz = __instance.transform;
-            float dsqrzzz = ( trzz.position - camposzzz ).sqrMagnitude;
-            int skipzzz = 0;
+            Transform projectileTransform = __instance.transform;
+            float distanceSqr = ( projectileTransform.position - cameraPosition ).sqrMagnitude;
+            int skip = 0;
             // Beyond 130 units the base skip is 3, and between 60 and 130 it is 1; both go through
-            // skipmathhh.scaleitupppzzz. Under 60 units, or when the scaled result is 0, the
+            // SkipMath.Scale. Under 60 units, or when the scaled result is 0, the
             // original runs.
-            if ( dsqrzzz > farrangeeee * farrangeeee ) skipzzz = skipmathhh.scaleitupppzzz( farskipzzz );
-            else if ( dsqrzzz > midrangeeee * midrangeeee ) skipzzz = skipmathhh.scaleitupppzzz( midskipzzz );
-            if ( skipzzz == 0 ) return true;
+            if ( distanceSqr > FarRange * FarRange ) skip = SkipMath.Scale( FarSkip );
+            else if ( distanceSqr > MidRange * MidRange ) skip = SkipMath.Scale( MidSkip );
+            if ( skip == 0 ) return true;
             // On a skipped frame neither the original nor this code moves the projectile.
-            if ( skipmathhh.shouldiskipp( __instance, skipzzz ) ) return false;
+            if ( SkipMath.ShouldSkip( __instance, skip ) ) return false;
 
-            // The step that does run covers skipzzz + 1 frames of time: with a skip of 3 and a
+            // The step that does run covers skip + 1 frames of time: with a skip of 3 and a
             // deltaTime of 0.01, it integrates 0.04 at once.
-            float dtzzz = Time.deltaTime * ( skipzzz + 1 );
+            float deltaTime = Time.deltaTime * ( skip + 1 );
             // The cap scales the same way, so the 0.02 limit per frame becomes 0.08 with a skip of
             // 3.
             if ( __instance.UseCappedDeltaTime )
-                dtzzz = Mathf.Clamp( dtzzz, 0f, 0.02f * ( skipzzz + 1 ) );
+                deltaTime = Mathf.Clamp( deltaTime, 0f, 0.02f * ( skip + 1 ) );
 
             // this is basically copied from the original method but accumulate dt
-            __instance.velocity += dtzzz * __instance.gravity * Vector3.down;
+            __instance.velocity += deltaTime * __instance.gravity * Vector3.down;
             // Gravity changes the velocity before the move, so the whole accumulated step uses the
             // updated velocity. Without an initialized velocity, only the velocity changes and the
             // projectile stays put.
             if ( ___velocityInitialized )
-                trzz.position += __instance.velocity * dtzzz * ___velMultiplier;
+                projectileTransform.position += __instance.velocity * deltaTime * ___velMultiplier;
 
             // Drag of 0.01 or less in magnitude is ignored. With useYDrag off, the vertical part
             // keeps its value and only x and z shrink.
             if ( Math.Abs( __instance.drag ) > 0.01f )
             {
-                Vector3 velzzz = __instance.velocity;
-                ___yVelocity = __instance.useYDrag ? velzzz.y - velzzz.y * dtzzz * __instance.drag : velzzz.y;
-                __instance.velocity = new Vector3( velzzz.x - velzzz.x * dtzzz * __instance.drag, ___yVelocity, velzzz.z - velzzz.z * dtzzz * __instance.drag );
+                Vector3 velocity = __instance.velocity;
+                ___yVelocity = __instance.useYDrag ? velocity.y - velocity.y * deltaTime * __instance.drag : velocity.y;
+                __instance.velocity = new Vector3( velocity.x - velocity.x * deltaTime * __instance.drag, ___yVelocity, velocity.z - velocity.z * deltaTime * __instance.drag );
             }
 
             // Faces the projectile along its new velocity.
             if ( __instance.rotationFollowVelocity )
-                trzz.rotation = Quaternion.LookRotation( __instance.velocity );
+                projectileTransform.rotation = Quaternion.LookRotation( __instance.velocity );
 
             return false;
         }
     }
 
     // one of these per arrow currently tracked
-    internal sealed class arrowinfooo
+    internal sealed class ArrowInfo
     {
         /// <summary>
         /// The arrow component itself; it compares equal to null once Unity destroys it.
         /// </summary>
-        public ProjectileStick arrowwww;
-        public int arrowidd;
+        public ProjectileStick arrow;
+        public int arrowId;
         /// <summary>
-        /// The frame the arrow last stuck or woke, counted in skipmathhh.framenowww; it cannot park
+        /// The frame the arrow last stuck or woke, counted in SkipMath.currentFrame; it cannot park
         /// until 20 frames after this.
         /// </summary>
-        public int stuckatframee;
-        public bool isparkedd;
+        public int stuckAtFrame;
+        public bool isParked;
         /// <summary>
-        /// The target pose from the last didtargetmovee call, used to spot movement when the target
+        /// The target pose from the last DidTargetMove call, used to spot movement when the target
         /// has no rigidbody.
         /// </summary>
-        public Vector3 lastposs;
-        public Quaternion lastrotzzz;
+        public Vector3 lastPosition;
+        public Quaternion lastRotation;
         /// <summary>
         /// Set once the arrow is released or destroyed; the list drops the entry at the end of a
         /// tick that found any such entry.
         /// </summary>
-        public bool isgonee;
+        public bool isGone;
     }
 
     // makes stuck arrows eh um ssleep
-    internal static class arrowparkinglottt
+    internal static class StuckArrowSleep
     {
         /// <summary>
         /// With 8 slices, each arrow is checked every 8 frames: 400 tracked arrows means about 50
         /// checks a frame.
         /// </summary>
-        private const int slicesss = 8;
-        private const int framestosettlee = 20;
+        private const int Slices = 8;
+        private const int FramesToSettle = 20;
         /// <summary>
         /// A squared speed limit: 0.0004 is a speed below 0.02.
         /// </summary>
-        private const float settledddd = 0.0004f;
-        private static readonly List< arrowinfooo > allarrowtrackerss = new List< arrowinfooo >();
+        private const float SettledSpeedSqr = 0.0004f;
+        private static readonly List< ArrowInfo > tracked = new List< ArrowInfo >();
         /// <summary>
         /// Maps instance id to entry, so the stick and release patches find an arrow without a
         /// scan. An entry leaves this map as soon as it is gone but stays in the list until swept.
         /// </summary>
-        private static readonly Dictionary< int, arrowinfooo > arrowbyidd = new Dictionary< int, arrowinfooo >();
-        private static int slicezzz;
+        private static readonly Dictionary< int, ArrowInfo > byId = new Dictionary< int, ArrowInfo >();
+        private static int slice;
         /// <summary>
-        /// Every path that changes an isparkedd flag adjusts this count with it.
+        /// Every path that changes an isParked flag adjusts this count with it.
         /// </summary>
-        private static int parkedcountt;
+        private static int parkedCount;
 
         // reads the private velocity of the arrow so we know if it came to rest
-        private static AccessTools.FieldRef< ProjectileStick, Vector3 > getarrowvelocityyy;
-        private static bool madethevelrefff;
+        private static AccessTools.FieldRef< ProjectileStick, Vector3 > arrowVelocity;
+        private static bool triedVelocityRef;
 
-        public static int howmanyarrowsparkeddd() { return parkedcountt; }
-        public static int howmanyarrowswatcheddd() { return allarrowtrackerss.Count; }
+        public static int ParkedCount() { return parkedCount; }
+        public static int TrackedCount() { return tracked.Count; }
 
-        private static bool isvelocitytinyy( ProjectileStick arrowwww )
+        private static bool IsVelocityTiny( ProjectileStick arrow )
         {
-            if ( !madethevelrefff )
+            if ( !triedVelocityRef )
             {
-                madethevelrefff = true;
-                try { getarrowvelocityyy = AccessTools.FieldRefAccess< ProjectileStick, Vector3 >( "velocity" ); }
-                catch ( Exception ) { getarrowvelocityyy = null; }
+                triedVelocityRef = true;
+                try { arrowVelocity = AccessTools.FieldRefAccess< ProjectileStick, Vector3 >( "velocity" ); }
+                catch ( Exception ) { arrowVelocity = null; }
             }
-            return getarrowvelocityyy != null && getarrowvelocityyy( arrowwww ).sqrMagnitude < settledddd;
+            return arrowVelocity != null && arrowVelocity( arrow ).sqrMagnitude < SettledSpeedSqr;
         }
 
-        public static void arrowarrivedd( ProjectileStick arrowwww )
+        public static void Stuck( ProjectileStick arrow )
         {
             // A newly stuck arrow is always enabled, which also undoes a park if the same arrow
             // sticks again.
-            arrowwww.enabled = true;
-            int idzzz = arrowwww.GetInstanceID();
-            arrowinfooo infzzz;
+            arrow.enabled = true;
+            int id = arrow.GetInstanceID();
+            ArrowInfo info;
             // Sticking again resets the settle timer of a tracked arrow instead of adding a
             // duplicate.
-            if ( arrowbyidd.TryGetValue( idzzz, out infzzz ) )
+            if ( byId.TryGetValue( id, out info ) )
             {
-                if ( infzzz.isparkedd ) parkedcountt--;
-                infzzz.isparkedd = false;
-                infzzz.stuckatframee = skipmathhh.framenowww;
+                if ( info.isParked ) parkedCount--;
+                info.isParked = false;
+                info.stuckAtFrame = SkipMath.currentFrame;
                 return;
             }
 
-            infzzz = new arrowinfooo();
-            infzzz.arrowwww = arrowwww;
-            infzzz.arrowidd = idzzz;
-            infzzz.stuckatframee = skipmathhh.framenowww;
-            arrowbyidd[ idzzz ] = infzzz;
-            allarrowtrackerss.Add( infzzz );
+            info = new ArrowInfo();
+            info.arrow = arrow;
+            info.arrowId = id;
+            info.stuckAtFrame = SkipMath.currentFrame;
+            byId[ id ] = info;
+            tracked.Add( info );
         }
 
-        public static void arrowlefttt( ProjectileStick arrowwww )
+        public static void Released( ProjectileStick arrow )
         {
-            int idzzz = arrowwww.GetInstanceID();
-            arrowinfooo infzzz;
-            if ( !arrowbyidd.TryGetValue( idzzz, out infzzz ) ) return;
+            int id = arrow.GetInstanceID();
+            ArrowInfo info;
+            if ( !byId.TryGetValue( id, out info ) ) return;
 
-            if ( infzzz.isparkedd ) parkedcountt--;
-            infzzz.isparkedd = false;
-            // Only flagged here, so the list is not changed while tickk may be iterating it; tickk
+            if ( info.isParked ) parkedCount--;
+            info.isParked = false;
+            // Only flagged here, so the list is not changed while Tick may be iterating it; Tick
             // sweeps it later.
-            infzzz.isgonee = true;
-            arrowbyidd.Remove( idzzz );
+            info.isGone = true;
+            byId.Remove( id );
             // turn it back on so a released arrow isnt left disabled
-            if ( arrowwww != null ) arrowwww.enabled = true;
+            if ( arrow != null ) arrow.enabled = true;
         }
 
         // wakes every parked arrow back up
-        public static void wakeallarrowsss()
+        public static void WakeAll()
         {
-            for ( int zz = 0; zz < allarrowtrackerss.Count; zz++ )
+            for ( int i = 0; i < tracked.Count; i++ )
             {
-                arrowinfooo infzzz = allarrowtrackerss[ zz ];
-                if ( infzzz.arrowwww != null ) infzzz.arrowwww.enabled = true;
-                infzzz.isparkedd = false;
+                ArrowInfo info = tracked[ i ];
+                if ( info.arrow != null ) info.arrow.enabled = true;
+                info.isParked = false;
             }
 
             // Every flag was just cleared, so the count is set straight to zero.
-            parkedcountt = 0;
+            parkedCount = 0;
         }
 
-        private static bool didtargetmovee( arrowinfooo entzzz, Transform targetzzz )
+        private static bool DidTargetMove( ArrowInfo info, Transform target )
         {
-            Vector3 posszz = targetzzz.position;
-            Quaternion rotzz = targetzzz.rotation;
+            Vector3 position = target.position;
+            Quaternion rotation = target.rotation;
             // Unity's == on vectors and quaternions allows a tiny tolerance, so only real motion
             // counts. The stored pose is overwritten either way.
-            bool movedzzz = posszz != entzzz.lastposs || rotzz != entzzz.lastrotzzz;
-            entzzz.lastposs = posszz;
-            entzzz.lastrotzzz = rotzz;
-            return movedzzz;
+            bool moved = position != info.lastPosition || rotation != info.lastRotation;
+            info.lastPosition = position;
+            info.lastRotation = rotation;
+            return moved;
         }
 
         // checks an eighth of the tracked arrows per frame, parks the settled ones and wakes the ones whose target moved
-        public static void tickk()
+        public static void Tick()
         {
-            if ( allarrowtrackerss.Count == 0 ) return;
-            bool throttleezzz = configcacheframeyyy.stickthrottlezzz;
-            bool anygonezzz = false;
+            if ( tracked.Count == 0 ) return;
+            bool throttle = ConfigCache.stuckProjectileSleep;
+            bool anyGone = false;
 
-            for ( int zz = slicezzz; zz < allarrowtrackerss.Count; zz += slicesss )
+            for ( int i = slice; i < tracked.Count; i += Slices )
             {
-                arrowinfooo infzzz = allarrowtrackerss[ zz ];
+                ArrowInfo info = tracked[ i ];
 
-                if ( infzzz.isgonee )
+                if ( info.isGone )
                 {
-                    anygonezzz = true;
+                    anyGone = true;
                     continue;
                 }
 
-                ProjectileStick arrowwww = infzzz.arrowwww;
+                ProjectileStick arrow = info.arrow;
 
                 // The arrow was destroyed, so its entry is unparked, removed from the map and
                 // flagged for the sweep.
-                if ( arrowwww == null )
+                if ( arrow == null )
                 {
-                    if ( infzzz.isparkedd ) parkedcountt--;
-                    infzzz.isparkedd = false;
-                    infzzz.isgonee = true;
-                    arrowbyidd.Remove( infzzz.arrowidd );
-                    anygonezzz = true;
+                    if ( info.isParked ) parkedCount--;
+                    info.isParked = false;
+                    info.isGone = true;
+                    byId.Remove( info.arrowId );
+                    anyGone = true;
                     continue;
                 }
 
                 // An arrow that is no longer stuck is handled as released, which re-enables it and
                 // flags it gone.
-                if ( !arrowwww.stuck )
+                if ( !arrow.stuck )
                 {
-                    arrowlefttt( arrowwww );
-                    anygonezzz = true;
+                    Released( arrow );
+                    anyGone = true;
                     continue;
                 }
 
-                Transform targetzz = arrowwww.target;
-                if ( targetzz == null ) // arrow planted itself in the ground if its not on a unit so we leave that part alone then
+                Transform target = arrow.target;
+                if ( target == null ) // arrow planted itself in the ground if its not on a unit so we leave that part alone then
                 {
                     // A ground arrow that was parked earlier is woken and left running from then
                     // on.
-                    if ( infzzz.isparkedd )
+                    if ( info.isParked )
                     {
-                        arrowwww.enabled = true;
-                        infzzz.isparkedd = false;
-                        parkedcountt--;
+                        arrow.enabled = true;
+                        info.isParked = false;
+                        parkedCount--;
                     }
                     continue;
                 }
 
-                Rigidbody rigzz = arrowwww.targetRig;
+                Rigidbody rig = arrow.targetRig;
 
                 // a parked arrow wakes up as soon as its target moves or the throttle is turned off
-                if ( infzzz.isparkedd )
+                if ( info.isParked )
                 {
                     // With a rigidbody, waking follows the physics sleep state; without one, any
                     // change in the target pose counts. Turning the throttle off wakes it as well.
-                    if ( !throttleezzz || ( rigzz != null ? !rigzz.IsSleeping() : didtargetmovee( infzzz, targetzz ) ) )
+                    if ( !throttle || ( rig != null ? !rig.IsSleeping() : DidTargetMove( info, target ) ) )
                     {
-                        arrowwww.enabled = true;
-                        infzzz.isparkedd = false;
-                        infzzz.stuckatframee = skipmathhh.framenowww;
-                        parkedcountt--;
+                        arrow.enabled = true;
+                        info.isParked = false;
+                        info.stuckAtFrame = SkipMath.currentFrame;
+                        parkedCount--;
                     }
                     continue;
                 }
 
                 // A new or just-woken arrow gets 20 frames before it can park. Since slices come
                 // round every 8 frames, the first real check can land up to 7 frames later.
-                if ( !throttleezzz || skipmathhh.framenowww - infzzz.stuckatframee < framestosettlee ) continue;
+                if ( !throttle || SkipMath.currentFrame - info.stuckAtFrame < FramesToSettle ) continue;
 
                 // the arrow must be stuck hard or have almost no velocity left before we park it
-                bool solidzzz = arrowwww.hardStick || isvelocitytinyy( arrowwww );
+                bool settled = arrow.hardStick || IsVelocityTiny( arrow );
 
                 // some targets never get a rigidbody so we look at whether they moved instead
-                bool bodyzzz = rigzz != null ? rigzz.IsSleeping() : !didtargetmovee( infzzz, targetzz );
-                // When the rigidbody decides, the pose is still recorded so lastposs and
-                // lastrotzzz stay current.
-                if ( rigzz != null ) didtargetmovee( infzzz, targetzz );
-                if ( solidzzz && bodyzzz)
+                bool targetStill = rig != null ? rig.IsSleeping() : !DidTargetMove( info, target );
+                // When the rigidbody decides, the pose is still recorded so lastPosition and
+                // lastRotation stay current.
+                if ( rig != null ) DidTargetMove( info, target );
+                if ( settled && targetStill)
                 {
                     // Disabling the component stops its update callbacks; every wake path above
                     // enables it again.
-                    arrowwww.enabled = false;
-                    infzzz.isparkedd = true;
-                    parkedcountt++;
+                    arrow.enabled = false;
+                    info.isParked = true;
+                    parkedCount++;
                 }
             }
 
-            slicezzz = ( slicezzz + 1 ) % slicesss;
+            slice = ( slice + 1 ) % Slices;
             // Gone entries are removed in one pass after the loop, so the indexes used above stay
             // valid.
-            if ( anygonezzz ) allarrowtrackerss.RemoveAll( x => x.isgonee );
+            if ( anyGone ) tracked.RemoveAll( x => x.isGone );
         }
     }
 
     // starts keeping track of arrows when they stick
     [HarmonyPatch( typeof( ProjectileStick ), "Stick" )]
-    internal static class arrowgotstuckzzz
+    internal static class TrackStuckArrow
     {
         private static void Postfix( ProjectileStick __instance )
         {
-            arrowparkinglottt.arrowarrivedd( __instance );
+            StuckArrowSleep.Stuck( __instance );
         }
     }
 
     // and lets go again if the game pulls it out of the ground again
     [HarmonyPatch( typeof( ProjectileStick ), "Release" )]
-    internal static class arrowletgozzz
+    internal static class ReleaseStuckArrow
     {
         private static void Postfix( ProjectileStick __instance )
         {
-            arrowparkinglottt.arrowlefttt( __instance );
+            StuckArrowSleep.Released( __instance );
         }
     }
 
     // stops the game from spawning tons of sparks and dust puffs mid big messy battle: only purely visual hit prefabs get skipped,
     // once the per frame budget is used up or when theyre too far from the camera
-    internal static class hitfxlimitzzz
+    internal static class HitEffectLimit
     {
-        private static readonly Dictionary< int, byte > kindzzz = new Dictionary< int, byte >(); // instance id -> 1 only visual so safe to skip, 2 has other stuff so never skip
+        private static readonly Dictionary< int, byte > kinds = new Dictionary< int, byte >(); // instance id -> 1 only visual so safe to skip, 2 has other stuff so never skip
         /// <summary>
         /// The frame the budget counter belongs to; the counter resets the first time a new frame
         /// asks.
         /// </summary>
-        private static int lastframeee = -1;
-        private static int usedddd;
+        private static int lastFrame = -1;
+        private static int used;
 
         /// <summary>
         /// Matched by simple type name, so any class with one of these names counts as visual.
         /// </summary>
-        private static readonly HashSet< string > visualnameszzz = new HashSet< string >
+        private static readonly HashSet< string > visualNames = new HashSet< string >
         {
             "Transform", "ParticleSystem", "ParticleSystemRenderer", "TrailRenderer", "LineRenderer", "MeshFilter", "MeshRenderer", "SpriteRenderer", "Light", "AudioSource"
         };
 
-        private static bool visualtypeee( Component compzzz )
+        private static bool IsVisual( Component component )
         {
             // A null component counts as visual.
-            if ( compzzz == null ) return true;
-            Type typezzz = compzzz.GetType();
+            if ( component == null ) return true;
+            Type type = component.GetType();
 
-            if ( visualnameszzz.Contains( typezzz.Name ) ) return true;
+            if ( visualNames.Contains( type.Name ) ) return true;
             // a remove after seconds only counts as visual if it doesnt spawn anything else
-            if ( typezzz.Name == "RemoveAfterSeconds" )
+            if ( type.Name == "RemoveAfterSeconds" )
             {
-                // This reflection runs once per prefab, because prepprefabbb caches the prefab's
+                // This reflection runs once per prefab, because GetKind caches the prefab's
                 // kind.
-                FieldInfo objecttospawnfieldzzz = AccessTools.Field( typezzz, "objectToSpawn" );
-                if ( objecttospawnfieldzzz == null ) return true;
+                FieldInfo objectToSpawnField = AccessTools.Field( type, "objectToSpawn" );
+                if ( objectToSpawnField == null ) return true;
                 // A value that is not a Unity object, is unset, or is destroyed counts as nothing
                 // spawned, so the component stays visual.
-                return objecttospawnfieldzzz.GetValue( compzzz ) as UnityEngine.Object == null;
+                return objectToSpawnField.GetValue( component ) as UnityEngine.Object == null;
             }
             return false;
         }
 
-        private static byte prepprefabbb( GameObject prefabzzz )
+        private static byte GetKind( GameObject prefab )
         {
-            int idzzz = prefabzzz.GetInstanceID();
-            byte kindzz;
-            if ( kindzzz.TryGetValue( idzzz, out kindzz ) ) return kindzz;
-            kindzz = 1;
+            int id = prefab.GetInstanceID();
+            byte kind;
+            if ( kinds.TryGetValue( id, out kind ) ) return kind;
+            kind = 1;
             // Inactive children are included, and one non-visual component anywhere marks the
             // prefab as kind 2.
-            Component[] partszz = prefabzzz.GetComponentsInChildren< Component >( true );
-            foreach ( Component compzzz in partszz )
+            Component[] components = prefab.GetComponentsInChildren< Component >( true );
+            foreach ( Component component in components )
             {
-                if ( !visualtypeee( compzzz ) )
+                if ( !IsVisual( component ) )
                 {
-                    kindzz = 2;
+                    kind = 2;
                     break;
                 }
             }
 
             // The culling mode is changed on the prefab itself, so every later instance inherits
             // it. Because the kind is cached, this runs once per prefab.
-            if ( kindzz == 1 && modconfiggg.hitfxpausezzz.Value )
+            if ( kind == 1 && ModConfig.hitEffectOffscreenPause.Value )
             {
                 // particles that always simulate get switched to pause when off screen
-                foreach ( ParticleSystem psss in prefabzzz.GetComponentsInChildren< ParticleSystem >( true ) )
+                foreach ( ParticleSystem particles in prefab.GetComponentsInChildren< ParticleSystem >( true ) )
                 {
-                    ParticleSystem.MainModule mainnn = psss.main;
-                    if ( mainnn.cullingMode == ParticleSystemCullingMode.AlwaysSimulate )
-                        mainnn.cullingMode = ParticleSystemCullingMode.Pause;
+                    ParticleSystem.MainModule main = particles.main;
+                    if ( main.cullingMode == ParticleSystemCullingMode.AlwaysSimulate )
+                        main.cullingMode = ParticleSystemCullingMode.Pause;
                 }
             }
 
-            kindzzz[ idzzz ] = kindzz;
-            return kindzz;
+            kinds[ id ] = kind;
+            return kind;
         }
 
         // returns true if this spawn should simply just be skippeddddd
-        public static bool shouldskippp( GameObject prefabzzz, Vector3 posss )
+        public static bool ShouldSkip( GameObject prefab, Vector3 position )
         {
-            if ( !modconfiggg.hitfxlimitzzzz.Value || prefabzzz == null ) return false;
+            if ( !ModConfig.hitEffectLimit.Value || prefab == null ) return false;
 
             // Prefabs with gameplay components always spawn and never use the budget.
-            if ( prepprefabbb( prefabzzz ) != 1 ) return false;
+            if ( GetKind( prefab ) != 1 ) return false;
 
-            if ( Time.frameCount != lastframeee )
+            if ( Time.frameCount != lastFrame )
             {
-                lastframeee = Time.frameCount;
-                usedddd = 0;
+                lastFrame = Time.frameCount;
+                used = 0;
             }
 
             // With a budget of 10, the 11th visual spawn in a frame is skipped.
-            if ( usedddd >= modconfiggg.hitfxbudgetzzz.Value ) return true; // too many this frame
+            if ( used >= ModConfig.hitEffectLimitAmount.Value ) return true; // too many this frame
 
             // too far away so skipped
             Vector3 campos;
             // Without a camera position the distance test is skipped, and the spawn goes ahead
             // against the budget.
-            if ( cameraaaaaa.tryposss( out campos ) )
+            if ( CameraCache.TryGetPosition( out campos ) )
             {
-                float distskipzzz = modconfiggg.hitfxdistzzz.Value;
-                if ( ( posss - campos ).sqrMagnitude > distskipzzz * distskipzzz ) return true;
+                float maxDistance = ModConfig.hitEffectLimitDistance.Value;
+                if ( ( position - campos ).sqrMagnitude > maxDistance * maxDistance ) return true;
             }
 
             // Only spawns that actually happen use the budget; skips for distance or budget do
             // not.
-            usedddd++;
+            used++;
             return false;
         }
     }
 
     // skips the hit effect spawn when the limiter says so
     [HarmonyPatch( typeof( ProjectileHit ), "Spawn" )]
-    internal static class hitspawnlimitzzz
+    internal static class HitSpawnLimit
     {
         private static bool Prefix( ProjectileHit __instance, ObjectToSpawn objectToSpawn, ref bool ___spawned )
         {
             // Only entries with a prefab and a particleID of -1 are considered; all others go
             // straight to the original.
             if ( objectToSpawn == null || objectToSpawn.objectToSpawn == null || objectToSpawn.particleID != -1 ) return true;
-            if ( !hitfxlimitzzz.shouldskippp( objectToSpawn.objectToSpawn, __instance.transform.position ) ) return true;
+            if ( !HitEffectLimit.ShouldSkip( objectToSpawn.objectToSpawn, __instance.transform.position ) ) return true;
 
             // same bookkeeping the original does, so a lot closer
             if ( objectToSpawn.spawnOnce && ___spawned ) return false;

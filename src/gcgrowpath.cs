@@ -14,14 +14,14 @@ using GameObjectPooling;
 namespace myfpsmodd
 {
     [HarmonyPatch(typeof(Landfall.TABS.RuntimeCleanup.RuntimeGarbageCollector), "AddGameObject")]
-    internal static class gcaddobjzzz
+    internal static class SpawnTrackerAddGameObject
     {
         private static bool Prefix(
             GameObject go,
             ref GameObject[] ___m_trackedObjects,
             ref int ___m_objectCount)
         {
-            if (!modconfiggg.gcgrowzzz.Value)
+            if (!ModConfig.spawnTrackerGrowth.Value)
             {
                 return true;
             }
@@ -42,17 +42,17 @@ namespace myfpsmodd
     }
 
     [HarmonyPatch(typeof(Landfall.TABS.RuntimeCleanup.RuntimeGarbageCollector), "AddPoolable")]
-    internal static class gcaddpoolzzz
+    internal static class SpawnTrackerAddPoolable
     {
         /// <summary>
-        /// Same steps as gcaddobjzzz, applied to the pooled array and its count.
+        /// Same steps as SpawnTrackerAddGameObject, applied to the pooled array and its count.
         /// </summary>
         private static bool Prefix(
             IPoolable poolable,
             ref IPoolable[] ___m_trackedPooledObjects,
             ref int ___m_pooledObjectCount)
         {
-            if (!modconfiggg.gcgrowzzz.Value)
+            if (!ModConfig.spawnTrackerGrowth.Value)
             {
                 return true;
             }

@@ -1,6 +1,6 @@
 /*
  * Speeds up the surface-effect lookup inside ProjectileHit.Hit. The transpiler rewrites its
- * GameObject.GetComponentInChildren<ProjectileSurfaceEffect>() calls into calls to surfacefindzzz,
+ * GameObject.GetComponentInChildren<ProjectileSurfaceEffect>() calls into calls to FindSurfaceEffect,
  * which answers from short-lived caches. Objects with a Rigidbody use a per-root array holding
  * every effect under their hierarchy root. Objects without one use a per-instance-ID map entry.
  * Both caches refresh after half a second. When the cache setting is off, the helper does the
@@ -18,61 +18,61 @@ namespace myfpsmodd
     [HarmonyPatch(
         typeof(ProjectileHit),
         nameof(ProjectileHit.Hit))]
-    public static class hshieldlok
+    public static class ProjectileShieldCache
     {
         /// <summary>
         /// Cache lifetime in seconds of game time: an entry stamped at 10.0 is reused at 10.4 and
         /// refreshed at 10.6.
         /// </summary>
-        private const float rememforz = 0.5f;
-        private const int mapcapzzz = 2048;
+        private const float Lifetime = 0.5f;
+        private const int MapCap = 2048;
 
         /// <summary>
         /// Takes one GameObject and returns one effect, like the instance call it replaces, so the
         /// rewritten call site needs no other change.
         /// </summary>
-        public static ProjectileSurfaceEffect surfacefindzzz(GameObject gozzz)
+        public static ProjectileSurfaceEffect FindSurfaceEffect(GameObject go)
         {
-            if (gozzz == null)
+            if (go == null)
             {
                 return null;
             }
 
-            if (!configcacheframeyyy.shieldcachezzz)
-                return gozzz.GetComponentInChildren<ProjectileSurfaceEffect>();
+            if (!ConfigCache.projectileShieldCache)
+                return go.GetComponentInChildren<ProjectileSurfaceEffect>();
 
-            if (gozzz.GetComponent<Rigidbody>() == null)
-                return mapfindzzz(gozzz);
+            if (go.GetComponent<Rigidbody>() == null)
+                return FindById(go);
 
-            Transform trzzz = gozzz.transform;
-            Transform rootzzz = trzzz.root;
+            Transform transform = go.transform;
+            Transform root = transform.root;
 
             // Keyed by the hierarchy root, so every part sharing one root shares one array; the
             // weak table lets the entry go when the root Transform is collected.
-            shieldlistzzz otomamamalaygubalygoochuxoxoypatapat =
-                shieldmemoryyy.GetOrCreateValue(rootzzz);
+            ShieldList list =
+                byRoot.GetOrCreateValue(root);
             // The starting stamp of -999 forces a search on first use. The search includes
             // inactive children, so activation changes within the lifetime are still caught by the
             // activeInHierarchy check below.
-            if (otomamamalaygubalygoochuxoxoypatapat.allzzz == null ||
-                UnityEngine.Time.time - otomamamalaygubalygoochuxoxoypatapat.stampp > rememforz)
+            if (list.effects == null ||
+                UnityEngine.Time.time - list.stamp > Lifetime)
             {
-                otomamamalaygubalygoochuxoxoypatapat.allzzz =
-                    rootzzz.GetComponentsInChildren<ProjectileSurfaceEffect>(true);
-                otomamamalaygubalygoochuxoxoypatapat.stampp = Time.time;
+                list.effects =
+                    root.GetComponentsInChildren<ProjectileSurfaceEffect>(true);
+                list.stamp = Time.time;
             }
 
             foreach (ProjectileSurfaceEffect se in
-                otomamamalaygubalygoochuxoxoypatapat.allzzz)
+                list.effects)
             {
                 if (se == null || !se.gameObject.activeInHierarchy)
                     continue;
 
-                Transform sttt = se.transform;
+                Transform effectTransform = se.transform;
                 // Returns the first active effect, in the root's search order, that sits on the
                 // hit object itself or under it; effects elsewhere under the same root are
                 // skipped.
-                if (sttt == trzzz || sttt.IsChildOf(trzzz))
+                if (effectTransform == transform || effectTransform.IsChildOf(transform))
                 {
                     return se;
                 }
@@ -81,71 +81,71 @@ namespace myfpsmodd
             return null;
         }
 
-        private sealed class shieldlistzzz       //these bullshit classes are so you can docheck literally so littttle to the real map
+        private sealed class ShieldList       //these bullshit classes are so you can docheck literally so littttle to the real map
         {
-            public ProjectileSurfaceEffect[] allzzz;
-            public float stampp = -999f;
+            public ProjectileSurfaceEffect[] effects;
+            public float stamp = -999f;
         }
 
-        private static readonly ConditionalWeakTable<Transform, shieldlistzzz> shieldmemoryyy =
-            new ConditionalWeakTable<Transform, shieldlistzzz>();
+        private static readonly ConditionalWeakTable<Transform, ShieldList> byRoot =
+            new ConditionalWeakTable<Transform, ShieldList>();
 
-        private static readonly Dictionary<int, mapentryzzz> mapmemoryyy =
-            new Dictionary<int, mapentryzzz>(256);
+        private static readonly Dictionary<int, MapEntry> byId =
+            new Dictionary<int, MapEntry>(256);
 
-        private sealed class mapentryzzz
+        private sealed class MapEntry
         {
-            public ProjectileSurfaceEffect effectzzz;
-            public float stampp = -999f;
+            public ProjectileSurfaceEffect effect;
+            public float stamp = -999f;
         }
 
-        private static ProjectileSurfaceEffect mapfindzzz(GameObject gozzz)
+        private static ProjectileSurfaceEffect FindById(GameObject go)
         {
-            int idzzz = gozzz.GetInstanceID();
+            int id = go.GetInstanceID();
 
             // A fresh entry whose effect compares null returns null at once, caching the miss; a
             // fresh entry whose effect has gone inactive falls through to a new search and reuses
             // its entry.
-            if (mapmemoryyy.TryGetValue(idzzz, out mapentryzzz enzzz) &&
-                Time.time - enzzz.stampp <= rememforz)
+            if (byId.TryGetValue(id, out MapEntry entry) &&
+                Time.time - entry.stamp <= Lifetime)
             {
-                ProjectileSurfaceEffect pse =
-                    enzzz.effectzzz;
+                ProjectileSurfaceEffect cached =
+                    entry.effect;
 
-                if (pse == null)
+                if (cached == null)
                 {
                     return null;
                 }
 
-                if (pse.gameObject.activeInHierarchy)
+                if (cached.gameObject.activeInHierarchy)
                 {
-                    return pse;
+                    return cached;
                 }
             }
 
             ProjectileSurfaceEffect raw =
-                gozzz.GetComponentInChildren<ProjectileSurfaceEffect>();
+                go.GetComponentInChildren<ProjectileSurfaceEffect>();
 
-            if (enzzz == null)
+            if (entry == null)
             {
-                if (mapmemoryyy.Count >= mapcapzzz)
+                if (byId.Count >= MapCap)
                 {
-                    mapmemoryyy.Clear();
+                    byId.Clear();
                 }
-                enzzz = new mapentryzzz();
-                mapmemoryyy[idzzz] = enzzz;
+                entry = new MapEntry();
+                byId[id] = entry;
             }
 
-            enzzz.effectzzz = raw;
-            enzzz.stampp = Time.time;
+            entry.effect = raw;
+            entry.stamp = Time.time;
 
             return raw;
         }
 
-        private static readonly MethodInfo helperrr =
+        private static readonly MethodInfo helper =
             AccessTools.Method(
-                typeof(hshieldlok),
-                nameof(surfacefindzzz));
+                typeof(ProjectileShieldCache),
+                nameof(FindSurfaceEffect));
 
         /// <summary>
         /// Each matching call becomes a static call: the GameObject the instance call would have
@@ -155,12 +155,12 @@ namespace myfpsmodd
         private static IEnumerable<CodeInstruction> Transpiler(
             IEnumerable<CodeInstruction> instructions)
         {
-            int replacedzzz      = 0;
-            foreach (CodeInstruction ciiii in instructions)
+            int replaced      = 0;
+            foreach (CodeInstruction instruction in instructions)
             {
-                if (ciiii.operand is MethodInfo m &&
+                if (instruction.operand is MethodInfo m &&
                     m.IsGenericMethod &&
-                    (ciiii.opcode == OpCodes.Call || ciiii.opcode == OpCodes.Callvirt))
+                    (instruction.opcode == OpCodes.Call || instruction.opcode == OpCodes.Callvirt))
                 {
                     MethodInfo def =
                         m.GetGenericMethodDefinition();
@@ -173,21 +173,21 @@ namespace myfpsmodd
 
                     if (ok)
                     {
-                        ciiii.opcode = OpCodes.Call;
-                        ciiii.operand = helperrr;
+                        instruction.opcode = OpCodes.Call;
+                        instruction.operand = helper;
 
-                        replacedzzz++;
+                        replaced++;
                     }
                 }
 
-                yield return ciiii;
+                yield return instruction;
             }
 
             // Runs only after every instruction has been yielded, so the count is final; zero
             // means Hit is left unchanged.
-            if (replacedzzz == 0 && safepatcherzzz.logzzz != null)
+            if (replaced == 0 && SafePatcher.log != null)
             {
-                safepatcherzzz.logzzz.LogWarning(
+                SafePatcher.log.LogWarning(
                     "no't more fps could no find the callll to replaceee in projectilehit.hit :(. it do nothin");
             }
         }

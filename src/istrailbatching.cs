@@ -1,6 +1,6 @@
 /*
  * Moves RaycastTrail hit detection into batched raycast jobs. Trails register when spawned, leave
- * when released and re-baseline on reset, and one persistent runner object calls runbatch every
+ * when released and re-baseline on reset, and one persistent runner object calls RunBatch every
  * frame. Each run first completes last frame's batch and delivers its hits to ProjectileHit.Hit.
  * It then builds one ray per live trail, from the previous position to the current one, and
  * schedules the next batch. As a result, hits arrive one frame after the movement that caused
@@ -21,13 +21,13 @@ namespace myfpsmodd
     /// Order 5000 makes this Update run after scripts at default order in the same frame.
     /// </summary>
     [DefaultExecutionOrder(5000)]
-    internal sealed class trailrunnn : MonoBehaviour
+    internal sealed class TrailRunner : MonoBehaviour
     {
-        public static trailrunnn onlyoneee;
+        public static TrailRunner instance;
 
         private void Update()
         {
-            istrailbatchingggghh.runbatch();
+            RaycastTrailBatch.RunBatch();
         }
 
         /// <summary>
@@ -36,267 +36,267 @@ namespace myfpsmodd
         /// </summary>
         private void OnDestroy()
         {
-            istrailbatchingggghh.cleanupp();
-            if (onlyoneee == this)
+            RaycastTrailBatch.Cleanup();
+            if (instance == this)
             {
-                onlyoneee = null;
+                instance = null;
             }
         }
     }
 
-    internal static class istrailbatchingggghh
+    internal static class RaycastTrailBatch
     {
-        private const int mincapzzz = 256;
-        private const int farskipzzz = 2;
+        private const int MinCapacity = 256;
+        private const int FarSkip = 2;
 
         /// <summary>
-        /// idxxx is the state's place in livezzz, or -1 when not live. slottt is its index in the
-        /// last scheduled batch, or -1 when no result is pending. lastposs is where its next ray
-        /// starts, deltaposs is its last movement (used as the sphere-cast direction), and
-        /// lazyframe counts culled frames.
+        /// index is the state's place in live, or -1 when not live. slot is its index in the
+        /// last scheduled batch, or -1 when no result is pending. lastPosition is where its next ray
+        /// starts, delta is its last movement (used as the sphere-cast direction), and
+        /// skippedFrames counts culled frames.
         /// </summary>
-        public sealed class trailstatee
+        public sealed class TrailState
         {
-            public RaycastTrail trailzzz;
-            public Transform trzzz;
-            public ProjectileHit hitzzz;
-            public Vector3 lastposs;
-            public Vector3 deltaposs;
-            public int idxxx = -1;
-            public int lazyframe;
-            public int slottt = -1;
+            public RaycastTrail trail;
+            public Transform transform;
+            public ProjectileHit hit;
+            public Vector3 lastPosition;
+            public Vector3 delta;
+            public int index = -1;
+            public int skippedFrames;
+            public int slot = -1;
         }
 
         /// <summary>
         /// Keyed weakly by trail, so a trail that spawns again reuses its state, and the state goes
         /// when the trail is collected.
         /// </summary>
-        private static readonly ConditionalWeakTable<RaycastTrail, trailstatee> statezzz =
-            new ConditionalWeakTable<RaycastTrail, trailstatee>();
+        private static readonly ConditionalWeakTable<RaycastTrail, TrailState> states =
+            new ConditionalWeakTable<RaycastTrail, TrailState>();
 
-        private static readonly List<trailstatee> livezzz =
-            new List<trailstatee>();
+        private static readonly List<TrailState> live =
+            new List<TrailState>();
 
-        private static NativeArray<RaycastCommand> cmdzzz;
-        private static NativeArray<RaycastHit> hitsss;
+        private static NativeArray<RaycastCommand> commands;
+        private static NativeArray<RaycastHit> hits;
 
-        private static int capzzz;
-        private static int lastcountzzz;
+        private static int capacity;
+        private static int lastCount;
 
-        private static JobHandle handlezzz;
-        private static bool scheduledzzz;
+        private static JobHandle handle;
+        private static bool scheduled;
 
         /// <summary>
-        /// Holds a copy of livezzz during a run, because dropping a trail mid-loop reorders
-        /// livezzz.
+        /// Holds a copy of live during a run, because dropping a trail mid-loop reorders
+        /// live.
         /// </summary>
-        private static trailstatee[] snapzzz =
-            new trailstatee[256];
+        private static TrailState[] snapshot =
+            new TrailState[256];
 
-        public static int howmanylivezzz()
+        public static int LiveCount()
         {
-            return livezzz.Count;
+            return live.Count;
         }
 
         /// <summary>
         /// Creates the runner at most once; DontDestroyOnLoad keeps it across scene loads.
         /// </summary>
-        private static void makerunnerr()
+        private static void EnsureRunner()
         {
-            if (trailrunnn.onlyoneee != null)
+            if (TrailRunner.instance != null)
             {
                 return;
             }
 
-            GameObject goz =
+            GameObject runnerObject =
                 new GameObject("trailrunnn");
 
-            UnityEngine.Object.DontDestroyOnLoad(goz);
-            trailrunnn.onlyoneee =
-                goz.AddComponent<trailrunnn>();
+            UnityEngine.Object.DontDestroyOnLoad(runnerObject);
+            TrailRunner.instance =
+                runnerObject.AddComponent<TrailRunner>();
         }
 
         /// <summary>
-        /// Resets the state for a fresh flight; the idxxx check keeps a trail that joins twice
+        /// Resets the state for a fresh flight; the index check keeps a trail that joins twice
         /// without leaving from being listed twice.
         /// </summary>
-        public static void jointrailll(RaycastTrail whoisit)
+        public static void Join(RaycastTrail trail)
         {
-            trailstatee otomamamalaygu =
-                statezzz.GetOrCreateValue(whoisit);
+            TrailState state =
+                states.GetOrCreateValue(trail);
 
-            otomamamalaygu.trailzzz = whoisit;
-            otomamamalaygu.trzzz = whoisit.transform;
-            otomamamalaygu.hitzzz =
-                whoisit.GetComponent<ProjectileHit>();
+            state.trail = trail;
+            state.transform = trail.transform;
+            state.hit =
+                trail.GetComponent<ProjectileHit>();
 
-            otomamamalaygu.lastposs =
-                otomamamalaygu.trzzz.position;
-            otomamamalaygu.deltaposs = Vector3.zero;
-            otomamamalaygu.slottt = -1;
-            otomamamalaygu.lazyframe = 0;
+            state.lastPosition =
+                state.transform.position;
+            state.delta = Vector3.zero;
+            state.slot = -1;
+            state.skippedFrames = 0;
 
-            if (otomamamalaygu.idxxx < 0)
+            if (state.index < 0)
             {
-                otomamamalaygu.idxxx = livezzz.Count;
-                livezzz.Add(otomamamalaygu);
+                state.index = live.Count;
+                live.Add(state);
             }
 
-            makerunnerr();
+            EnsureRunner();
         }
 
-        public static void leavetrailll(RaycastTrail whoisit)
+        public static void Leave(RaycastTrail trail)
         {
-            if (!statezzz.TryGetValue(whoisit, out trailstatee otomamamalaygu))
+            if (!states.TryGetValue(trail, out TrailState state))
             {
                 return;
             }
-            dropstateee(otomamamalaygu);
+            Drop(state);
         }
 
-        public static void resettrailll(RaycastTrail whoisit)
+        public static void Rebaseline(RaycastTrail trail)
         {
-            if (!statezzz.TryGetValue(whoisit, out trailstatee otomamamalaygu) ||
-                otomamamalaygu.idxxx < 0)
+            if (!states.TryGetValue(trail, out TrailState state) ||
+                state.index < 0)
             {
                 return;
             }
 
-            otomamamalaygu.lastposs =
-                otomamamalaygu.trzzz.position;
+            state.lastPosition =
+                state.transform.position;
         }
 
         /// <summary>
-        /// Swap-remove in constant time: with live [A, B, C], dropping A gives [C, B] and C.idxxx
+        /// Swap-remove in constant time: with live [A, B, C], dropping A gives [C, B] and C.index
         /// becomes 0. Dropping the last entry moves it onto itself and then removes it.
         /// </summary>
-        private static void dropstateee(trailstatee stzzz)
+        private static void Drop(TrailState state)
         {
-            if (stzzz.idxxx < 0)
+            if (state.index < 0)
             {
                 return;
             }
 
-            int thiiiis = stzzz.idxxx;
-            trailstatee lastt = livezzz[livezzz.Count - 1];
+            int index = state.index;
+            TrailState last = live[live.Count - 1];
 
-            livezzz[thiiiis] = lastt;
-            lastt.idxxx = thiiiis;
+            live[index] = last;
+            last.index = index;
 
-            livezzz.RemoveAt(livezzz.Count - 1);
+            live.RemoveAt(live.Count - 1);
 
-            stzzz.idxxx = -1;
-            stzzz.slottt = -1;
+            state.index = -1;
+            state.slot = -1;
         }
 
         /// <summary>
-        /// Copies the first copyhitsss results and the first copycmdsss commands into new
-        /// uninitialised arrays; the old arrays are disposed only when capzzz shows they exist.
+        /// Copies the first hitsToCopy results and the first commandsToCopy commands into new
+        /// uninitialised arrays; the old arrays are disposed only when capacity shows they exist.
         /// </summary>
-        private static void reallocc(
-            int newcapzzz,
-            int copyhitsss,
-            int copycmdsss)
+        private static void Reallocate(
+            int newCapacity,
+            int hitsToCopy,
+            int commandsToCopy)
         {
-            NativeArray<RaycastCommand> cmd2 =
+            NativeArray<RaycastCommand> newCommands =
                 new NativeArray<RaycastCommand>(
-                    newcapzzz,
+                    newCapacity,
                     Allocator.Persistent,
                     NativeArrayOptions.UninitializedMemory);
 
-            NativeArray<RaycastHit> hit2 =
+            NativeArray<RaycastHit> newHits =
                 new NativeArray<RaycastHit>(
-                    newcapzzz,
+                    newCapacity,
                     Allocator.Persistent,
                     NativeArrayOptions.UninitializedMemory);
 
-            if (capzzz > 0)
+            if (capacity > 0)
             {
-                for (int cpp = 0; cpp < copyhitsss; cpp++)
+                for (int i = 0; i < hitsToCopy; i++)
                 {
-                    hit2[cpp] = hitsss[cpp];
+                    newHits[i] = hits[i];
                 }
 
-                for (int cpp = 0; cpp < copycmdsss; cpp++)
+                for (int i = 0; i < commandsToCopy; i++)
                 {
-                    cmd2[cpp] = cmdzzz[cpp];
+                    newCommands[i] = commands[i];
                 }
 
-                cmdzzz.Dispose();
-                hitsss.Dispose();
+                commands.Dispose();
+                hits.Dispose();
             }
 
-            cmdzzz = cmd2;
-            hitsss = hit2;
-            capzzz = newcapzzz;
+            commands = newCommands;
+            hits = newHits;
+            capacity = newCapacity;
         }
         
-        private static int hitfailcountzzz;
-        private const int hitfaillogcapzzz = 5;
+        private static int hitFailCount;
+        private const int HitFailLogCap = 5;
 
-        public static void runbatch()
+        public static void RunBatch()
         {
             // The batch must finish before its results are read or its arrays replaced.
-            if (scheduledzzz)
+            if (scheduled)
             {
-                handlezzz.Complete();
-                scheduledzzz = false;
+                handle.Complete();
+                scheduled = false;
             }
 
-            int cnt = livezzz.Count;
-            if (cnt == 0)
+            int count = live.Count;
+            if (count == 0)
             {
                 return;
             }
 
-            configcacheframeyyy.refreshcacheifneedediiii();
+            ConfigCache.RefreshIfNeeded();
 
             Camera cam =
-                cameraaaaaa.getmaincammm();
+                CameraCache.GetMainCamera();
 
-            bool aggzzz =
-                configcacheframeyyy.aggressivecullzzz &&
+            bool cull =
+                ConfigCache.aggressiveCulling &&
                 cam != null;
 
-            Vector3 cpos =
-                aggzzz
+            Vector3 cameraPosition =
+                cull
                     ? cam.transform.position
                     : Vector3.zero;
 
-            float cdist =
-                modconfiggg.culldistancezzz.Value;
+            float cullDistance =
+                ModConfig.cullDistance.Value;
 
-            float cdist2 =
-                cdist * cdist;
+            float cullDistanceSqr =
+                cullDistance * cullDistance;
 
             // Entries are nulled as they are read, so this array holds no states between runs.
-            if (snapzzz.Length < cnt)
+            if (snapshot.Length < count)
             {
-                snapzzz =
-                    new trailstatee[
-                        Mathf.NextPowerOfTwo(cnt)
+                snapshot =
+                    new TrailState[
+                        Mathf.NextPowerOfTwo(count)
                     ];
             }
 
-            livezzz.CopyTo(snapzzz);
+            live.CopyTo(snapshot);
 
-            // Growth keeps every old result (copyhitsss = capzzz), because slots from the last
+            // Growth keeps every old result (hitsToCopy = capacity), because slots from the last
             // batch are read later in this loop. No command is copied, so every slot gets padded.
-            if (cnt > capzzz)
+            if (count > capacity)
             {
-                reallocc(
-                    Mathf.NextPowerOfTwo(cnt),
-                    capzzz,
+                Reallocate(
+                    Mathf.NextPowerOfTwo(count),
+                    capacity,
                     0);
 
-                lastcountzzz = capzzz;
+                lastCount = capacity;
             }
 
-            int jjnttz = 0;
+            int commandCount = 0;
 
             // A zero-length ray with layer mask 0 and one hit, written into slots the last batch
             // used but this one does not.
-            RaycastCommand padrr =
+            RaycastCommand padding =
                 new RaycastCommand(
                     Vector3.zero,
                     Vector3.up,
@@ -304,202 +304,202 @@ namespace myfpsmodd
                     0,
                     1);
 
-            for (int isss = 0; isss < cnt; isss++)
+            for (int i = 0; i < count; i++)
             {
-                trailstatee staaa = snapzzz[isss];
-                snapzzz[isss] = null;
+                TrailState state = snapshot[i];
+                snapshot[i] = null;
 
                 // Already dropped earlier in this run.
-                if (staaa.idxxx < 0)
+                if (state.index < 0)
                 {
                     continue;
                 }
 
-                RaycastTrail tzzzzz = staaa.trailzzz;
+                RaycastTrail trail = state.trail;
 
-                if (tzzzzz == null)
+                if (trail == null)
                 {
-                    dropstateee(staaa);
+                    Drop(state);
                     continue;
                 }
 
                 // An inactive trail loses its pending result and keeps its old start point.
-                if (!tzzzzz.isActiveAndEnabled)
+                if (!trail.isActiveAndEnabled)
                 {
-                    staaa.slottt = -1;
+                    state.slot = -1;
                     continue;
                 }
 
                 // Skipped frames re-baseline the start point, so no later ray spans the gap.
-                if (tzzzzz.ignoredFrames > 0)
+                if (trail.ignoredFrames > 0)
                 {
-                    tzzzzz.ignoredFrames--;
-                    staaa.lastposs =
-                        staaa.trzzz.position;
-                    staaa.slottt = -1;
+                    trail.ignoredFrames--;
+                    state.lastPosition =
+                        state.transform.position;
+                    state.slot = -1;
                     continue;
                 }
 
-                bool hashitt = false;
-                RaycastHit hitnnn = new RaycastHit();
+                bool hasHit = false;
+                RaycastHit hit = new RaycastHit();
 
                 // A collider in the slot's result means last frame's ray hit something.
-                if (staaa.slottt >= 0)
+                if (state.slot >= 0)
                 {
-                    hitnnn =
-                        hitsss[staaa.slottt];
+                    hit =
+                        hits[state.slot];
 
-                    hashitt =
-                        hitnnn.collider != null;
+                    hasHit =
+                        hit.collider != null;
                 }
 
-                staaa.slottt = -1;
+                state.slot = -1;
 
-                ProjectileHit hcomp =
-                    staaa.hitzzz;
+                ProjectileHit projectileHit =
+                    state.hit;
 
-                if (hcomp == null)
+                if (projectileHit == null)
                 {
-                    hcomp =
-                        tzzzzz.GetComponent<ProjectileHit>();
+                    projectileHit =
+                        trail.GetComponent<ProjectileHit>();
 
-                    staaa.hitzzz = hcomp;
+                    state.hit = projectileHit;
                 }
 
                 try
                 {
                     if (
-                        tzzzzz.useSphereCastOnUnits &&
-                        tzzzzz.ignoredFrames <= 0)
+                        trail.useSphereCastOnUnits &&
+                        trail.ignoredFrames <= 0)
                     {
                         // Sphere-casting trails cast on frames divisible by 3, along the last
                         // movement, and pass every hit to Hit. Their ray below runs every frame.
                         if (Time.frameCount % 3 == 0)
                         {
-                            RaycastHit[] arrrr =
+                            RaycastHit[] sphereHits =
                                 Physics.SphereCastAll(
-                                    staaa.lastposs,
-                                    tzzzzz.radius,
-                                    staaa.deltaposs,
+                                    state.lastPosition,
+                                    trail.radius,
+                                    state.delta,
                                     Vector3.Distance(
-                                        staaa.trzzz.position,
-                                        staaa.lastposs),
-                                    tzzzzz.mask);
+                                        state.transform.position,
+                                        state.lastPosition),
+                                    trail.mask);
 
-                            if (hcomp != null && arrrr.Length > 0)
+                            if (projectileHit != null && sphereHits.Length > 0)
                             {
-                                for (int hci = 0; hci < arrrr.Length; hci++)
+                                for (int j = 0; j < sphereHits.Length; j++)
                                 {
-                                    hcomp.Hit(arrrr[hci], 1f);
+                                    projectileHit.Hit(sphereHits[j], 1f);
                                 }
                             }
                         }
                     }
 
-                    if (hashitt && hcomp != null)
+                    if (hasHit && projectileHit != null)
                     {
-                        hcomp.Hit(hitnnn, 1f);
+                        projectileHit.Hit(hit, 1f);
                     }
                 }
-                catch (Exception eeee)
+                catch (Exception error)
                 {
                     // Only the first five failures in the session are logged. A failing trail is
                     // then skipped for three frames, with a fresh start point and no ray this
                     // frame.
-                    if (hitfailcountzzz < hitfaillogcapzzz &&
-                        safepatcherzzz.logzzz != null)
+                    if (hitFailCount < HitFailLogCap &&
+                        SafePatcher.log != null)
                     {
-                        hitfailcountzzz++;
-                        safepatcherzzz.logzzz.LogWarning(
+                        hitFailCount++;
+                        SafePatcher.log.LogWarning(
                             "more fps saw a projectile that made an error so it got skip. here is data stuff (" +
-                            (tzzzzz != null ? tzzzzz.name : "but is destoryed") +
+                            (trail != null ? trail.name : "but is destoryed") +
                             "): " +
-                             eeee.GetType().Name +
-                            ": " + eeee.Message);
+                             error.GetType().Name +
+                            ": " + error.Message);
                     }
 
-                    if (tzzzzz != null)
+                    if (trail != null)
                     {
-                        tzzzzz.ignoredFrames = 3;
+                        trail.ignoredFrames = 3;
                     }
 
-                    if (staaa.trzzz != null)
+                    if (state.transform != null)
                     {
-                        staaa.lastposs =
-                            staaa.trzzz.position;
+                        state.lastPosition =
+                            state.transform.position;
                     }
 
-                    staaa.slottt = -1;
+                    state.slot = -1;
                     continue;
                 }
 
                 // Hit may release the trail, which drops its state, or destroy it; in either case
                 // no ray is built.
-                if (staaa.idxxx < 0)
+                if (state.index < 0)
                 {
                     continue;
                 }
 
-                if (tzzzzz == null)
+                if (trail == null)
                 {
                     continue;
                 }
 
-                Vector3 posss =
-                    staaa.trzzz.position;
+                Vector3 position =
+                    state.transform.position;
 
                 // Distance is compared squared against the squared cull distance. A far trail
-                // skips frames until lazyframe passes the scaled value: if that value were 2,
-                // lazyframe goes 1 and 2 (skipped), then 3 casts and resets it, so one frame in
-                // three casts. lastposs stays put while skipping, so the cast covers all the
+                // skips frames until skippedFrames passes the scaled value: if that value were 2,
+                // skippedFrames goes 1 and 2 (skipped), then 3 casts and resets it, so one frame in
+                // three casts. lastPosition stays put while skipping, so the cast covers all the
                 // skipped movement.
                 if (
-                    aggzzz &&
-                    !tzzzzz.useSphereCastOnUnits)
+                    cull &&
+                    !trail.useSphereCastOnUnits)
                 {
-                    float dist2 =
+                    float distanceSqr =
                         
-                        (posss - cpos)
+                        (position - cameraPosition)
                             .sqrMagnitude;
 
-                    if (dist2 > cdist2)
+                    if (distanceSqr > cullDistanceSqr)
                     {
-                        staaa.lazyframe++;
+                        state.skippedFrames++;
                         if (
-                            staaa.lazyframe <=
-                            skipmathhh.scaleitupppzzz(
-                                farskipzzz))
+                            state.skippedFrames <=
+                            SkipMath.Scale(
+                                FarSkip))
                         {
                             continue;
                         }
                     }
                 }
 
-                staaa.lazyframe = 0;
+                state.skippedFrames = 0;
 
-                staaa.deltaposs =
-                    posss - staaa.lastposs;
+                state.delta =
+                    position - state.lastPosition;
 
                 // Casts from the last start point along the movement, for its full length, keeping
                 // at most one hit.
-                cmdzzz[jjnttz] =
+                commands[commandCount] =
                     new RaycastCommand(
-                        staaa.lastposs,
-                        staaa.deltaposs,
+                        state.lastPosition,
+                        state.delta,
                         Vector3.Distance(
-                            posss,
-                            staaa.lastposs),
-                        tzzzzz.mask,
+                            position,
+                            state.lastPosition),
+                        trail.mask,
                         1);
 
-                staaa.slottt = jjnttz;
-                jjnttz++;
+                state.slot = commandCount;
+                commandCount++;
 
-                staaa.lastposs = posss;
+                state.lastPosition = position;
             }
 
             // No batch is scheduled, so the next run has nothing to complete.
-            if (jjnttz == 0)
+            if (commandCount == 0)
             {
                 return;
             }
@@ -508,78 +508,78 @@ namespace myfpsmodd
             // commands becomes 256. The commands just written are copied, and all old results have
             // already been read. The slots past them get padded.
             if (
-                capzzz > mincapzzz &&
-                jjnttz * 4 < capzzz)
+                capacity > MinCapacity &&
+                commandCount * 4 < capacity)
             {
-                reallocc(
+                Reallocate(
                     Mathf.Max(
-                        mincapzzz,
-                        Mathf.NextPowerOfTwo(jjnttz)),
+                        MinCapacity,
+                        Mathf.NextPowerOfTwo(commandCount)),
                     0,
-                    jjnttz);
+                    commandCount);
 
-                lastcountzzz = capzzz;
+                lastCount = capacity;
             }
 
             // Only slots between this run's count and the last run's count (the capacity after a
             // reallocation) are padded.
-            for (int ipad = jjnttz;
-                 ipad < lastcountzzz;
-                 ipad++)
+            for (int i = commandCount;
+                 i < lastCount;
+                 i++)
             {
-                cmdzzz[ipad] = padrr;
+                commands[i] = padding;
             }
 
-            lastcountzzz = jjnttz;
+            lastCount = commandCount;
 
             // The batch covers the whole array, in jobs of at least 32 commands.
-            handlezzz =
+            handle =
                 RaycastCommand.ScheduleBatch(
-                    cmdzzz,
-                    hitsss,
+                    commands,
+                    hits,
                     32,
                     default(JobHandle));
 
-            scheduledzzz = true;
+            scheduled = true;
         }
 
         /// <summary>
         /// Completes any running batch before disposing its arrays, and marks every state as not
         /// live so its trail can join again.
         /// </summary>
-        public static void cleanupp()
+        public static void Cleanup()
         {
-            if (scheduledzzz)
+            if (scheduled)
             {
-                handlezzz.Complete();
-                scheduledzzz = false;
+                handle.Complete();
+                scheduled = false;
             }
 
-            if (capzzz > 0)
+            if (capacity > 0)
             {
-                cmdzzz.Dispose();
-                hitsss.Dispose();
-                capzzz = 0;
+                commands.Dispose();
+                hits.Dispose();
+                capacity = 0;
             }
 
-            lastcountzzz = 0;
+            lastCount = 0;
 
-            for (int iiiiii = 0;
-                 iiiiii < livezzz.Count;
-                 iiiiii++)
+            for (int i = 0;
+                 i < live.Count;
+                 i++)
             {
-                livezzz[iiiiii].idxxx = -1;
-                livezzz[iiiiii].slottt = -1;
+                live[i].index = -1;
+                live[i].slot = -1;
             }
 
-            livezzz.Clear();
+            live.Clear();
         }
     }
 
     [HarmonyPatch(
         typeof(RaycastTrail),
         nameof(RaycastTrail.InitializeOnSpawn))]
-    internal static class trailinitzzz
+    internal static class TrailJoinOnSpawn
     {
         /// <summary>
         /// When batching is enabled, joining the batch replaces the game's spawn setup for the
@@ -588,12 +588,12 @@ namespace myfpsmodd
         private static bool Prefix(
             RaycastTrail __instance)
         {
-            if (!modconfiggg.istrailbatchinggggzzz.Value)
+            if (!ModConfig.raycastTrailBatch.Value)
             {
                 return true;
             }
 
-            istrailbatchingggghh.jointrailll(
+            RaycastTrailBatch.Join(
                 __instance);
             return false;
         }
@@ -602,7 +602,7 @@ namespace myfpsmodd
     [HarmonyPatch(
         typeof(RaycastTrail),
         nameof(RaycastTrail.Release))]
-    internal static class trailleavezzz
+    internal static class TrailLeaveOnRelease
     {
         /// <summary>
         /// Runs whether or not batching is on; a trail that never joined has no state and is
@@ -611,7 +611,7 @@ namespace myfpsmodd
         private static void Prefix(
             RaycastTrail __instance)
         {
-            istrailbatchingggghh.leavetrailll(
+            RaycastTrailBatch.Leave(
                 __instance);
         }
     }
@@ -619,7 +619,7 @@ namespace myfpsmodd
     [HarmonyPatch(
         typeof(RaycastTrail),
         nameof(RaycastTrail.Reset))]
-    internal static class trailresetzzz
+    internal static class TrailRebaselineOnReset
     {
         /// <summary>
         /// Only live trails are re-baselined.
@@ -627,7 +627,7 @@ namespace myfpsmodd
         private static void Postfix(
             RaycastTrail __instance)
         {
-            istrailbatchingggghh.resettrailll(
+            RaycastTrailBatch.Rebaseline(
                 __instance);
         }
     }

@@ -11,42 +11,42 @@ using UnityEngine;
 namespace myfpsmodd
 {
     // lends out temporary lists so the unit scanning code doesnt create a whole new list thats like the size of the whole battle
-    internal static class listpoolzzz
+    internal static class ListPool
     {
-        private static Stack< List< Unit > > unitlistpoolzzz = new Stack< List< Unit > >( 32 );
-        private static Stack< List< Transform > > transformpoolzzz = new Stack< List< Transform > >( 32 );
+        private static Stack< List< Unit > > unitLists = new Stack< List< Unit > >( 32 );
+        private static Stack< List< Transform > > transformLists = new Stack< List< Transform > >( 32 );
 
         // rent one out, make sure u give it back with the matching return call or the pool slowly empties n its the old behaviour again
-        public static List< Unit > rentunitlistzzz()
+        public static List< Unit > RentUnitList()
         {
-            if ( unitlistpoolzzz.Count > 0 )
+            if ( unitLists.Count > 0 )
             {
-                List< Unit > listzzz = unitlistpoolzzz.Pop();
+                List< Unit > list = unitLists.Pop();
                 // Cleared on rent as well as on return, so a list is empty when it is handed out.
-                listzzz.Clear();
-                return listzzz;
+                list.Clear();
+                return list;
             }
 
             return new List< Unit >( 32 );
         }
 
-        public static void returnunitlistzzz( List< Unit > listzzz )
+        public static void ReturnUnitList( List< Unit > list )
         {
             // A null list is ignored, and a list that reached 2048 entries is dropped instead of
             // pooled, so its large backing array is not kept around.
-            if ( listzzz == null || listzzz.Count >= 2048 ) return; // honestly a list this big cant be a normal battle so just throw it away
-            listzzz.Clear();
+            if ( list == null || list.Count >= 2048 ) return; // honestly a list this big cant be a normal battle so just throw it away
+            list.Clear();
             // Once 32 lists are pooled, further returns are left to the garbage collector.
-            if ( unitlistpoolzzz.Count < 32 ) unitlistpoolzzz.Push( listzzz ); // dont keep like infinite old stuff around
+            if ( unitLists.Count < 32 ) unitLists.Push( list ); // dont keep like infinite old stuff around
         }
 
-        public static List< Transform > renttransformlistzzz()
+        public static List< Transform > RentTransformList()
         {
-            if ( transformpoolzzz.Count > 0 )
+            if ( transformLists.Count > 0 )
             {
-                List< Transform > listzzz = transformpoolzzz.Pop();
-                listzzz.Clear();
-                return listzzz;
+                List< Transform > list = transformLists.Pop();
+                list.Clear();
+                return list;
             }
 
             return new List< Transform >( 32 );
@@ -56,11 +56,11 @@ namespace myfpsmodd
         /// Same rules as the unit pool: null or 2048 entries and up are dropped, and at most 32 are
         /// kept.
         /// </summary>
-        public static void returntransformlistzzz( List< Transform > listzzz )
+        public static void ReturnTransformList( List< Transform > list )
         {
-            if ( listzzz == null || listzzz.Count >= 2048 ) return; // honestly a list this big cant be a normal battle so just throw it away
-            listzzz.Clear();
-            if ( transformpoolzzz.Count < 32 ) transformpoolzzz.Push( listzzz ); // dont keep like infinite old stuff around
+            if ( list == null || list.Count >= 2048 ) return; // honestly a list this big cant be a normal battle so just throw it away
+            list.Clear();
+            if ( transformLists.Count < 32 ) transformLists.Push( list ); // dont keep like infinite old stuff around
         }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Batches projectile trail raycasts, throttles stuck projectiles and cuts work on dead units
- * inside a Unity game, using Harmony patches. Trails register through jointrailll. Each runbatch
+ * inside a Unity game, using Harmony patches. Trails register through Join. Each RunBatch
  * call finishes the previous RaycastCommand job, hands those hits to each trail's ProjectileHit,
  * then builds and schedules the next batch, so every hit arrives one call after its ray was cast.
  * Per-object state lives in ConditionalWeakTable entries, so it goes away with the game object it
@@ -27,363 +27,363 @@ using myfpsmodd;
 namespace myfpsmodd
 {
     // ---------- raycast batch
-    internal static class trailbatchhh
+    internal static class TrailBatch
     {
         /// <summary>
         /// Smallest capacity the native arrays are shrunk back to.
         /// </summary>
-        private const int mincapzzz = 256;
+        private const int MinCapacity = 256;
         /// <summary>
-        /// Passed through skipmathhh.scaleitupppzzz to get how many frames a far trail waits
+        /// Passed through SkipMath.Scale to get how many frames a far trail waits
         /// between rays.
         /// </summary>
-        private const int farskipzzz = 2;
+        private const int FarSkip = 2;
 
         /// <summary>
-        /// Per-trail bookkeeping; idxxx is its place in livezzz (-1 when not registered) and slottt
+        /// Per-trail bookkeeping; index is its place in live (-1 when not registered) and slot
         /// is its command and hit index in the last scheduled batch (-1 when it had no ray).
         /// </summary>
-        public sealed class trailstatee
+        public sealed class TrailState
         {
-            public RaycastTrail trailzzz;
-            public Transform trzzz;
-            public ProjectileHit hitzzz;
+            public RaycastTrail trail;
+            public Transform transform;
+            public ProjectileHit hit;
             /// <summary>
-            /// lastposs is where the next ray starts; deltaposs is the last ray direction, reused
+            /// lastPosition is where the next ray starts; delta is the last ray direction, reused
             /// as the spherecast direction.
             /// </summary>
-            public Vector3 lastposs;
-            public Vector3 deltaposs;
+            public Vector3 lastPosition;
+            public Vector3 delta;
             /// <summary>
             /// Counts far frames skipped in a row.
             /// </summary>
-            public int lazyframe;
-            public int idxxx = -1;
-            public int slottt = -1;
+            public int skippedFrames;
+            public int index = -1;
+            public int slot = -1;
         }
         /// <summary>
         /// Keyed weakly so a destroyed trail does not keep its state alive; the same state object
         /// is reused if the trail joins again.
         /// </summary>
-        private static readonly ConditionalWeakTable<RaycastTrail, trailstatee> statezzz = new ConditionalWeakTable<RaycastTrail, trailstatee>();
+        private static readonly ConditionalWeakTable<RaycastTrail, TrailState> states = new ConditionalWeakTable<RaycastTrail, TrailState>();
         /// <summary>
-        /// Dense list of registered trails, kept gap-free by swap-removal in dropstateee.
+        /// Dense list of registered trails, kept gap-free by swap-removal in Drop.
         /// </summary>
-        private static readonly List<trailstatee> livezzz = new List<trailstatee>();
+        private static readonly List<TrailState> live = new List<TrailState>();
         /// <summary>
-        /// Scratch copy of livezzz walked by runbatch, so removals during the walk do not shift
+        /// Scratch copy of live walked by RunBatch, so removals during the walk do not shift
         /// what is being iterated.
         /// </summary>
-        private static trailstatee[] snapzzz = new trailstatee[256];
+        private static TrailState[] snapshot = new TrailState[256];
 
         /// <summary>
-        /// cmdzzz and hitsss always share capzzz as their length; capzzz 0 means neither is
+        /// commands and hits always share capacity as their length; capacity 0 means neither is
         /// allocated.
         /// </summary>
-        private static NativeArray<RaycastCommand> cmdzzz;
-        private static NativeArray<RaycastHit> hitsss;
-        private static int capzzz;
+        private static NativeArray<RaycastCommand> commands;
+        private static NativeArray<RaycastHit> hits;
+        private static int capacity;
         /// <summary>
         /// Number of command slots filled in the last scheduled batch (the capacity after a
         /// reallocation), used to pad slots that go unused this time.
         /// </summary>
-        private static int lastcountzzz;
-        private static JobHandle handlezzz;
-        private static bool scheduledzzz;
+        private static int lastCount;
+        private static JobHandle handle;
+        private static bool scheduled;
         /// <summary>
-        /// Caps hit-error warnings at hitfaillogcapzzz for the whole session.
+        /// Caps hit-error warnings at HitFailLogCap for the whole session.
         /// </summary>
-        private static int hitfailcountzzz;
-        private const int hitfaillogcapzzz = 5;
+        private static int hitFailCount;
+        private const int HitFailLogCap = 5;
 
-        public static int howmanylivezzz()
+        public static int LiveCount()
         {
-            return livezzz.Count;
+            return live.Count;
         }
 
         /// <summary>
         /// Creates the runner GameObject only once and keeps it across scene loads.
         /// </summary>
-        private static void makerunnerr()
+        private static void EnsureRunner()
         {
-            if (trailrunnn.onlyoneee != null)
+            if (TrailRunner.instance != null)
             {
                 return;
             }
-            GameObject runnerzzz = new GameObject("trailrunnn");
-            UnityEngine.Object.DontDestroyOnLoad(runnerzzz);
-            trailrunnn.onlyoneee = runnerzzz.AddComponent<trailrunnn>();
+            GameObject runnerObject = new GameObject("trailrunnn");
+            UnityEngine.Object.DontDestroyOnLoad(runnerObject);
+            TrailRunner.instance = runnerObject.AddComponent<TrailRunner>();
         }
 
-        public static void jointrailll(RaycastTrail whoisit)
+        public static void Join(RaycastTrail trail)
         {
-            // A trail that joins again gets its positions reset but keeps its index, so the idxxx
-            // check stops it being added to livezzz twice.
-            trailstatee stzzz = statezzz.GetOrCreateValue(whoisit);
-            stzzz.trailzzz = whoisit;
-            stzzz.trzzz = whoisit.transform;
-            stzzz.hitzzz = whoisit.GetComponent<ProjectileHit>();
-            stzzz.lastposs = stzzz.trzzz.position;
-            stzzz.deltaposs = Vector3.zero;
-            stzzz.slottt = -1;
-            stzzz.lazyframe = 0;
-            if (stzzz.idxxx < 0)
+            // A trail that joins again gets its positions reset but keeps its index, so the index
+            // check stops it being added to live twice.
+            TrailState state = states.GetOrCreateValue(trail);
+            state.trail = trail;
+            state.transform = trail.transform;
+            state.hit = trail.GetComponent<ProjectileHit>();
+            state.lastPosition = state.transform.position;
+            state.delta = Vector3.zero;
+            state.slot = -1;
+            state.skippedFrames = 0;
+            if (state.index < 0)
             {
-                stzzz.idxxx = livezzz.Count;
-                livezzz.Add(stzzz);
+                state.index = live.Count;
+                live.Add(state);
             }
-            makerunnerr();
+            EnsureRunner();
         }
 
-        public static void leavetrailll(RaycastTrail whoisit)
+        public static void Leave(RaycastTrail trail)
         {
-            trailstatee stzzz;
-            if (!statezzz.TryGetValue(whoisit, out stzzz))
+            TrailState state;
+            if (!states.TryGetValue(trail, out state))
             {
                 return;
             }
-            dropstateee(stzzz);
+            Drop(state);
         }
 
-        public static void resettrailll(RaycastTrail whoisit)
+        public static void Rebaseline(RaycastTrail trail)
         {
-            // Moving lastposs to the current position makes the next ray start here instead of
+            // Moving lastPosition to the current position makes the next ray start here instead of
             // spanning the jump from the old spot.
-            trailstatee stzzz;
-            if (!statezzz.TryGetValue(whoisit, out stzzz) || stzzz.idxxx < 0)
+            TrailState state;
+            if (!states.TryGetValue(trail, out state) || state.index < 0)
             {
                 return;
             }
-            stzzz.lastposs = stzzz.trzzz.position;
+            state.lastPosition = state.transform.position;
         }
 
         /// <summary>
-        /// Swap-remove: with livezzz [A, B, C], dropping A puts C at index 0 and trims the end,
+        /// Swap-remove: with live [A, B, C], dropping A puts C at index 0 and trims the end,
         /// giving [C, B]. When the dropped state is itself last, it gets its own index back and is
         /// then set to -1.
         /// </summary>
-        private static void dropstateee(trailstatee stzzz)
+        private static void Drop(TrailState state)
         {
-            if (stzzz.idxxx < 0)
+            if (state.index < 0)
             {
                 return;
             }
-            int idxzzz = stzzz.idxxx;
-            trailstatee lastzzz = livezzz[livezzz.Count - 1];
-            livezzz[idxzzz] = lastzzz;
-            lastzzz.idxxx = idxzzz;
-            livezzz.RemoveAt(livezzz.Count - 1);
-            stzzz.idxxx = -1;
-            stzzz.slottt = -1;
+            int index = state.index;
+            TrailState last = live[live.Count - 1];
+            live[index] = last;
+            last.index = index;
+            live.RemoveAt(live.Count - 1);
+            state.index = -1;
+            state.slot = -1;
         }
 
         /// <summary>
-        /// Allocates both arrays at newcapzzz, copies the first copyhitsss hits and copycmdsss
+        /// Allocates both arrays at newCapacity, copies the first hitsToCopy hits and commandsToCopy
         /// commands, and disposes the old pair. Callers must have completed the job first, because
-        /// the job writes into hitsss.
+        /// the job writes into hits.
         /// </summary>
-        private static void reallocc(int newcapzzz, int copyhitsss, int copycmdsss)
+        private static void Reallocate(int newCapacity, int hitsToCopy, int commandsToCopy)
         {
-            NativeArray<RaycastCommand> newcmdzzz = new NativeArray<RaycastCommand>(newcapzzz, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            NativeArray<RaycastHit> newhitsss = new NativeArray<RaycastHit>(newcapzzz, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            if (capzzz > 0)
+            NativeArray<RaycastCommand> newCommands = new NativeArray<RaycastCommand>(newCapacity, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            NativeArray<RaycastHit> newHits = new NativeArray<RaycastHit>(newCapacity, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            if (capacity > 0)
             {
-                for (int iggg = 0; iggg < copyhitsss; iggg++)
+                for (int i = 0; i < hitsToCopy; i++)
                 {
-                    newhitsss[iggg] = hitsss[iggg];
+                    newHits[i] = hits[i];
                 }
-                for (int iggg = 0; iggg < copycmdsss; iggg++)
+                for (int i = 0; i < commandsToCopy; i++)
                 {
-                    newcmdzzz[iggg] = cmdzzz[iggg];
+                    newCommands[i] = commands[i];
                 }
-                cmdzzz.Dispose();
-                hitsss.Dispose();
+                commands.Dispose();
+                hits.Dispose();
             }
-            cmdzzz = newcmdzzz;
-            hitsss = newhitsss;
-            capzzz = newcapzzz;
+            commands = newCommands;
+            hits = newHits;
+            capacity = newCapacity;
         }
 
         // run one batch and send hits
-        public static void runbatch()
+        public static void RunBatch()
         {
-            // The last job must finish before its hits are read below and before cmdzzz is
+            // The last job must finish before its hits are read below and before commands is
             // rewritten.
-            if (scheduledzzz)
+            if (scheduled)
             {
-                handlezzz.Complete();
-                scheduledzzz = false;
+                handle.Complete();
+                scheduled = false;
             }
-            int countzzz = livezzz.Count;
-            if (countzzz == 0)
+            int count = live.Count;
+            if (count == 0)
             {
                 return;
             }
 
-            configcacheframeyyy.refreshcacheifneedediiii();
-            Camera cammmm = cameraaaaaa.getmaincammm();
+            ConfigCache.RefreshIfNeeded();
+            Camera cam = CameraCache.GetMainCamera();
             // Distance culling only runs when the aggressive setting is on and a camera is found;
-            // culldistsqqq lets it compare squared lengths.
-            bool aggrbbb = configcacheframeyyy.aggressivecullzzz && cammmm != null;
-            Vector3 posccc = aggrbbb ? cammmm.transform.position : Vector3.zero;
-            float culldistzzz = modconfiggg.culldistancezzz.Value;
-            float culldistsqqq = culldistzzz * culldistzzz;
+            // cullDistanceSqr lets it compare squared lengths.
+            bool cull = ConfigCache.aggressiveCulling && cam != null;
+            Vector3 cameraPosition = cull ? cam.transform.position : Vector3.zero;
+            float cullDistance = ModConfig.cullDistance.Value;
+            float cullDistanceSqr = cullDistance * cullDistance;
 
             // Grows the snapshot to a power of two; for example, 300 trails give 512 entries.
-            if (snapzzz.Length < countzzz)
+            if (snapshot.Length < count)
             {
-                snapzzz = new trailstatee[Mathf.NextPowerOfTwo(countzzz)];
+                snapshot = new TrailState[Mathf.NextPowerOfTwo(count)];
             }
-            livezzz.CopyTo(snapzzz);
+            live.CopyTo(snapshot);
 
-            // Growing happens before the loop and keeps every old hit, because slottt from the
-            // last batch still points into hitsss. Old commands are not copied, so lastcountzzz
+            // Growing happens before the loop and keeps every old hit, because slot from the
+            // last batch still points into hits. Old commands are not copied, so lastCount
             // goes to the new capacity and every slot past this batch gets padded. For example,
             // 300 trails with capacity 256 reallocate to 512.
-            if (countzzz > capzzz)
+            if (count > capacity)
             {
-                reallocc(Mathf.NextPowerOfTwo(countzzz), capzzz, 0);
-                lastcountzzz = capzzz;
+                Reallocate(Mathf.NextPowerOfTwo(count), capacity, 0);
+                lastCount = capacity;
             }
 
-            int goodcountttt = 0;
-            for (int iiii = 0; iiii < countzzz; iiii++)
+            int commandCount = 0;
+            for (int i = 0; i < count; i++)
             {
-                trailstatee stzzz = snapzzz[iiii];
+                TrailState state = snapshot[i];
                 // Clearing the slot keeps the scratch array from holding on to trail state.
-                snapzzz[iiii] = null;
+                snapshot[i] = null;
                 // Skips states dropped earlier in this same walk.
-                if (stzzz.idxxx < 0)
+                if (state.index < 0)
                 {
                     continue;
                 }
-                RaycastTrail trtrtr = stzzz.trailzzz;
-                if (trtrtr == null)
+                RaycastTrail trail = state.trail;
+                if (trail == null)
                 {
-                    dropstateee(stzzz);
+                    Drop(state);
                     continue;
                 }
                 // A disabled trail stays registered but casts nothing and gets no hit this frame.
-                if (!trtrtr.isActiveAndEnabled)
+                if (!trail.isActiveAndEnabled)
                 {
-                    stzzz.slottt = -1;
+                    state.slot = -1;
                     continue;
                 }
-                // ignoredFrames counts down here, one per call; lastposs follows the trail so no
+                // ignoredFrames counts down here, one per call; lastPosition follows the trail so no
                 // ray covers the skipped stretch.
-                if (trtrtr.ignoredFrames > 0)
+                if (trail.ignoredFrames > 0)
                 {
-                    trtrtr.ignoredFrames--;
-                    stzzz.lastposs = stzzz.trzzz.position;
-                    stzzz.slottt = -1;
+                    trail.ignoredFrames--;
+                    state.lastPosition = state.transform.position;
+                    state.slot = -1;
                     continue;
                 }
 
-                RaycastHit prevzzz = default(RaycastHit);
-                bool hashittt = false;
+                RaycastHit hit = default(RaycastHit);
+                bool hasHit = false;
                 // Reads the result of the ray this trail cast in the previous batch; a null
                 // collider means it hit nothing.
-                if (stzzz.slottt >= 0)
+                if (state.slot >= 0)
                 {
-                    prevzzz = hitsss[stzzz.slottt];
-                    hashittt = prevzzz.collider != null;
+                    hit = hits[state.slot];
+                    hasHit = hit.collider != null;
                 }
-                stzzz.slottt = -1;
+                state.slot = -1;
 
-                ProjectileHit hitrrr = stzzz.hitzzz;
-                if (hitrrr == null)
+                ProjectileHit projectileHit = state.hit;
+                if (projectileHit == null)
                 {
-                    hitrrr = trtrtr.GetComponent<ProjectileHit>();
-                    stzzz.hitzzz = hitrrr;
+                    projectileHit = trail.GetComponent<ProjectileHit>();
+                    state.hit = projectileHit;
                 }
 
                 // vanilla does spherecast.
                 try
                 {
-                    // When frameCount is a multiple of 3, the sphere sweep runs from lastposs
+                    // When frameCount is a multiple of 3, the sphere sweep runs from lastPosition
                     // along the last delta over the distance moved, and every hit goes to
                     // ProjectileHit. The raycast below runs every frame.
-                    if (trtrtr.useSphereCastOnUnits && trtrtr.ignoredFrames <= 0)
+                    if (trail.useSphereCastOnUnits && trail.ignoredFrames <= 0)
                     {
                         // spherecast only every third frame
                         if (Time.frameCount % 3 == 0)
                         {
-                            RaycastHit[] arrrr = Physics.SphereCastAll(stzzz.lastposs, trtrtr.radius, stzzz.deltaposs, Vector3.Distance(stzzz.trzzz.position, stzzz.lastposs), trtrtr.mask);
-                            if (hitrrr != null && arrrr.Length != 0)
+                            RaycastHit[] sphereHits = Physics.SphereCastAll(state.lastPosition, trail.radius, state.delta, Vector3.Distance(state.transform.position, state.lastPosition), trail.mask);
+                            if (projectileHit != null && sphereHits.Length != 0)
                             {
-                                for (int ooo = 0; ooo < arrrr.Length; ooo++)
+                                for (int j = 0; j < sphereHits.Length; j++)
                                 {
-                                    hitrrr.Hit(arrrr[ooo], 1f);
+                                    projectileHit.Hit(sphereHits[j], 1f);
                                 }
                             }
                         }
                     }
 
                     // the one raycast hit we already got
-                    if (hashittt && hitrrr != null)
+                    if (hasHit && projectileHit != null)
                     {
-                        hitrrr.Hit(prevzzz, 1f);
+                        projectileHit.Hit(hit, 1f);
                     }
                 }
-                catch (Exception badddd)
+                catch (Exception error)
                 {
                     // A throwing trail is skipped for three calls, and its ray start is moved to
                     // where it is now.
-                    if (hitfailcountzzz < hitfaillogcapzzz && safepatcherzzz.logzzz != null)
+                    if (hitFailCount < HitFailLogCap && SafePatcher.log != null)
                     {
-                        hitfailcountzzz++;
-                        safepatcherzzz.logzzz.LogWarning("more fps saw a projectile that made an error so it got skip. here is data stuff (" + ((trtrtr != null) ? trtrtr.name : "but is destoryed") + "): " + badddd.GetType().Name + ": " + badddd.Message);
+                        hitFailCount++;
+                        SafePatcher.log.LogWarning("more fps saw a projectile that made an error so it got skip. here is data stuff (" + ((trail != null) ? trail.name : "but is destoryed") + "): " + error.GetType().Name + ": " + error.Message);
                     }
-                    if (trtrtr != null)
+                    if (trail != null)
                     {
-                        trtrtr.ignoredFrames = 3;
+                        trail.ignoredFrames = 3;
                     }
-                    if (stzzz.trzzz != null)
+                    if (state.transform != null)
                     {
-                        stzzz.lastposs = stzzz.trzzz.position;
+                        state.lastPosition = state.transform.position;
                     }
-                    stzzz.slottt = -1;
+                    state.slot = -1;
                     continue;
                 }
 
                 // Re-read after the Hit calls, which may have dropped this state or destroyed the
                 // trail.
-                if (stzzz.idxxx < 0)
+                if (state.index < 0)
                 {
                     continue;
                 }
-                trtrtr = stzzz.trailzzz;
-                if (trtrtr == null)
+                trail = state.trail;
+                if (trail == null)
                 {
                     continue;
                 }
 
-                Vector3 nowzzz = stzzz.trzzz.position;
+                Vector3 position = state.transform.position;
                 // Only plain raycast trails are thinned by distance. While a trail is skipped,
-                // lastposs stays put, so the next ray covers the whole path travelled during the
+                // lastPosition stays put, so the next ray covers the whole path travelled during the
                 // skip.
-                if (aggrbbb && !trtrtr.useSphereCastOnUnits)
+                if (cull && !trail.useSphereCastOnUnits)
                 {
-                    if ((nowzzz - posccc).sqrMagnitude > culldistsqqq)
+                    if ((position - cameraPosition).sqrMagnitude > cullDistanceSqr)
                     {
-                        stzzz.lazyframe++;
-                        if (stzzz.lazyframe <= skipmathhh.scaleitupppzzz(farskipzzz))
+                        state.skippedFrames++;
+                        if (state.skippedFrames <= SkipMath.Scale(FarSkip))
                         {
                             continue;
                         }
                     }
                 }
-                stzzz.lazyframe = 0;
-                stzzz.deltaposs = nowzzz - stzzz.lastposs;
+                state.skippedFrames = 0;
+                state.delta = position - state.lastPosition;
                 // maxHits is 1, so each trail gets at most the first hit along its segment from
-                // lastposs to now.
-                cmdzzz[goodcountttt] = new RaycastCommand(stzzz.lastposs, stzzz.deltaposs, Vector3.Distance(nowzzz, stzzz.lastposs), trtrtr.mask, 1);
-                stzzz.slottt = goodcountttt;
-                goodcountttt++;
-                stzzz.lastposs = nowzzz;
+                // lastPosition to now.
+                commands[commandCount] = new RaycastCommand(state.lastPosition, state.delta, Vector3.Distance(position, state.lastPosition), trail.mask, 1);
+                state.slot = commandCount;
+                commandCount++;
+                state.lastPosition = position;
             }
 
-            if (goodcountttt == 0)
+            if (commandCount == 0)
             {
                 return;
             }
@@ -391,82 +391,82 @@ namespace myfpsmodd
             // Shrinks when fewer than a quarter of the slots are used, copying only this frame's
             // commands since the old hits are already consumed; for example, capacity 1024 with
             // 100 rays becomes max(256, 128) = 256.
-            if (capzzz > mincapzzz && goodcountttt * 4 < capzzz)
+            if (capacity > MinCapacity && commandCount * 4 < capacity)
             {
-                reallocc(Mathf.Max(mincapzzz, Mathf.NextPowerOfTwo(goodcountttt)), 0, goodcountttt);
-                lastcountzzz = capzzz;
+                Reallocate(Mathf.Max(MinCapacity, Mathf.NextPowerOfTwo(commandCount)), 0, commandCount);
+                lastCount = capacity;
             }
 
             // Slots used in the last batch but not this one (every slot past this batch after a
             // reallocation) get a zero-length command with an empty mask, so they report no hit.
-            RaycastCommand padddd;
-            padddd = new RaycastCommand(Vector3.zero, Vector3.up, 0f, 0, 1);
-            for (int iiii = goodcountttt; iiii < lastcountzzz; iiii++)
+            RaycastCommand padding;
+            padding = new RaycastCommand(Vector3.zero, Vector3.up, 0f, 0, 1);
+            for (int i = commandCount; i < lastCount; i++)
             {
-                cmdzzz[iiii] = padddd;
+                commands[i] = padding;
             }
-            lastcountzzz = goodcountttt;
+            lastCount = commandCount;
 
-            // These hits are read at the start of the next runbatch, after Complete.
-            handlezzz = RaycastCommand.ScheduleBatch(cmdzzz, hitsss, 32, default(JobHandle));
-            scheduledzzz = true;
+            // These hits are read at the start of the next RunBatch, after Complete.
+            handle = RaycastCommand.ScheduleBatch(commands, hits, 32, default(JobHandle));
+            scheduled = true;
         }
 
         // cleanup
-        public static void cleanupp()
+        public static void Cleanup()
         {
             // The job must end before the arrays it writes into are disposed.
-            if (scheduledzzz)
+            if (scheduled)
             {
-                handlezzz.Complete();
-                scheduledzzz = false;
+                handle.Complete();
+                scheduled = false;
             }
-            if (capzzz > 0)
+            if (capacity > 0)
             {
-                cmdzzz.Dispose();
-                hitsss.Dispose();
-                capzzz = 0;
+                commands.Dispose();
+                hits.Dispose();
+                capacity = 0;
             }
-            lastcountzzz = 0;
+            lastCount = 0;
             // Marking every state unregistered lets its trail join again later through
-            // jointrailll.
-            for (int iiii = 0; iiii < livezzz.Count; iiii++)
+            // Join.
+            for (int i = 0; i < live.Count; i++)
             {
-                livezzz[iiii].idxxx = -1;
-                livezzz[iiii].slottt = -1;
+                live[i].index = -1;
+                live[i].slot = -1;
             }
-            livezzz.Clear();
+            live.Clear();
         }
     }
 
     // throttle stuck projectiles far from the camera
     [HarmonyPatch(typeof(ProjectileStick), "Update")]
-    internal static class stickchillll
+    internal static class StuckProjectileSlow
     {
         /// <summary>
         /// Stuck projectiles beyond 40 units from the camera run Update only once per scaled skip
         /// cycle.
         /// </summary>
-        private const float midrangeeee = 40f;
-        private const int midskipzzz = 1;
+        private const float MidRange = 40f;
+        private const int MidSkip = 1;
 
-        private sealed class stickcounterr
+        private sealed class StickCounter
         {
-            public int lazyframe;
-            public Vector3 lastposs;
-            public Quaternion lastrotzzz;
-            public bool hasposs;
+            public int skippedFrames;
+            public Vector3 lastPosition;
+            public Quaternion lastRotation;
+            public bool hasPosition;
         }
         /// <summary>
         /// Per-projectile counters, keyed weakly by the ProjectileStick.
         /// </summary>
-        private static readonly ConditionalWeakTable<ProjectileStick, stickcounterr> whosloggingthisss = new ConditionalWeakTable<ProjectileStick, stickcounterr>();
+        private static readonly ConditionalWeakTable<ProjectileStick, StickCounter> counters = new ConditionalWeakTable<ProjectileStick, StickCounter>();
 
         /// <summary>
         /// Squared speed under which a stuck projectile counts as settled, which is a speed of
         /// about 0.02.
         /// </summary>
-        private const float settledddd = 0.0004f;
+        private const float SettledSpeedSqr = 0.0004f;
 
         /// <summary>
         /// Returning false skips the original Update for this frame; ___velocity is read from the
@@ -474,126 +474,126 @@ namespace myfpsmodd
         /// </summary>
         private static bool Prefix(ProjectileStick __instance, Vector3 ___velocity)
         {
-            if (!modconfiggg.stickthrottlezzz.Value)
+            if (!ModConfig.stuckProjectileSleep.Value)
             {
                 return true;
             }
 
-            stickcounterr counterrr = whosloggingthisss.GetOrCreateValue(__instance);
+            StickCounter counter = counters.GetOrCreateValue(__instance);
 
             if (!__instance.stuck)
             {
                 // Forgetting the pose makes a newly stuck projectile compare only against poses
                 // seen while it is stuck.
-                counterrr.hasposs = false;
+                counter.hasPosition = false;
                 return true;
             }
 
-            Transform targetttt = __instance.target;
-            if (targetttt == null)
+            Transform target = __instance.target;
+            if (target == null)
             {
                 return true;
             }
 
             // settled if hard stuck or barely moving
-            bool slowwwnow = __instance.hardStick || ___velocity.sqrMagnitude < settledddd;
+            bool settled = __instance.hardStick || ___velocity.sqrMagnitude < SettledSpeedSqr;
 
             // if the unit has a real rigidbody then sleeping is the same as not moving
-            Rigidbody rigggg = __instance.targetRig;
-            if (rigggg != null)
+            Rigidbody rig = __instance.targetRig;
+            if (rig != null)
             {
-                if (slowwwnow && rigggg.IsSleeping())
+                if (settled && rig.IsSleeping())
                 {
                     return false;
                 }
             }
             else
             {
-                Vector3 posssss = targetttt.position;
-                Quaternion rotzzz = targetttt.rotation;
+                Vector3 position = target.position;
+                Quaternion rotation = target.rotation;
                 // Without a rigidbody, stillness means the target's position and rotation exactly
                 // equal the ones stored on the last call; the first call only stores them.
-                bool simmmmm = counterrr.hasposs && posssss == counterrr.lastposs && rotzzz == counterrr.lastrotzzz;
-                counterrr.lastposs = posssss;
-                counterrr.lastrotzzz = rotzzz;
-                counterrr.hasposs = true;
+                bool still = counter.hasPosition && position == counter.lastPosition && rotation == counter.lastRotation;
+                counter.lastPosition = position;
+                counter.lastRotation = rotation;
+                counter.hasPosition = true;
                 // if the unit isnt moving then skip this
-                if (slowwwnow && simmmmm)
+                if (settled && still)
                 {
                     return false;
                 }
             }
 
             // With no camera position, the original always runs.
-            if (!cameraaaaaa.tryposss(out Vector3 campos0))
+            if (!CameraCache.TryGetPosition(out Vector3 cameraPosition))
             {
                 return true;
             }
             // Within range the skip counter resets, so distance throttling only starts counting
             // once the projectile is far away.
-            if ((__instance.transform.position - campos0).sqrMagnitude <= midrangeeee * midrangeeee)
+            if ((__instance.transform.position - cameraPosition).sqrMagnitude <= MidRange * MidRange)
             {
-                counterrr.lazyframe = 0;
+                counter.skippedFrames = 0;
                 return true;
             }
 
             // When far away, the original is skipped while the counter is at most the scaled
-            // midskipzzz, then runs once and the counter starts over.
-            counterrr.lazyframe++;
-            if (counterrr.lazyframe <= skipmathhh.scaleitupppzzz(midskipzzz))
+            // MidSkip, then runs once and the counter starts over.
+            counter.skippedFrames++;
+            if (counter.skippedFrames <= SkipMath.Scale(MidSkip))
             {
                 return false;
             }
 
-            counterrr.lazyframe = 0;
+            counter.skippedFrames = 0;
             return true;
         }
     }
 
     // ignore dead units, keep the unit stuff in cache (dead units stoped recalcing) 
-    internal sealed class deadcachee 
+    internal sealed class DeadCache 
     {
         /// <summary>
         /// Three cached vectors: slot 0 is the hip, 1 the predicted and 2 the right weapon
         /// position; -9999 keeps unfilled slots outside the freshness window.
         /// </summary>
-        public Vector3[] valzzz = new Vector3[3];
-        public int[] framezzz = new int[] { -9999, -9999, -9999 };
+        public Vector3[] values = new Vector3[3];
+        public int[] frames = new int[] { -9999, -9999, -9999 };
     }
 
-    internal static class deadunitzzz
+    internal static class DeadUnits
     {
         /// <summary>
         /// Reflection handle to the private unit data field; if it is missing, dead-unit handling
         /// turns off.
         /// </summary>
-        private static readonly FieldInfo unitdatafieldd = AccessTools.Field(typeof(UnitAPI), "m_unitData");
-        private static readonly ConditionalWeakTable<UnitAPI, DataHandler> whatdatazzz = new ConditionalWeakTable<UnitAPI, DataHandler>();
-        private static readonly ConditionalWeakTable<UnitAPI, deadcachee> cachezzz = new ConditionalWeakTable<UnitAPI, deadcachee>();
-        private const int refreshframezzz = 20;
+        private static readonly FieldInfo unitDataField = AccessTools.Field(typeof(UnitAPI), "m_unitData");
+        private static readonly ConditionalWeakTable<UnitAPI, DataHandler> dataByApi = new ConditionalWeakTable<UnitAPI, DataHandler>();
+        private static readonly ConditionalWeakTable<UnitAPI, DeadCache> caches = new ConditionalWeakTable<UnitAPI, DeadCache>();
+        private const int RefreshFrames = 20;
 
         /// <summary>
         /// Returns false when the feature is off or the data cannot be found, so every patch then
         /// runs the original. The DataHandler is looked up once and cached per UnitAPI.
         /// </summary>
-        public static bool isdeadddd(UnitAPI apizzz)
+        public static bool IsDead(UnitAPI api)
         {
-            if (!modconfiggg.deadunitsyncskipzzz.Value || unitdatafieldd == null)
+            if (!ModConfig.deadUnitAiSkip.Value || unitDataField == null)
             {
                 return false;
             }
             DataHandler data;
-            if (!whatdatazzz.TryGetValue(apizzz, out data) || data == null)
+            if (!dataByApi.TryGetValue(api, out data) || data == null)
             {
-                data = unitdatafieldd.GetValue(apizzz) as DataHandler;
+                data = unitDataField.GetValue(api) as DataHandler;
                 if (data == null)
                 {
                     return false;
                 }
                 // Remove comes first because ConditionalWeakTable.Add throws if the key is already
                 // present, for example as an entry holding null.
-                whatdatazzz.Remove(apizzz);
-                whatdatazzz.Add(apizzz, data);
+                dataByApi.Remove(api);
+                dataByApi.Add(api, data);
             }
             return data.Dead;
         }
@@ -602,43 +602,43 @@ namespace myfpsmodd
         /// A cached value serves only dead units, and only while it is at most 20 frames old; for
         /// example, a value stored at frame 85 is used through frame 105 and recomputed at 106.
         /// </summary>
-        public static bool trycachedd(UnitAPI apizzz, int slotzzz, ref Vector3 resultt)
+        public static bool TryCached(UnitAPI api, int slot, ref Vector3 result)
         {
-            if (!isdeadddd(apizzz))
+            if (!IsDead(api))
             {
                 return false;
             }
-            deadcachee maybeee;
-            if (!cachezzz.TryGetValue(apizzz, out maybeee))
+            DeadCache cache;
+            if (!caches.TryGetValue(api, out cache))
             {
                 return false;
             }
-            if (Time.frameCount - maybeee.framezzz[slotzzz] > refreshframezzz)
+            if (Time.frameCount - cache.frames[slot] > RefreshFrames)
             {
                 return false;
             }
-            resultt = maybeee.valzzz[slotzzz];
+            result = cache.values[slot];
             return true;
         }
 
         /// <summary>
         /// Living units never fill the cache, so their calls always run the original.
         /// </summary>
-        public static void putitt(UnitAPI apizzz, int slotzzz, Vector3 valuezzz)
+        public static void Store(UnitAPI api, int slot, Vector3 value)
         {
-            if (!isdeadddd(apizzz))
+            if (!IsDead(api))
             {
                 return;
             }
-            deadcachee infoooo = cachezzz.GetOrCreateValue(apizzz);
-            infoooo.valzzz[slotzzz] = valuezzz;
-            infoooo.framezzz[slotzzz] = Time.frameCount;
+            DeadCache cache = caches.GetOrCreateValue(api);
+            cache.values[slot] = value;
+            cache.frames[slot] = Time.frameCount;
         }
     }
 
     // dead units are out of the game but still kept uploading data every frame >:D
     [HarmonyPatch(typeof(UnitAPI), "GetHipPosition")]
-    internal static class deadhipzzz
+    internal static class DeadHipPosition
     {
         /// <summary>
         /// A cache hit fills __result and skips the original; __state tells the Postfix not to
@@ -646,7 +646,7 @@ namespace myfpsmodd
         /// </summary>
         private static bool Prefix(UnitAPI __instance, ref Vector3 __result, out bool __state)
         {
-            __state = deadunitzzz.trycachedd(__instance, 0, ref __result);
+            __state = DeadUnits.TryCached(__instance, 0, ref __result);
             return !__state;
         }
 
@@ -658,7 +658,7 @@ namespace myfpsmodd
         {
             if (!__state)
             {
-                deadunitzzz.putitt(__instance, 0, __result);
+                DeadUnits.Store(__instance, 0, __result);
             }
         }
     }
@@ -666,11 +666,11 @@ namespace myfpsmodd
     /// Same pattern as the hip patch, using cache slot 1.
     /// </summary>
     [HarmonyPatch(typeof(UnitAPI), "GetPredictedPosition")]
-    internal static class deadpredzzz
+    internal static class DeadPredictedPosition
     {
         private static bool Prefix(UnitAPI __instance, ref Vector3 __result, out bool __state)
         {
-            __state = deadunitzzz.trycachedd(__instance, 1, ref __result);
+            __state = DeadUnits.TryCached(__instance, 1, ref __result);
             return !__state;
         }
 
@@ -678,7 +678,7 @@ namespace myfpsmodd
         {
             if (!__state)
             {
-                deadunitzzz.putitt(__instance, 1, __result);
+                DeadUnits.Store(__instance, 1, __result);
             }
         }
     }
@@ -686,11 +686,11 @@ namespace myfpsmodd
     /// Same pattern again, using cache slot 2.
     /// </summary>
     [HarmonyPatch(typeof(UnitAPI), "GetRightWeaponPosition")]
-    internal static class deadweaponzzz
+    internal static class DeadWeaponPosition
     {
         private static bool Prefix(UnitAPI __instance, ref Vector3 __result, out bool __state)
         {
-            __state = deadunitzzz.trycachedd(__instance, 2, ref __result);
+            __state = DeadUnits.TryCached(__instance, 2, ref __result);
             return !__state;
         }
 
@@ -698,52 +698,52 @@ namespace myfpsmodd
         {
             if (!__state)
             {
-                deadunitzzz.putitt(__instance, 2, __result);
+                DeadUnits.Store(__instance, 2, __result);
             }
         }
     }
 
     // just skip these wwww
     [HarmonyPatch(typeof(UnitAPI), "SetLookDirection")]
-    internal static class deadlookzzz
+    internal static class DeadLookDirection
     {
         /// <summary>
         /// Returning false skips the call for dead units.
         /// </summary>
         private static bool Prefix(UnitAPI __instance)
         {
-            return !deadunitzzz.isdeadddd(__instance);
+            return !DeadUnits.IsDead(__instance);
         }
     }
     [HarmonyPatch(typeof(UnitAPI), "SetMovementSpeed")]
-    internal static class deadspeedzzz
+    internal static class DeadMovementSpeed
     {
         private static bool Prefix(UnitAPI __instance)
         {
-            return !deadunitzzz.isdeadddd(__instance);
+            return !DeadUnits.IsDead(__instance);
         }
     }
     [HarmonyPatch(typeof(UnitAPI), "SetAttackTarget")]
-    internal static class deadaimzzz
+    internal static class DeadAttackTarget
     {
         private static bool Prefix(UnitAPI __instance)
         {
-            return !deadunitzzz.isdeadddd(__instance);
+            return !DeadUnits.IsDead(__instance);
         }
     }
 
     // on death remove cache, pool and memory components once
     [HarmonyPatch(typeof(DataHandler), "Dead", MethodType.Setter)]
-    internal static class deaddataclearrrrzzz
+    internal static class DeadComponentSweep
     {
         /// <summary>
         /// Marks a DataHandler as already swept, so components are removed only once.
         /// </summary>
-        private sealed class deatkillzzz
+        private sealed class SweepState
         {
-            public bool wasdeadzzz;
+            public bool swept;
         }
-        private static readonly ConditionalWeakTable<DataHandler, deatkillzzz> trackerzzzz = new ConditionalWeakTable<DataHandler, deatkillzzz>();
+        private static readonly ConditionalWeakTable<DataHandler, SweepState> sweeps = new ConditionalWeakTable<DataHandler, SweepState>();
 
         /// <summary>
         /// Runs after the Dead setter, and only a true value starts the sweep. Components on the
@@ -752,7 +752,7 @@ namespace myfpsmodd
         /// </summary>
         private static void Postfix(DataHandler __instance, bool value)
         {
-            if (!modconfiggg.deadunitsyncskipzzz.Value)
+            if (!ModConfig.deadUnitAiSkip.Value)
             {
                 return;
             }
@@ -760,26 +760,26 @@ namespace myfpsmodd
             {
                 try
                 {
-                    deatkillzzz trrrrr = trackerzzzz.GetOrCreateValue(__instance);
-                    if (!trrrrr.wasdeadzzz)
+                    SweepState state = sweeps.GetOrCreateValue(__instance);
+                    if (!state.swept)
                     {
-                        trrrrr.wasdeadzzz = true;
-                        MonoBehaviour[] allllll = __instance.GetComponents<MonoBehaviour>();
-                        for (int iiiii = 0; iiiii < allllll.Length; iiiii++)
+                        state.swept = true;
+                        MonoBehaviour[] behaviours = __instance.GetComponents<MonoBehaviour>();
+                        for (int i = 0; i < behaviours.Length; i++)
                         {
-                            MonoBehaviour mbbbbb = allllll[iiiii];
-                            if (mbbbbb == null || mbbbbb == __instance)
+                            MonoBehaviour behaviour = behaviours[i];
+                            if (behaviour == null || behaviour == __instance)
                             {
                                 continue;
                             }
-                            string namezzz = mbbbbb.GetType().Name;
-                            if (namezzz.Contains("Cache") || namezzz.Contains("Pool") || namezzz.Contains("Memory"))
+                            string name = behaviour.GetType().Name;
+                            if (name.Contains("Cache") || name.Contains("Pool") || name.Contains("Memory"))
                             {
                                 try
                                 {
                                     // Unity destroys the component at the end of the frame, not at
                                     // once.
-                                    UnityEngine.Object.Destroy(mbbbbb);
+                                    UnityEngine.Object.Destroy(behaviour);
                                 }
                                 catch
                                 {
@@ -797,14 +797,14 @@ namespace myfpsmodd
 
     // freeze the body of a dead unit when it takes damage
     [HarmonyPatch(typeof(Unit), "TakeDamage")]
-    internal static class unitmemoryreducezzz
+    internal static class DeadUnitFreezeOnDamage
     {
-        private sealed class damagetrackzzz
+        private sealed class DamageTrack
         {
-            public int recentdamagezzz;
-            public int framezzz;
+            public int recentDamage;
+            public int frames;
         }
-        private static readonly ConditionalWeakTable<Unit, damagetrackzzz> damagecachezzz = new ConditionalWeakTable<Unit, damagetrackzzz>();
+        private static readonly ConditionalWeakTable<Unit, DamageTrack> damageTracks = new ConditionalWeakTable<Unit, DamageTrack>();
 
         /// <summary>
         /// Runs after TakeDamage; if the unit's DataHandler says it is dead, the unit's own
@@ -813,21 +813,21 @@ namespace myfpsmodd
         /// </summary>
         private static void Postfix(Unit __instance)
         {
-            if (!modconfiggg.deadunitsyncskipzzz.Value || __instance == null)
+            if (!ModConfig.deadUnitAiSkip.Value || __instance == null)
             {
                 return;
             }
             try
             {
-                DataHandler dataaa = __instance.GetComponent<DataHandler>();
-                if (dataaa != null && dataaa.Dead)
+                DataHandler data = __instance.GetComponent<DataHandler>();
+                if (data != null && data.Dead)
                 {
-                    Rigidbody rigggg = __instance.GetComponent<Rigidbody>();
-                    if (rigggg != null)
+                    Rigidbody rig = __instance.GetComponent<Rigidbody>();
+                    if (rig != null)
                     {
-                        rigggg.velocity = Vector3.zero;
-                        rigggg.angularVelocity = Vector3.zero;
-                        rigggg.constraints = RigidbodyConstraints.FreezeAll;
+                        rig.velocity = Vector3.zero;
+                        rig.angularVelocity = Vector3.zero;
+                        rig.constraints = RigidbodyConstraints.FreezeAll;
                     }
                 }
             }

@@ -20,36 +20,36 @@ namespace myfpsmodd
     // when nothing had changed. i replaced only that tick and it now only
     // checks a shadow when its unit moved. with the setting off the game runs the real thing.
     [HarmonyPatch(typeof(Landfall.BlobShadowService), "Update")]
-    public static class shadowsnoozeee
+    public static class BlobShadowThrottle
     {
-        sealed class shadowtrackerrr
+        sealed class ShadowTracker
         {
-            public Vector3 lastposs;
-            public bool hasposs;
+            public Vector3 lastPosition;
+            public bool hasPosition;
             /// <summary>
             /// -1 means unknown, so the first raycast result always applies SetActive once.
             /// </summary>
-            public int shadowstateee = -1; // so its not disabled and enabled over anddd over
+            public int shadowState = -1; // so its not disabled and enabled over anddd over
         }
 
         /// <summary>
         /// Entries are never removed one by one, only by the full clears below.
         /// </summary>
-        static readonly Dictionary<int, shadowtrackerrr> whosshadowwherezzz = new Dictionary<int, shadowtrackerrr>();
+        static readonly Dictionary<int, ShadowTracker> trackers = new Dictionary<int, ShadowTracker>();
         /// <summary>
         /// Starts as true, so the first frame with shadows off also counts as a flip and hides
         /// every shadow.
         /// </summary>
-        static bool lastshowwwww = true;
-        static int lastshadowcleanframee;
+        static bool lastShowShadows = true;
+        static int lastCleanFrame;
 
-        const float closerangeeee = 30f;
-        const int farskipzzz = 2;
+        const float CloseRange = 30f;
+        const int FarSkip = 2;
         /// <summary>
         /// This is compared against a squared distance, so a unit must move more than 0.01 units to
         /// count as moved.
         /// </summary>
-        const float tinymoveee = 0.0001f;
+        const float TinyMove = 0.0001f;
 
         static bool Prefix(
             Landfall.BlobShadowService __instance,
@@ -60,16 +60,16 @@ namespace myfpsmodd
             LayerMask ___allowedLayers,
             bool ___forceAlignUp)
         {
-            if (!configcacheframeyyy.shadowsnoozeeee || ___shadowCasters == null)
+            if (!ConfigCache.blobShadowThrottle || ___shadowCasters == null)
                 return true;
 
             // the shadow setting got flipped. start over
-            if (___showShadows != lastshowwwww)
+            if (___showShadows != lastShowShadows)
             {
-                lastshowwwww = ___showShadows;
+                lastShowShadows = ___showShadows;
                 // Clearing resets every tracker, so positions and active states are applied fresh
                 // on the next pass.
-                whosshadowwherezzz.Clear();
+                trackers.Clear();
                 if (!___showShadows)
                 {
                     // Shadows are hidden once, at the flip. After that, each frame returns early
@@ -83,88 +83,88 @@ namespace myfpsmodd
                 return false;
 
             // every 600 frames start over if the dictionary grew too big
-            if (skipmathhh.framenowww - lastshadowcleanframee > 600)
+            if (SkipMath.currentFrame - lastCleanFrame > 600)
             {
-                lastshadowcleanframee = skipmathhh.framenowww;
+                lastCleanFrame = SkipMath.currentFrame;
                 // Example with 100 casters: the dictionary is cleared only above 264 entries.
                 // After a clear, every shadow raycasts again on its next pass.
-                if (whosshadowwherezzz.Count > ___shadowCasters.Count * 2 + 64)
-                    whosshadowwherezzz.Clear();
+                if (trackers.Count > ___shadowCasters.Count * 2 + 64)
+                    trackers.Clear();
             }
 
-            int layerMaskkkk = ___allowedLayers;
+            int layerMask = ___allowedLayers;
 
-            Vector3 ourcameraa;
+            Vector3 cameraPosition;
             // Distance skipping is used only when a camera position is found and
-            // skipmathhh.tinybattleee is false.
-            bool gotacameraaa = cameraaaaaa.tryposss(out ourcameraa) && !skipmathhh.tinybattleee;
-            // farskipzzz is the base value passed to skipmathhh.scaleitupppzzz to get the skip
+            // SkipMath.tinyBattle is false.
+            bool useDistance = CameraCache.TryGetPosition(out cameraPosition) && !SkipMath.tinyBattle;
+            // FarSkip is the base value passed to SkipMath.Scale to get the skip
             // limit.
-            int farlimitzzz = skipmathhh.scaleitupppzzz(farskipzzz);
+            int farSkip = SkipMath.Scale(FarSkip);
 
-            foreach (KeyValuePair<Transform, GameObject> pairrr in ___shadowCasters)
+            foreach (KeyValuePair<Transform, GameObject> pair in ___shadowCasters)
             {
-                Transform unittt = pairrr.Key;
-                GameObject shadoww = pairrr.Value;
-                if (unittt == null || shadoww == null) continue;
+                Transform unit = pair.Key;
+                GameObject shadow = pair.Value;
+                if (unit == null || shadow == null) continue;
 
-                int idfdd = unittt.GetInstanceID();
-                if (!whosshadowwherezzz.TryGetValue(idfdd, out shadowtrackerrr tomyyy))
+                int id = unit.GetInstanceID();
+                if (!trackers.TryGetValue(id, out ShadowTracker tracker))
                 {
-                    tomyyy = new shadowtrackerrr();
-                    whosshadowwherezzz[idfdd] = tomyyy;
+                    tracker = new ShadowTracker();
+                    trackers[id] = tracker;
                 }
 
-                Vector3 nowwww = unittt.position;
+                Vector3 position = unit.position;
 
                 // unit took a nap
-                if (tomyyy.hasposs)
+                if (tracker.hasPosition)
                 {
-                    // A unit seen for the first time (hasposs false) is always processed.
-                    if ((nowwww - tomyyy.lastposs).sqrMagnitude < tinymoveee)
+                    // A unit seen for the first time (hasPosition false) is always processed.
+                    if ((position - tracker.lastPosition).sqrMagnitude < TinyMove)
                         continue;
 
                     // far away ones get skipped some frames
-                    if (gotacameraaa)
+                    if (useDistance)
                     {
-                        float distanceee = (ourcameraa - nowwww).sqrMagnitude;
-                        // 900 is 30 squared, matching closerangeeee, so units within 30 units of
+                        float distanceSqr = (cameraPosition - position).sqrMagnitude;
+                        // 900 is 30 squared, matching CloseRange, so units within 30 units of
                         // the camera are never skipped here.
-                        if (distanceee > 900f && skipmathhh.shouldiskipp(unittt, farlimitzzz))
+                        if (distanceSqr > 900f && SkipMath.ShouldSkip(unit, farSkip))
                             continue;
                     }
                 }
 
                 // Updated only when a unit is processed. A far unit that was skipped keeps its old
                 // position, so its movement still counts on a later frame.
-                tomyyy.lastposs = nowwww;
-                tomyyy.hasposs = true;
+                tracker.lastPosition = position;
+                tracker.hasPosition = true;
 
-                RaycastHit hittttt;
-                if (Physics.Raycast(nowwww, Vector3.down, out hittttt, ___castDistance, layerMaskkkk))
+                RaycastHit hit;
+                if (Physics.Raycast(position, Vector3.down, out hit, ___castDistance, layerMask))
                 {
                     // prevent constnatly re knabling shadows
-                    if (tomyyy.shadowstateee != 1)
+                    if (tracker.shadowState != 1)
                     {
-                        shadoww.SetActive(true);
-                        tomyyy.shadowstateee = 1;
+                        shadow.SetActive(true);
+                        tracker.shadowState = 1;
                     }
 
-                    Transform shadowwTransform = shadoww.transform;
+                    Transform shadowTransform = shadow.transform;
                     // The shadow sits straight under the unit, at the height of the hit point plus
                     // the offset.
-                    shadowwTransform.position = new Vector3(nowwww.x, hittttt.point.y + ___offset, nowwww.z);
+                    shadowTransform.position = new Vector3(position.x, hit.point.y + ___offset, position.z);
                     // With forceAlignUp the shadow stays flat. Otherwise its up direction points
                     // against the normal of the surface that was hit.
-                    shadowwTransform.up = ___forceAlignUp ? Vector3.up : -hittttt.normal;
+                    shadowTransform.up = ___forceAlignUp ? Vector3.up : -hit.normal;
                 }
                 else
                 {
                     // prevent constnatly re knabling shadows
-                    if (tomyyy.shadowstateee != 0)
+                    if (tracker.shadowState != 0)
                     {
-                        shadoww.SetActive(false);
-                        tomyyy.shadowstateee = 0;
+                        shadow.SetActive(false);
+                        tracker.shadowState = 0;
                     }
                 }
             }

@@ -15,45 +15,45 @@ using UnityEngine;
 namespace myfpsmodd
 {
     [HarmonyPatch(typeof(RangeWeapon), nameof(RangeWeapon.SetProjectileStats))]
-    public static class shotsetupcachezzz
+    public static class ShotSetUpCache
     {
-        private static readonly List<Transform> tflistzzz = new List<Transform>();
-        private static readonly List<Compensation> complistzzz = new List<Compensation>();
-        private static readonly List<ProjectileHit> hitlistzzz = new List<ProjectileHit>();
-        private static readonly List<CollisionWeapon> collistzzz = new List<CollisionWeapon>();
+        private static readonly List<Transform> transforms = new List<Transform>();
+        private static readonly List<Compensation> compensations = new List<Compensation>();
+        private static readonly List<ProjectileHit> projectileHits = new List<ProjectileHit>();
+        private static readonly List<CollisionWeapon> collisionWeapons = new List<CollisionWeapon>();
 
         /// <summary>
-        /// Linear scan in list order: the first non-null entry that is trzzz or one of its
+        /// Linear scan in list order: the first non-null entry that is transform or one of its
         /// descendants wins, otherwise null. Because every transform runs this scan, a component
         /// under several listed transforms is returned, and changed, once per such transform.
         /// </summary>
-        private static T firstunderrr<T>(List<T> listzzz, Transform trzzz) where T : Component
+        private static T FirstUnder<T>(List<T> list, Transform transform) where T : Component
         {
-            for (int ishhiiiii = 0; ishhiiiii < listzzz.Count; ishhiiiii++)
+            for (int i = 0; i < list.Count; i++)
             {
-                T xx = listzzz[ishhiiiii];
-                if (xx == null)
+                T item = list[i];
+                if (item == null)
                 {
                     continue;
                 }
 
-                Transform bosss = xx.transform;
+                Transform itemTransform = item.transform;
 
-                if (bosss == trzzz || bosss.IsChildOf(trzzz))
+                if (itemTransform == transform || itemTransform.IsChildOf(transform))
                 {
-                    return xx;
+                    return item;
                 }
             }
 
             return null;
         }
 
-        private static void clearlistsss()
+        private static void ClearLists()
         {
-            tflistzzz.Clear();
-            complistzzz.Clear();
-            hitlistzzz.Clear();
-            collistzzz.Clear();
+            transforms.Clear();
+            compensations.Clear();
+            projectileHits.Clear();
+            collisionWeapons.Clear();
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace myfpsmodd
             byte? randomSeed,
             ref Level ___myLevel)
         {
-            if (!modconfiggg.shotsetupzzz.Value)
+            if (!ModConfig.shotSetUpCache.Value)
             {
                 return true;
             }
@@ -82,55 +82,55 @@ namespace myfpsmodd
                 return true;
             }
 
-            Transform rootzzz = spawnedObject.transform;
+            Transform root = spawnedObject.transform;
 
-            rootzzz.GetComponentsInChildren(false, tflistzzz);
+            root.GetComponentsInChildren(false, transforms);
 
             // With only the root transform, the game's method runs; the list is cleared first so
             // the next shot starts empty.
-            if (tflistzzz.Count < 2)
+            if (transforms.Count < 2)
             {
-                tflistzzz.Clear();
+                transforms.Clear();
                 return true;
             }
 
-            rootzzz.GetComponentsInChildren(false, complistzzz);
-            rootzzz.GetComponentsInChildren(false, hitlistzzz);
-            rootzzz.GetComponentsInChildren(false, collistzzz);
+            root.GetComponentsInChildren(false, compensations);
+            root.GetComponentsInChildren(false, projectileHits);
+            root.GetComponentsInChildren(false, collisionWeapons);
 
             // Fetched once for the whole spawned object, so every loop pass that meets the
             // conditions below changes the same MoveTransform and AddForce again.
-            MoveTransform mttt = spawnedObject.GetComponentInChildren<MoveTransform>();
-            AddForce afffff = spawnedObject.GetComponent<AddForce>();
+            MoveTransform move = spawnedObject.GetComponentInChildren<MoveTransform>();
+            AddForce addForce = spawnedObject.GetComponent<AddForce>();
 
-            DataHandler whatshappeninghere = __instance.connectedData;
+            DataHandler data = __instance.connectedData;
 
-            Transform wepppttt = __instance.transform;
-            float levellmult = __instance.levelMultiplier;
+            Transform weaponTransform = __instance.transform;
+            float levelMultiplier = __instance.levelMultiplier;
 
-            for (int idxxxx = 0; idxxxx < tflistzzz.Count; idxxxx++)
+            for (int i = 0; i < transforms.Count; i++)
             {
-                Transform tfff = tflistzzz[idxxxx];
+                Transform part = transforms[i];
 
                 if (__instance.force != 0)
                 {
-                    Rigidbody rbffff = tfff.GetComponent<Rigidbody>();
-                    if (rbffff != null)
+                    Rigidbody rig = part.GetComponent<Rigidbody>();
+                    if (rig != null)
                     {
-                        rbffff.AddForce(spawnDir * __instance.force, ForceMode.Impulse);
+                        rig.AddForce(spawnDir * __instance.force, ForceMode.Impulse);
                         if (___myLevel != null)
                         {
                             // Mass grows with level to the power 1.5: level 4 multiplies it by 8.
-                            rbffff.mass *= Mathf.Pow(___myLevel.level, 1.5f);
+                            rig.mass *= Mathf.Pow(___myLevel.level, 1.5f);
                         }
                     }
                 }
 
-                Compensation compp = firstunderrr(complistzzz, tfff);
+                Compensation compensation = FirstUnder(compensations, part);
 
-                if (compp != null && targetRig != null)
+                if (compensation != null && targetRig != null)
                 {
-                    Vector3 compensationnnnn = compp.GetCompensation(
+                    Vector3 compensated = compensation.GetCompensation(
                         targetRigPosition,
                         targetRigVelocity,
                         __instance.shootHelpAngleCurve.Evaluate(
@@ -138,63 +138,63 @@ namespace myfpsmodd
 
                     // Aims along the compensated direction plus a random offset of up to 0.01 ×
                     // spread; spread 10 shifts it by at most 0.1.
-                    compp.transform.rotation = Quaternion.LookRotation(
-                        compensationnnnn +
+                    compensation.transform.rotation = Quaternion.LookRotation(
+                        compensated +
                         (0.01f * __instance.spread * UnityEngine.Random.insideUnitSphere));
 
                     // Applies only inside this targeted branch: a target closer than 5 units also
                     // resets internalCounter and adds a random rotation of up to
                     // extraSpreadInMelee degrees per axis.
                     if (__instance.extraSpreadInMelee != 0 &&
-                        whatshappeninghere != null &&
-                        whatshappeninghere.distanceToTarget < 5)
+                        data != null &&
+                        data.distanceToTarget < 5)
                     {
                         __instance.internalCounter = -__instance.extraCDInMelee;
-                        compp.transform.Rotate(
+                        compensation.transform.Rotate(
                             __instance.extraSpreadInMelee * UnityEngine.Random.insideUnitSphere);
                     }
                 }
 
-                if (mttt != null)
+                if (move != null)
                 {
-                    mttt.projectileSpeedSpread = __instance.projectileSpeedSpread;
-                    if (compp != null &&
-                        compp.forwardCompensation > 0 &&
+                    move.projectileSpeedSpread = __instance.projectileSpeedSpread;
+                    if (compensation != null &&
+                        compensation.forwardCompensation > 0 &&
                         targetRig != null)
                     {
-                        float distttt = Vector3.Distance(targetRigPosition, wepppttt.position);
+                        float distance = Vector3.Distance(targetRigPosition, weaponTransform.position);
                         // The extra forward push is min(distance, clampDistance) raised to
                         // rangePow, times forwardCompensation. Distance 30, clampDistance 20,
                         // rangePow 1 and forwardCompensation 0.5 add 10.
-                        mttt.selfImpulse.z +=
+                        move.selfImpulse.z +=
                             Mathf.Pow(
-                                Mathf.Clamp(distttt, 0f, compp.clampDistance),
-                                compp.rangePow) *
-                            compp.forwardCompensation;
+                                Mathf.Clamp(distance, 0f, compensation.clampDistance),
+                                compensation.rangePow) *
+                            compensation.forwardCompensation;
                     }
                 }
 
-                if (afffff != null &&
-                    compp != null &&
-                    compp.forwardCompensation > 0 &&
+                if (addForce != null &&
+                    compensation != null &&
+                    compensation.forwardCompensation > 0 &&
                     targetRig != null)
                 {
-                    float distffff = Vector3.Distance(targetRigPosition, wepppttt.position);
-                    afffff.force.z +=
+                    float distance = Vector3.Distance(targetRigPosition, weaponTransform.position);
+                    addForce.force.z +=
                         Mathf.Pow(
-                            Mathf.Clamp(distffff, 0f, compp.clampDistance),
-                            compp.rangePow) *
-                        compp.forwardCompensation;
+                            Mathf.Clamp(distance, 0f, compensation.clampDistance),
+                            compensation.rangePow) *
+                        compensation.forwardCompensation;
                 }
 
-                ProjectileHit proj = firstunderrr(hitlistzzz, tfff);
+                ProjectileHit proj = FirstUnder(projectileHits, part);
 
                 if (proj != null)
                 {
-                    // levellmult scales ProjectileHit and CollisionWeapon damage; a
+                    // levelMultiplier scales ProjectileHit and CollisionWeapon damage; a
                     // player-controlled unit also makes its shots hit teammates.
-                    proj.damage *= levellmult;
-                    if (whatshappeninghere != null && whatshappeninghere.input.hasControl)
+                    proj.damage *= levelMultiplier;
+                    if (data != null && data.input.hasControl)
                     {
                         proj.alwaysHitTeamMates = true;
                     }
@@ -205,21 +205,21 @@ namespace myfpsmodd
                     }
                 }
 
-                CollisionWeapon cw = firstunderrr(collistzzz, tfff);
+                CollisionWeapon cw = FirstUnder(collisionWeapons, part);
 
                 if (cw != null)
                 {
-                    cw.damage *= levellmult;
+                    cw.damage *= levelMultiplier;
                 }
 
                 // Charge scales the speed impulse, damage and force, and zeroes worldImpulse.y.
-                // Because mttt is shared, three passes with charge 2 multiply selfImpulse by 8.
+                // Because move is shared, three passes with charge 2 multiply selfImpulse by 8.
                 if (__instance.charge != 0)
                 {
-                    if (mttt != null)
+                    if (move != null)
                     {
-                        mttt.selfImpulse *= __instance.charge;
-                        mttt.worldImpulse.y = 0;
+                        move.selfImpulse *= __instance.charge;
+                        move.worldImpulse.y = 0;
                     }
 
                     if (proj != null)
@@ -230,23 +230,23 @@ namespace myfpsmodd
                 }
             }
 
-            clearlistsss();
+            ClearLists();
 
             // levelMultiplier is always set; level and ignoreTeam are copied only when the weapon
             // has its own Level.
-            Level objuh = spawnedObject.GetComponent<Level>();
-            if (objuh == null)
+            Level spawnedLevel = spawnedObject.GetComponent<Level>();
+            if (spawnedLevel == null)
             {
-                objuh = spawnedObject.AddComponent<Level>();
+                spawnedLevel = spawnedObject.AddComponent<Level>();
             }
-            objuh.levelMultiplier = levellmult;
+            spawnedLevel.levelMultiplier = levelMultiplier;
             if (___myLevel == null)
             {
                 return false;
             }
 
-            objuh.ignoreTeam = ___myLevel.ignoreTeam;
-            objuh.level = ___myLevel.level;
+            spawnedLevel.ignoreTeam = ___myLevel.ignoreTeam;
+            spawnedLevel.level = ___myLevel.level;
 
             return false;
         }

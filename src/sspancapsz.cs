@@ -13,27 +13,27 @@ using UnityEngine;
 namespace myfpsmodd
 {
     [HarmonyPatch(typeof(SoundPlayer), nameof(SoundPlayer.PlaySoundEffectNonAlloc))]
-    public static class sspancapsz
+    public static class HitSoundSpamCap
     {
-        private static readonly Dictionary<soundkeyyy, int> countsss =
-            new Dictionary<soundkeyyy, int>();
+        private static readonly Dictionary<SoundKey, int> counts =
+            new Dictionary<SoundKey, int>();
 
-        private static int lastframeee = -1;
+        private static int lastFrame = -1;
 
-        private struct soundkeyyy : IEquatable<soundkeyyy>
+        private struct SoundKey : IEquatable<SoundKey>
         {
-            public string cattt;
-            public string efffff;
+            public string category;
+            public string effect;
 
-            public bool Equals(soundkeyyy other)
+            public bool Equals(SoundKey other)
             {
-                return string.Equals(cattt, other.cattt) &&
-                       string.Equals(efffff, other.efffff);
+                return string.Equals(category, other.category) &&
+                       string.Equals(effect, other.effect);
             }
 
             public override bool Equals(object obj)
             {
-                return obj is soundkeyyy other && Equals(other);
+                return obj is SoundKey other && Equals(other);
             }
 
             /// <summary>
@@ -44,8 +44,8 @@ namespace myfpsmodd
             {
                 unchecked
                 {
-                    int h1 = cattt != null ? cattt.GetHashCode() : 0;
-                    int h2 = efffff != null ? efffff.GetHashCode() : 0;
+                    int h1 = category != null ? category.GetHashCode() : 0;
+                    int h2 = effect != null ? effect.GetHashCode() : 0;
                     return (h1 * 31) + h2;
                 }
             }
@@ -53,7 +53,7 @@ namespace myfpsmodd
 
         private static bool Prefix(AudioPathData audioPathData, ref AudioPlayer __result)
         {
-            if (!modconfiggg.soundcapzzz.Value)
+            if (!ModConfig.hitSoundSpamCap.Value)
             {
                 return true;
             }
@@ -63,29 +63,29 @@ namespace myfpsmodd
                 return true;
             }
 
-            if (Time.frameCount != lastframeee)
+            if (Time.frameCount != lastFrame)
             {
-                lastframeee = Time.frameCount;
-                countsss.Clear();
+                lastFrame = Time.frameCount;
+                counts.Clear();
             }      //resetinggg
 
-            soundkeyyy kkkeyyyy;
-            kkkeyyyy = new soundkeyyy
+            SoundKey key;
+            key = new SoundKey
             {
-                cattt = audioPathData.Category,
-                efffff = audioPathData.Effect
+                category = audioPathData.Category,
+                effect = audioPathData.Effect
             };     //neweyyy
 
-            countsss.TryGetValue(kkkeyyyy, out int thiscountcountcount);
+            counts.TryGetValue(key, out int count);
 
             // A cap of 0 blocks every call that reaches this point.
-            if (thiscountcountcount >= modconfiggg.soundcapamountzzz.Value)
+            if (count >= ModConfig.hitSoundSpamCapAmount.Value)
             {
                 __result = null;
                 return false;
             }
 
-            countsss[kkkeyyyy] = thiscountcountcount + 1;
+            counts[key] = count + 1;
 
             return true;
         }

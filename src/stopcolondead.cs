@@ -1,8 +1,8 @@
 /*
  * Keeps one shared list of corpse colliders. When a corpse joins, each of its colliders is told to
  * ignore every collider already listed, and then its own colliders are appended. When it leaves,
- * the pairs are switched back on and its colliders are dropped from the list. corpsenapzzz joins
- * corpses, and the revive path in whendudesdieee makes them leave.
+ * the pairs are switched back on and its colliders are dropped from the list. CorpseSolver joins
+ * corpses, and the revive path in DeathAndRevive makes them leave.
  */
 using System;
 using System.Collections.Generic;
@@ -19,37 +19,37 @@ namespace myfpsmodd
     // unit that was already dead with a collider. when that unit
     // comes back every pair the patch turned off gets switched back on
 
-    internal static class stopcolondead
+    internal static class CorpseCollisions
     {
         /// <summary>
         /// Counts colliders, not units.
         /// </summary>
-        static readonly List<Collider> allcorpsecolliderzzz = new List<Collider>();
-        static readonly ConditionalWeakTable<DataHandler, object> whojoinedddd = new ConditionalWeakTable<DataHandler, object>();
+        static readonly List<Collider> corpseColliders = new List<Collider>();
+        static readonly ConditionalWeakTable<DataHandler, object> joined = new ConditionalWeakTable<DataHandler, object>();
         /// <summary>
         /// The cap is checked before adding, so the list can run past 120 by one unit's colliders.
         /// Destroyed colliders are dropped first; once it is reached, new corpses keep colliding
         /// normally.
         /// </summary>
-        const int maxtrackedzzz = 120;
+        const int MaxTracked = 120;
 
-        public static void jointheclubbb(HealthHandler deadonezzz, DataHandler datazzz)
+        public static void Join(HealthHandler healthHandler, DataHandler data)
         {
-            allcorpsecolliderzzz.RemoveAll(x => x == null);
-            if (allcorpsecolliderzzz.Count >= maxtrackedzzz) return;
+            corpseColliders.RemoveAll(x => x == null);
+            if (corpseColliders.Count >= MaxTracked) return;
             // The weak table doubles as a membership set, so a unit never adds its pairs twice. A
             // destroyed DataHandler drops out of it on its own.
-            if (whojoinedddd.TryGetValue(datazzz, out _)) return;
-            whojoinedddd.Add(datazzz, new object());
+            if (joined.TryGetValue(data, out _)) return;
+            joined.Add(data, new object());
 
-            Collider[] myccc = deadonezzz.GetComponentsInChildren<Collider>();
-            for (int i = 0; i < myccc.Length; i++)
+            Collider[] colliders = healthHandler.GetComponentsInChildren<Collider>();
+            for (int i = 0; i < colliders.Length; i++)
             {
-                Collider me = myccc[i];
+                Collider me = colliders[i];
                 if (me == null) continue;
-                for (int j = 0; j < allcorpsecolliderzzz.Count; j++)
+                for (int j = 0; j < corpseColliders.Count; j++)
                 {
-                    Collider other = allcorpsecolliderzzz[j];
+                    Collider other = corpseColliders[j];
                     if (other == null) continue;
                     // dont collide against the other corpse.
                     Physics.IgnoreCollision(me, other, true);
@@ -57,22 +57,22 @@ namespace myfpsmodd
             }
             // The colliders are added after the loop, so a corpse's own colliders never get told
             // to ignore each other.
-            allcorpsecolliderzzz.AddRange(myccc);
+            corpseColliders.AddRange(colliders);
         }
 
-        public static void leavetheclubbb(DataHandler datazzz)
+        public static void Leave(DataHandler data)
         {
-            if (!whojoinedddd.TryGetValue(datazzz, out _)) return;
-            whojoinedddd.Remove(datazzz);
-            Collider[] theircolliderzzz = datazzz.GetComponentsInChildren<Collider>();
+            if (!joined.TryGetValue(data, out _)) return;
+            joined.Remove(data);
+            Collider[] colliders = data.GetComponentsInChildren<Collider>();
             // put the pairs back when you revive them.
-            for (int i = 0; i < theircolliderzzz.Length; i++)
+            for (int i = 0; i < colliders.Length; i++)
             {
-                Collider me = theircolliderzzz[i];
+                Collider me = colliders[i];
                 if (me == null) continue;
-                for (int j = 0; j < allcorpsecolliderzzz.Count; j++)
+                for (int j = 0; j < corpseColliders.Count; j++)
                 {
-                    Collider other = allcorpsecolliderzzz[j];
+                    Collider other = corpseColliders[j];
                     // Skips the collider itself. Every other listed pair, including pairs within
                     // the same body, is set back to colliding.
                     if (other == null || other == me) continue;
@@ -81,7 +81,7 @@ namespace myfpsmodd
             }
             // One pass removes this unit's colliders along with any destroyed (Unity-null)
             // entries.
-            allcorpsecolliderzzz.RemoveAll(x => x == null || System.Array.IndexOf(theircolliderzzz, x) >= 0);
+            corpseColliders.RemoveAll(x => x == null || System.Array.IndexOf(colliders, x) >= 0);
         }
     }
 }

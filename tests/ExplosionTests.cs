@@ -12,7 +12,7 @@ public class ExplosionTests : GameTest
     // barrel whose breaking sets off a second explosion next to a fifth unit
     string explode(bool rewrite, out Rigidbody[] rigs)
     {
-        Set(modconfiggg.boomcachehhh, rewrite);
+        Set(ModConfig.explosionRewrite, rewrite);
         // the barrel comes first, so the outer explosion breaks it before it reaches the units
         GameObject barrel = Make("Barrel", new Vector3(0f, 0.5f, 32f), typeof(Rigidbody), typeof(BoxCollider), typeof(Damagable));
         Unit[] units = { Unit(new Vector3(0f, 0f, 30f)), Unit(new Vector3(1.5f, 0f, 31f)), Unit(new Vector3(-1.5f, 0f, 30f), 1), Unit(new Vector3(0f, 0f, 28.5f)), Unit(new Vector3(0f, 0f, 40f)) };
@@ -45,7 +45,7 @@ public class ExplosionTests : GameTest
         Assert.EndsWith("| 50 | 50 | 100 | 100 | 50 | -40 | 5,0,1 | 4", rewrite);
 
         // the rewrite ran: it remembered the limbs it touched
-        object memory = AccessTools.Field(typeof(boomreeew), "limbmemoryyy").GetValue(null);
+        object memory = AccessTools.Field(typeof(ExplosionRewrite), "limbs").GetValue(null);
         var tryget = memory.GetType().GetMethod("TryGetValue");
         Assert.True((bool)tryget.Invoke(memory, new object[] { rigs[0], null }));
 
@@ -56,6 +56,6 @@ public class ExplosionTests : GameTest
         Damagable past = Unit(new Vector3(0f, 0f, 30f)).gameObject.AddComponent<Damagable>();
         Make("Boom", new Vector3(0f, 1f, 30f), typeof(Explosion)).GetComponent<Explosion>().Explode();
         Assert.Equal(50f, past.health);
-        Assert.All((Collider[])AccessTools.Field(typeof(boomreeew), "bufferrr").GetValue(null), Assert.Null);
+        Assert.All((Collider[])AccessTools.Field(typeof(ExplosionRewrite), "buffer").GetValue(null), Assert.Null);
     }
 }

@@ -100,7 +100,7 @@ public class ProjectileTests : GameTest
 
     string shotsetup(bool cache)
     {
-        Set(modconfiggg.shotsetupzzz, cache);
+        Set(ModConfig.shotSetUpCache, cache);
         GameObject archer = Make("Archer", new Vector3(0f, 0f, 10f), typeof(Level), typeof(DataHandler));
         archer.GetComponent<Level>().level = 2;
         archer.GetComponent<Level>().ignoreTeam = true;
@@ -165,7 +165,7 @@ public class ProjectileTests : GameTest
     [Fact]
     public void WithAggressiveCullingFarTrailsCastSomeFramesAndCoverTheSkippedPath()
     {
-        Set(modconfiggg.aggressivecullzzz, true);
+        Set(ModConfig.aggressiveCulling, true);
         Collider target = wall(new Vector3(0f, 1f, 200f)).GetComponent<Collider>();
         var arrows = new List<ProjectileHit>();
         for (int i = 0; i < 3; i++)
@@ -210,14 +210,14 @@ public class ProjectileTests : GameTest
         wall(new Vector3(0f, 1f, 20f));
         ProjectileHit released = trail(new Vector3(-1f, 1f, 10f)), destroyed = trail(new Vector3(0f, 1f, 10f)), kept = trail(new Vector3(1f, 1f, 10f));
         Host.Frame();
-        int live = istrailbatchingggghh.howmanylivezzz();
+        int live = RaycastTrailBatch.LiveCount();
         move(new[] { released, destroyed, kept }, new Vector3(0f, 0f, 20f));
         Object.Destroy(destroyed.gameObject);
         Host.Frame();
         released.GetComponent<RaycastTrail>().Release();
         Host.Frame();
         Assert.Equal(new[] { 0, 0, 1 }, new[] { released.hits, destroyed.hits, kept.hits });
-        Assert.Equal(live - 2, istrailbatchingggghh.howmanylivezzz());
+        Assert.Equal(live - 2, RaycastTrailBatch.LiveCount());
     }
 
     [Fact]
@@ -225,7 +225,7 @@ public class ProjectileTests : GameTest
     {
         foreach (var (doubling, length) in new[] { (false, 300), (true, 400) })
         {
-            Set(modconfiggg.gcgrowzzz, doubling);
+            Set(ModConfig.spawnTrackerGrowth, doubling);
             RuntimeGarbageCollector gc = Make("Cleanup", Vector3.zero, typeof(RuntimeGarbageCollector)).GetComponent<RuntimeGarbageCollector>();
             GameObject[] objects = Enumerable.Range(0, 250).Select(i => new GameObject("Spawned")).ToArray();
             IPoolable[] pooled = Enumerable.Range(0, 250).Select(i => (IPoolable)new Pooled()).ToArray();
@@ -267,7 +267,7 @@ public class ProjectileTests : GameTest
         Host.Frame();
         for (int i = 0; i < 3; i++)
             foreach (ProjectileHit b in near.Append(far).Append(gameplay)) b.Hit(hitOn(target), 1f);
-        int budget = modconfiggg.hitfxbudgetzzz.Value;
+        int budget = ModConfig.hitEffectLimitAmount.Value;
         Assert.Equal(budget, near.Sum(b => b.spawns));
         Assert.Equal(0, far.spawns);
         Assert.Equal(3, gameplay.spawns);
@@ -304,7 +304,7 @@ public class ProjectileTests : GameTest
         Throttled();
         foreach (var (slow, moves) in new[] { (true, 2), (false, 8) })
         {
-            Set(modconfiggg.farmovethrottlezzz, slow);
+            Set(ModConfig.farProjectileSlow, slow);
             MoveTransform shot = Make("Shot", new Vector3(0f, 5f, 200f), typeof(MoveTransform)).GetComponent<MoveTransform>();
             shot.gravity = 0f;
             shot.worldImpulse = new Vector3(6f, 0f, 0f);
@@ -335,12 +335,12 @@ public class ProjectileTests : GameTest
     {
         GameObject dummy = Make("Dummy", new Vector3(0f, 1f, 5f)), crate = Make("Crate", new Vector3(3f, 1f, 5f), typeof(Rigidbody));
         ProjectileStick[] arrows = { arrowIn(dummy, new Vector3(0f, 1.5f, 5f)), arrowIn(crate, new Vector3(3f, 1.5f, 5f)) };
-        int parked = arrowparkinglottt.howmanyarrowsparkeddd();
+        int parked = StuckArrowSleep.ParkedCount();
         Host.Frames(10);
         Assert.All(arrows, a => Assert.True(a.enabled));
         Host.Frames(30);
         Assert.All(arrows, a => Assert.False(a.enabled));
-        Assert.Equal(parked + 2, arrowparkinglottt.howmanyarrowsparkeddd());
+        Assert.Equal(parked + 2, StuckArrowSleep.ParkedCount());
 
         dummy.transform.position += Vector3.up;
         crate.GetComponent<Rigidbody>().velocity = Vector3.one;
@@ -352,9 +352,9 @@ public class ProjectileTests : GameTest
 
         arrows[0].Release();
         Assert.True(arrows[0].enabled);
-        Set(modconfiggg.stickthrottlezzz, false);
+        Set(ModConfig.stuckProjectileSleep, false);
         Assert.True(arrows[1].enabled);
-        Assert.Equal(parked, arrowparkinglottt.howmanyarrowsparkeddd());
+        Assert.Equal(parked, StuckArrowSleep.ParkedCount());
     }
 
     [Fact]

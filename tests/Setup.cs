@@ -44,7 +44,7 @@ public abstract class GameTest : IDisposable
     // every throttle on whatever the unit count, with the multiplier of a small battle
     protected void Throttled()
     {
-        Set(modconfiggg.tinybattleunitszzz, 0);
+        Set(ModConfig.throttleMinUnits, 0);
         Host.Frame();
     }
 

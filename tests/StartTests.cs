@@ -13,7 +13,7 @@ public class StartTests : GameTest
     public void StartWritesTheConfigPatchesEveryClassAndRunsTheRunner()
     {
         string cfg = File.ReadAllText(ConfigPath);
-        int settings = typeof(modconfiggg).GetFields().Count(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(ConfigEntry<>));
+        int settings = typeof(ModConfig).GetFields().Count(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(ConfigEntry<>));
         Assert.Equal(settings, cfg.Split('\n').Count(l => l.StartsWith("# Default value: ")));
         Assert.Contains("[Performance]", cfg);
         Assert.Contains("Foot ik throttle = true", cfg);
@@ -30,27 +30,27 @@ public class StartTests : GameTest
         }
 
         Host.Frame();
-        Assert.Equal(Time.frameCount, skipmathhh.framenowww);
+        Assert.Equal(Time.frameCount, SkipMath.currentFrame);
     }
 
     [Fact]
     public void SavedValuesAreUsedAndChangesReachTheCache()
     {
-        Assert.Equal(SavedSoundCap, modconfiggg.soundcapamountzzz.Value);
-        Assert.Equal(SavedStatsKey, modconfiggg.statskeyzzz.Value);
+        Assert.Equal(SavedSoundCap, ModConfig.hitSoundSpamCapAmount.Value);
+        Assert.Equal(SavedStatsKey, ModConfig.statsKey.Value);
 
-        foreach (FieldInfo entryField in typeof(modconfiggg).GetFields().Where(f => f.FieldType == typeof(ConfigEntry<bool>)))
+        foreach (FieldInfo entryField in typeof(ModConfig).GetFields().Where(f => f.FieldType == typeof(ConfigEntry<bool>)))
         {
-            FieldInfo cached = typeof(configcacheframeyyy).GetField(entryField.Name);
+            FieldInfo cached = typeof(ConfigCache).GetField(entryField.Name);
             if (cached == null) continue;
             var entry = (ConfigEntry<bool>)entryField.GetValue(null);
             Set(entry, !entry.Value);
             Assert.Equal(entry.Value, (bool)cached.GetValue(null));
         }
-        Set(modconfiggg.corpsestiffensecondszzz, 2);
-        Assert.Equal(2, configcacheframeyyy.corpsestiffensecondszzz);
-        Set(modconfiggg.tinybattleunitszzz, 0);
+        Set(ModConfig.corpseFreezeDelay, 2);
+        Assert.Equal(2, ConfigCache.corpseFreezeDelay);
+        Set(ModConfig.throttleMinUnits, 0);
         Host.Frame();
-        Assert.False(skipmathhh.tinybattleee);
+        Assert.False(SkipMath.tinyBattle);
     }
 }

@@ -37,13 +37,13 @@ public class UnitTests : GameTest
         var made = new List<Unit>();
         foreach (var (count, multiplier, tiny) in new[] { (10, 1f, true), (60, 1.2f, true), (160, 1.5f, false), (260, 2.2f, false), (400, 3.5f, false) })
         {
-            int before = battleweightstuff.howmanydudesrightnowzzz();
+            int before = BattleSize.UnitCount();
             while (made.Count < count) made.Add(Unit(new Vector3(made.Count % 20, 0f, 40f + made.Count / 20)));
-            Assert.Equal(before, battleweightstuff.howmanydudesrightnowzzz());
+            Assert.Equal(before, BattleSize.UnitCount());
             Host.Frames(30);
-            Assert.Equal(count, battleweightstuff.howmanydudesrightnowzzz());
-            Assert.Equal(multiplier, skipmathhh.howmuchharderrr);
-            Assert.Equal(tiny, skipmathhh.tinybattleee);
+            Assert.Equal(count, BattleSize.UnitCount());
+            Assert.Equal(multiplier, SkipMath.multiplier);
+            Assert.Equal(tiny, SkipMath.tinyBattle);
             IkLeg leg = made[0].GetComponentInChildren<IkLeg>();
             int start = leg.casts;
             Host.Frames(12);
@@ -123,10 +123,10 @@ public class UnitTests : GameTest
 
         Assert.All(units, u => Assert.False(u.GetComponent<AnimationForce>().enabled || u.GetComponent<AnimationTorque>().enabled));
         onceperstep();
-        Set(modconfiggg.musclebatchhh, false);
+        Set(ModConfig.forceBatch, false);
         Assert.All(units, u => Assert.True(u.GetComponent<AnimationForce>().enabled && u.GetComponent<AnimationTorque>().enabled));
         onceperstep();
-        modconfiggg.musclebatchhh.Value = true;
+        ModConfig.forceBatch.Value = true;
         Assert.All(units, u => Assert.False(u.GetComponent<AnimationForce>().enabled));
         onceperstep();
     }
@@ -143,7 +143,7 @@ public class UnitTests : GameTest
         Assert.Equal(v0, rigs.Select(r => r.velocity));
         Assert.All(rigs.Select((r, i) => r.angularVelocity.y > w0[i].y), Assert.True);
 
-        Set(modconfiggg.deadtorquesnoozeee, true);
+        Set(ModConfig.skipDeadMuscleTorques, true);
         w0 = rigs.Select(r => r.angularVelocity).ToArray();
         Host.Frames(10);
         Assert.Equal(w0, rigs.Select(r => r.angularVelocity));
@@ -167,7 +167,7 @@ public class UnitTests : GameTest
     [Fact]
     public void CorpsesIgnoreCorpsesUntilRevived()
     {
-        Set(modconfiggg.corpsesbumpeachotherzzz, true);
+        Set(ModConfig.corpsesIgnoreCorpses, true);
         Unit a = Unit(new Vector3(0f, 0f, 5f)), b = Unit(new Vector3(1f, 0f, 5f));
         Host.Frame();
         Collider[] ca = a.GetComponentsInChildren<Collider>(), cb = b.GetComponentsInChildren<Collider>();
@@ -219,40 +219,40 @@ public class UnitTests : GameTest
     [Fact]
     public void CalmCorpsesFreezeAfterTheDelayAndThawOnReviveOrWhenTurnedOff()
     {
-        Set(modconfiggg.corpsestiffensecondszzz, 1);
+        Set(ModConfig.corpseFreezeDelay, 1);
         Unit a = Unit(new Vector3(0f, 0f, 5f)), b = Unit(new Vector3(4f, 0f, 5f));
         Host.Frame();
-        int frozen = corpsestiffennn.howmanyfrozennn();
+        int frozen = CorpseFreeze.FrozenCount();
         kill(a);
         kill(b);
         Host.Seconds(0.5f);
         Assert.False(a.GetComponent<Rigidbody>().isKinematic);
         Host.Seconds(1.1f);
-        Assert.Equal(frozen + 2, corpsestiffennn.howmanyfrozennn());
+        Assert.Equal(frozen + 2, CorpseFreeze.FrozenCount());
         Assert.All(a.GetComponent<RigidbodyHolder>().AllRigs.Concat(b.GetComponent<RigidbodyHolder>().AllRigs), r => Assert.True(r.isKinematic));
 
         revive(a);
         Assert.All(a.GetComponent<RigidbodyHolder>().AllRigs, r => Assert.False(r.isKinematic));
-        Set(modconfiggg.corpsestiffenzzz, false);
+        Set(ModConfig.corpseFreeze, false);
         Assert.All(b.GetComponent<RigidbodyHolder>().AllRigs, r => Assert.False(r.isKinematic));
-        Assert.Equal(0, corpsestiffennn.howmanyfrozennn());
+        Assert.Equal(0, CorpseFreeze.FrozenCount());
 
         // switched off half a second after a death, nothing is frozen once the delay is over
-        Set(modconfiggg.corpsestiffenzzz, true);
+        Set(ModConfig.corpseFreeze, true);
         Unit c = Unit(new Vector3(8f, 0f, 5f));
         Host.Frame();
         kill(c);
         Host.Seconds(0.5f);
-        Set(modconfiggg.corpsestiffenzzz, false);
+        Set(ModConfig.corpseFreeze, false);
         Host.Seconds(1.1f);
         Assert.All(c.GetComponent<RigidbodyHolder>().AllRigs, r => Assert.False(r.isKinematic));
 
         // back on, the corpse freezes; its unit destroyed, it leaves the count
-        Set(modconfiggg.corpsestiffenzzz, true);
+        Set(ModConfig.corpseFreeze, true);
         Host.Seconds(0.6f);
-        Assert.Equal(1, corpsestiffennn.howmanyfrozennn());
+        Assert.Equal(1, CorpseFreeze.FrozenCount());
         Clear();
-        Assert.Equal(0, corpsestiffennn.howmanyfrozennn());
+        Assert.Equal(0, CorpseFreeze.FrozenCount());
     }
 
     [Fact]
@@ -298,7 +298,7 @@ public class UnitTests : GameTest
     [Fact]
     public void ManyUnitsSwapThePhysicsRateAndItComesBackUnderEightyPercentOrInMultiplayer()
     {
-        Set(modconfiggg.physrateunitszzz, 10);
+        Set(ModConfig.dynamicPhysicsRateUnits, 10);
         List<Unit> units = Enumerable.Range(0, 10).Select(i => Unit(new Vector3(i, 0f, 20f))).ToList();
         Host.Frames(61);
         Assert.Equal(1f / 30f, Time.fixedDeltaTime);
@@ -342,7 +342,7 @@ public class UnitTests : GameTest
     {
         var lines = new List<string>();
         EventHandler<LogEventArgs> listen = (s, e) => lines.Add(e.Data.ToString());
-        safepatcherzzz.logzzz.LogEvent += listen;
+        SafePatcher.log.LogEvent += listen;
         try
         {
             Host.PressKey(KeyCode.F4);
@@ -355,7 +355,7 @@ public class UnitTests : GameTest
             Assert.Contains("average=16.67ms (60.0 fps) 1%low=16.67ms (60.0 fps)", end);
             Assert.Contains("peakunits=", end);
         }
-        finally { safepatcherzzz.logzzz.LogEvent -= listen; }
+        finally { SafePatcher.log.LogEvent -= listen; }
     }
 
     [Fact]
