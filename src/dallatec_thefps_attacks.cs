@@ -133,7 +133,7 @@ namespace myfpsmodd
         /// </summary>
         const float Lifetime = 1f;
         const int BufferSize = 2048;
-        static readonly Collider[] buffer = new Collider[2048];
+        static readonly Collider[] buffer = new Collider[BufferSize];
 
         static readonly HashSet<Rigidbody> pushedRigs = new HashSet<Rigidbody>();
         static readonly HashSet<Damagable> alreadyDamaged = new HashSet<Damagable>();

@@ -29,7 +29,7 @@ namespace myfpsmodd
 
     internal static class CorpseFreeze
     {
-        #region stats loool
+        #region stats
 
         public static int FrozenCount() { return frozen.Count; }
 

@@ -28,14 +28,14 @@ namespace myfpsmodd
 
             ___m_objectCount = ___m_objectCount + 1;
 
-            if (___m_objectCount >= ___m_trackedObjects.Length)     //cheapsolve
+            if (___m_objectCount >= ___m_trackedObjects.Length)
             {
                 Array.Resize(
                     ref ___m_trackedObjects,
                     ___m_trackedObjects.Length * 2);
             }
 
-            ___m_trackedObjects[___m_objectCount - 1] = go;     //addingastuff
+            ___m_trackedObjects[___m_objectCount - 1] = go;
 
             return false;
         }
@@ -61,7 +61,7 @@ namespace myfpsmodd
                 ___m_pooledObjectCount + 1;
 
             if (___m_pooledObjectCount >=
-                ___m_trackedPooledObjects.Length)           //cheapsolve
+                ___m_trackedPooledObjects.Length)
             {
                 Array.Resize(
                     ref ___m_trackedPooledObjects,
@@ -70,7 +70,7 @@ namespace myfpsmodd
 
             ___m_trackedPooledObjects[
                 ___m_pooledObjectCount - 1] =
-                    poolable;                               //addingastuff
+                    poolable;
 
             return false;
         }

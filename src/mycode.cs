@@ -399,8 +399,7 @@ namespace myfpsmodd
 
             // Slots used in the last batch but not this one (every slot past this batch after a
             // reallocation) get a zero-length command with an empty mask, so they report no hit.
-            RaycastCommand padding;
-            padding = new RaycastCommand(Vector3.zero, Vector3.up, 0f, 0, 1);
+            RaycastCommand padding = new RaycastCommand(Vector3.zero, Vector3.up, 0f, 0, 1);
             for (int i = commandCount; i < lastCount; i++)
             {
                 commands[i] = padding;

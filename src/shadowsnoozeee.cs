@@ -128,9 +128,8 @@ namespace myfpsmodd
                     if (useDistance)
                     {
                         float distanceSqr = (cameraPosition - position).sqrMagnitude;
-                        // 900 is 30 squared, matching CloseRange, so units within 30 units of
-                        // the camera are never skipped here.
-                        if (distanceSqr > 900f && SkipMath.ShouldSkip(unit, farSkip))
+                        // units within CloseRange (30) of the camera are never skipped here.
+                        if (distanceSqr > CloseRange * CloseRange && SkipMath.ShouldSkip(unit, farSkip))
                             continue;
                     }
                 }

@@ -67,14 +67,13 @@ namespace myfpsmodd
             {
                 lastFrame = Time.frameCount;
                 counts.Clear();
-            }      //resetinggg
+            }
 
-            SoundKey key;
-            key = new SoundKey
+            SoundKey key = new SoundKey
             {
                 category = audioPathData.Category,
                 effect = audioPathData.Effect
-            };     //neweyyy
+            };
 
             counts.TryGetValue(key, out int count);
 
