@@ -19,441 +19,441 @@ namespace myfpsmodd
     {
         void Awake()
         {
-            modconfiggg.bindddd(Config);
+            ModConfig.Bind(Config);
             new Harmony("lanretro.morefps").PatchAll();
         }
     }
 
-    static class modconfiggg
+    static class ModConfig
     {
-        public static ConfigEntry<bool> feetgorayzzz;
-        public static ConfigEntry<bool> barsgobrrr;
-        public static ConfigEntry<bool> brainzzznap;
-        public static ConfigEntry<bool> musclebatchhh;
-        public static ConfigEntry<bool> eyesrestzzz;
-        public static ConfigEntry<bool> targetsnooze;
-        public static ConfigEntry<bool> corpsechillzzz;
-        public static ConfigEntry<bool> crowdscaleeee;
-        public static ConfigEntry<bool> shadowsnoozeeee;
-        public static ConfigEntry<bool> deadforcesnooozee;
-        public static ConfigEntry<bool> deadtorquesnoozeee;
+        public static ConfigEntry<bool> footIkThrottle;
+        public static ConfigEntry<bool> healthbarSlow;
+        public static ConfigEntry<bool> pathfindingSlow;
+        public static ConfigEntry<bool> forceBatch;
+        public static ConfigEntry<bool> visionCheckThrottle;
+        public static ConfigEntry<bool> targetSearchSlow;
+        public static ConfigEntry<bool> corpseSolver;
+        public static ConfigEntry<bool> dynamicOptimize;
+        public static ConfigEntry<bool> blobShadowThrottle;
+        public static ConfigEntry<bool> skipDeadMuscleForce;
+        public static ConfigEntry<bool> skipDeadMuscleTorques;
 
-        public static void bindddd(ConfigFile config)
+        public static void Bind(ConfigFile config)
         {
-            feetgorayzzz = config.Bind("Performance", "Foot IK Throttle", true, "far away units' feet update less often. Increases FPS in large battles.");
-            barsgobrrr = config.Bind("Performance", "Healthbar Throttle", true, "far away healthbars update less often. Increases FPS in large battles.");
-            brainzzznap = config.Bind("Performance", "Pathfinding Throttle", true, "units pathfind less often. Increases FPS in large battles but may make the AI worse.");
-            musclebatchhh = config.Bind("Performance", "Force Batching", true, "forces limb and torque updates into one loop instead of individual calls. Increases FPS in large battles.");
-            eyesrestzzz = config.Bind("Performance", "Vision Check Throttle", true, "units check line of sight to target less often. Increases FPS in large battles.");
-            targetsnooze = config.Bind("Performance", "Target Search Throttle", true, "units attempt to search for new targets less often. Increases FPS in large battles but may make target switching slightly slower.");
-            corpsechillzzz = config.Bind("Performance", "Corpses Collision Stuff", true, "corpses can't collide with other dead bodies");
-            crowdscaleeee = config.Bind("Performance", "Dynamic Optimize", true, "throttles harder depending on how big the battle is :)");
-            shadowsnoozeeee = config.Bind("Performance", "Blob Shadow Throttle", true, "the little shadows under units skip their ground check when the unit has not moved, and far away shadows update less often. Increases FPS in large battles.");
-            deadforcesnooozee = config.Bind("Performance", "Skip dead muscle force", true, "dead units stop running muscle force updates. Needs Force Batching. Increases FPS in long battles.");
-            deadtorquesnoozeee = config.Bind("Performance", "Skip dead muscle torques", false, "same as above but for torques. needs force batching.");
+            footIkThrottle = config.Bind("Performance", "Foot IK Throttle", true, "far away units' feet update less often. Increases FPS in large battles.");
+            healthbarSlow = config.Bind("Performance", "Healthbar Throttle", true, "far away healthbars update less often. Increases FPS in large battles.");
+            pathfindingSlow = config.Bind("Performance", "Pathfinding Throttle", true, "units pathfind less often. Increases FPS in large battles but may make the AI worse.");
+            forceBatch = config.Bind("Performance", "Force Batching", true, "forces limb and torque updates into one loop instead of individual calls. Increases FPS in large battles.");
+            visionCheckThrottle = config.Bind("Performance", "Vision Check Throttle", true, "units check line of sight to target less often. Increases FPS in large battles.");
+            targetSearchSlow = config.Bind("Performance", "Target Search Throttle", true, "units attempt to search for new targets less often. Increases FPS in large battles but may make target switching slightly slower.");
+            corpseSolver = config.Bind("Performance", "Corpses Collision Stuff", true, "corpses can't collide with other dead bodies");
+            dynamicOptimize = config.Bind("Performance", "Dynamic Optimize", true, "throttles harder depending on how big the battle is :)");
+            blobShadowThrottle = config.Bind("Performance", "Blob Shadow Throttle", true, "the little shadows under units skip their ground check when the unit has not moved, and far away shadows update less often. Increases FPS in large battles.");
+            skipDeadMuscleForce = config.Bind("Performance", "Skip dead muscle force", true, "dead units stop running muscle force updates. Needs Force Batching. Increases FPS in long battles.");
+            skipDeadMuscleTorques = config.Bind("Performance", "Skip dead muscle torques", false, "same as above but for torques. needs force batching.");
         }
     }
 
-    static class cameraaaaaa
+    static class CameraCache
     {
-        static int cachedcamframezzz = -1;
-        static Camera itiscached;
+        static int cachedCameraFrame = -1;
+        static Camera cachedCamera;
 
-        public static Camera getmaincammm()
+        public static Camera GetMainCamera()
         {
-            if (Time.frameCount != cachedcamframezzz)
+            if (Time.frameCount != cachedCameraFrame)
             {
-                itiscached = Camera.main;
-                cachedcamframezzz = Time.frameCount;
+                cachedCamera = Camera.main;
+                cachedCameraFrame = Time.frameCount;
             }
-            return itiscached;
+            return cachedCamera;
         }
     }
-    static class battleweightstuff
+    static class BattleSize
     {
-        const int refresheveryyyy = 30;
-        static int lastcheckedframezzz = -9999;
-        static int cachedcountzzz = 0;
-        static TeamSystem cachedteamsystemzzz;
+        const int RefreshEvery = 30;
+        static int lastCheckedFrame = -9999;
+        static int cachedCount = 0;
+        static TeamSystem cachedTeamSystem;
 
-        static TeamSystem gimmeteamsystemzzz()
+        static TeamSystem GetTeamSystem()
         {
-            if (cachedteamsystemzzz == null)
+            if (cachedTeamSystem == null)
             {
                 World w = World.Active;
                 if (w == null)
                 {
                     return null;
                 }
-                cachedteamsystemzzz = w.GetOrCreateManager<TeamSystem>();
+                cachedTeamSystem = w.GetOrCreateManager<TeamSystem>();
             }
-            return cachedteamsystemzzz;
+            return cachedTeamSystem;
         }
 
-        public static int howmanydudesrightnowzzz()
+        public static int UnitCount()
         {
-            if (Time.frameCount - lastcheckedframezzz < refresheveryyyy)
+            if (Time.frameCount - lastCheckedFrame < RefreshEvery)
             {
-                return cachedcountzzz;
+                return cachedCount;
             }
-            lastcheckedframezzz = Time.frameCount;
-            TeamSystem ts = gimmeteamsystemzzz();
-            cachedcountzzz = (ts != null) ? ts.GetAllUnits().Count : 0;
-            return cachedcountzzz;
+            lastCheckedFrame = Time.frameCount;
+            TeamSystem teamSystem = GetTeamSystem();
+            cachedCount = (teamSystem != null) ? teamSystem.GetAllUnits().Count : 0;
+            return cachedCount;
         }
 
-        public static float getmultiplierrr()
+        public static float GetMultiplier()
         {
-            if (!modconfiggg.crowdscaleeee.Value)
+            if (!ModConfig.dynamicOptimize.Value)
             {
                 return 1f;
             }
-            int dudeees = howmanydudesrightnowzzz();
+            int unitCount = UnitCount();
 
-            if (dudeees <= 100)
+            if (unitCount <= 100)
             {
                 return 1f;
             }
-            if (dudeees <= 250)
+            if (unitCount <= 250)
             {
                 return 1.5f;
             }
-            if (dudeees <= 400)
+            if (unitCount <= 400)
             {
                 return 2f;
             }
             return 3f;
         }
     }
-    static class skipmathhh
+    static class SkipMath
     {
-        public static int scaleitupppzzz(int baseskipzzz)
+        public static int Scale(int baseSkip)
         {
-            if (baseskipzzz <= 0)
+            if (baseSkip <= 0)
             {
                 return 0;
             }
-            int scaled = Mathf.RoundToInt(baseskipzzz * battleweightstuff.getmultiplierrr());
-            return Mathf.Max(baseskipzzz, scaled);
+            int scaled = Mathf.RoundToInt(baseSkip * BattleSize.GetMultiplier());
+            return Mathf.Max(baseSkip, scaled);
         }
     }
     [HarmonyPatch(typeof(IkLeg), "DoRayCast")]
-    public static class throttleyourfeett
+    public static class FootIkThrottle
     {
-        const float closerangeeee = 15f;
-        const float midrangeeee = 35f;
-        const int midskipzzz = 1;
-        const int farskipzzz = 3;
-        static readonly ConditionalWeakTable<IkLeg, excusecounter> whosloggingthisss = new ConditionalWeakTable<IkLeg, excusecounter>();
-        private sealed class excusecounter
+        const float CloseRange = 15f;
+        const float MidRange = 35f;
+        const int MidSkip = 1;
+        const int FarSkip = 3;
+        static readonly ConditionalWeakTable<IkLeg, SkipCounter> counters = new ConditionalWeakTable<IkLeg, SkipCounter>();
+        private sealed class SkipCounter
         {
-            public int lazyframe;
+            public int skippedFrames;
         }
 
         static bool Prefix(IkLeg __instance)
         {
-            if (!modconfiggg.feetgorayzzz.Value)
+            if (!ModConfig.footIkThrottle.Value)
             {
                 return true;
             }
-            Camera cam = cameraaaaaa.getmaincammm();
+            Camera cam = CameraCache.GetMainCamera();
             if (cam == null)
             {
                 return true;
             }
-            float howfaraway = Vector3.Distance(cam.transform.position, __instance.transform.position);
-            int skipamountttt = 0;
-            if (howfaraway > midrangeeee)
+            float distance = Vector3.Distance(cam.transform.position, __instance.transform.position);
+            int skip = 0;
+            if (distance > MidRange)
             {
-                skipamountttt = skipmathhh.scaleitupppzzz(farskipzzz);
+                skip = SkipMath.Scale(FarSkip);
             }
-            else if (howfaraway > closerangeeee)
+            else if (distance > CloseRange)
             {
-                skipamountttt = skipmathhh.scaleitupppzzz(midskipzzz);
+                skip = SkipMath.Scale(MidSkip);
             }
-            if (skipamountttt == 0)
+            if (skip == 0)
             {
                 return true;
             }
-            excusecounter excusee = whosloggingthisss.GetOrCreateValue(__instance);
-            excusee.lazyframe++;
-            if (excusee.lazyframe <= skipamountttt)
+            SkipCounter counter = counters.GetOrCreateValue(__instance);
+            counter.skippedFrames++;
+            if (counter.skippedFrames <= skip)
             {
                 return false;
             }
-            excusee.lazyframe = 0;
+            counter.skippedFrames = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(TABCUnitUI), "LateUpdate")]
-    public static class healthbarrrelax
+    public static class HealthbarSlow
     {
-        const float closerangeeee = 20f;
-        const float midrangeeee = 50f;
-        const int midskipzzz = 1;
-        const int farskipzzz = 4;
-        static readonly ConditionalWeakTable<TABCUnitUI, excusecounter> whosloggingthisss = new ConditionalWeakTable<TABCUnitUI, excusecounter>();
-        private sealed class excusecounter
+        const float CloseRange = 20f;
+        const float MidRange = 50f;
+        const int MidSkip = 1;
+        const int FarSkip = 4;
+        static readonly ConditionalWeakTable<TABCUnitUI, SkipCounter> counters = new ConditionalWeakTable<TABCUnitUI, SkipCounter>();
+        private sealed class SkipCounter
         {
-            public int lazyframe;
+            public int skippedFrames;
         }
 
         static bool Prefix(TABCUnitUI __instance)
         {
-            if (!modconfiggg.barsgobrrr.Value)
+            if (!ModConfig.healthbarSlow.Value)
             {
                 return true;
             }
-            Camera cam = cameraaaaaa.getmaincammm();
+            Camera cam = CameraCache.GetMainCamera();
             if (cam == null)
             {
                 return true;
             }
-            float howfaraway = Vector3.Distance(cam.transform.position, __instance.transform.position);
-            int skipamountttt = 0;
-            if (howfaraway > midrangeeee)
+            float distance = Vector3.Distance(cam.transform.position, __instance.transform.position);
+            int skip = 0;
+            if (distance > MidRange)
             {
-                skipamountttt = skipmathhh.scaleitupppzzz(farskipzzz);
+                skip = SkipMath.Scale(FarSkip);
             }
-            else if (howfaraway > closerangeeee)
+            else if (distance > CloseRange)
             {
-                skipamountttt = skipmathhh.scaleitupppzzz(midskipzzz);
+                skip = SkipMath.Scale(MidSkip);
             }
-            if (skipamountttt == 0)
+            if (skip == 0)
             {
                 return true;
             }
-            excusecounter excusee = whosloggingthisss.GetOrCreateValue(__instance);
-            excusee.lazyframe++;
-            if (excusee.lazyframe <= skipamountttt)
+            SkipCounter counter = counters.GetOrCreateValue(__instance);
+            counter.skippedFrames++;
+            if (counter.skippedFrames <= skip)
             {
                 return false;
             }
-            excusee.lazyframe = 0;
+            counter.skippedFrames = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(CalculateNavPathSystem), "OnUpdate")]
-    public static class pathpathpath
+    public static class PathfindingSlow
     {
-        const int skipeveryyyy = 1;
-        static int ticktockzzz;
+        const int SkipEvery = 1;
+        static int callCount;
 
         static bool Prefix()
         {
-            if (!modconfiggg.brainzzznap.Value)
+            if (!ModConfig.pathfindingSlow.Value)
             {
                 return true;
             }
-            ticktockzzz++;
-            if (ticktockzzz <= skipmathhh.scaleitupppzzz(skipeveryyyy))
+            callCount++;
+            if (callCount <= SkipMath.Scale(SkipEvery))
             {
                 return false;
             }
-            ticktockzzz = 0;
+            callCount = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(CanSeeSystem), "OnUpdate", typeof(JobHandle))]
-    public static class visstuff
+    public static class VisionCheckThrottle
     {
-        const int skipeveryyyy = 1;
-        static int ticktockzzz;
+        const int SkipEvery = 1;
+        static int callCount;
 
         static bool Prefix(ref JobHandle __result, JobHandle inputDeps)
         {
-            if (!modconfiggg.eyesrestzzz.Value)
+            if (!ModConfig.visionCheckThrottle.Value)
             {
                 return true;
             }
-            ticktockzzz++;
-            if (ticktockzzz <= skipmathhh.scaleitupppzzz(skipeveryyyy))
+            callCount++;
+            if (callCount <= SkipMath.Scale(SkipEvery))
             {
                 __result = inputDeps;
                 return false;
             }
-            ticktockzzz = 0;
+            callCount = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(FindEnemyTargetSystem), "OnUpdate", typeof(JobHandle))]
-    public static class enemysnoozeee
+    public static class EnemyTargetSearchSlow
     {
-        const int skipeveryyyy = 2;
-        static int ticktockzzz;
+        const int SkipEvery = 2;
+        static int callCount;
 
         static bool Prefix(ref JobHandle __result, JobHandle inputDeps)
         {
-            if (!modconfiggg.targetsnooze.Value)
+            if (!ModConfig.targetSearchSlow.Value)
             {
                 return true;
             }
 
-            ticktockzzz++;
-            if (ticktockzzz <= skipmathhh.scaleitupppzzz(skipeveryyyy))
+            callCount++;
+            if (callCount <= SkipMath.Scale(SkipEvery))
             {
                 __result = inputDeps;
                 return false;
             }
 
-            ticktockzzz = 0;
+            callCount = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(FindFriendlyTargetSystem), "OnUpdate", typeof(JobHandle))]
-    public static class friendsnoozeee
+    public static class FriendlyTargetSearchSlow
     {
-        const int skipeveryyyy = 2;
-        static int ticktockzzz;
+        const int SkipEvery = 2;
+        static int callCount;
 
         static bool Prefix(ref JobHandle __result, JobHandle inputDeps)
         {
-            if (!modconfiggg.targetsnooze.Value)
+            if (!ModConfig.targetSearchSlow.Value)
             {
                 return true;
             }
 
-            ticktockzzz++;
-            if (ticktockzzz <= skipmathhh.scaleitupppzzz(skipeveryyyy))
+            callCount++;
+            if (callCount <= SkipMath.Scale(SkipEvery))
             {
                 __result = inputDeps;
                 return false;
             }
 
-            ticktockzzz = 0;
+            callCount = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(FindNearestFriendTargetSystem), "OnUpdate", typeof(JobHandle))]
-    public static class nearestfriendsnoozeee
+    public static class NearestFriendTargetSearchSlow
     {
-        const int skipeveryyyy = 2;
-        static int ticktockzzz;
+        const int SkipEvery = 2;
+        static int callCount;
 
         static bool Prefix(ref JobHandle __result, JobHandle inputDeps)
         {
-            if (!modconfiggg.targetsnooze.Value)
+            if (!ModConfig.targetSearchSlow.Value)
             {
                 return true;
             }
 
-            ticktockzzz++;
-            if (ticktockzzz <= skipmathhh.scaleitupppzzz(skipeveryyyy))
+            callCount++;
+            if (callCount <= SkipMath.Scale(SkipEvery))
             {
                 __result = inputDeps;
                 return false;
             }
 
-            ticktockzzz = 0;
+            callCount = 0;
             return true;
         }
     }
     [HarmonyPatch(typeof(FindFriendlyHighestPriceTargetSystem), "OnUpdate", typeof(JobHandle))]
-    public static class highestpricesnoozeee
+    public static class HighestPriceTargetSearchSlow
     {
-        const int skipeveryyyy = 2;
-        static int ticktockzzz;
+        const int SkipEvery = 2;
+        static int callCount;
 
         static bool Prefix(ref JobHandle __result, JobHandle inputDeps)
         {
-            if (!modconfiggg.targetsnooze.Value)
+            if (!ModConfig.targetSearchSlow.Value)
             {
                 return true;
             }
 
-            ticktockzzz++;
-            if (ticktockzzz <= skipmathhh.scaleitupppzzz(skipeveryyyy))
+            callCount++;
+            if (callCount <= SkipMath.Scale(SkipEvery))
             {
                 __result = inputDeps;
                 return false;
             }
 
-            ticktockzzz = 0;
+            callCount = 0;
             return true;
         }
     }
-    static class stopcolondead
+    static class CorpseCollisions
     {
-        static readonly List<Collider> allcorpsecolliderzzz = new List<Collider>();
-        static readonly ConditionalWeakTable<DataHandler, object> whojoinedddd = new ConditionalWeakTable<DataHandler, object>();
-        const int maxtrackedzzz = 120;
-        public static void jointheclubbb(HealthHandler deadonezzz, DataHandler datazzz)
+        static readonly List<Collider> corpseColliders = new List<Collider>();
+        static readonly ConditionalWeakTable<DataHandler, object> joined = new ConditionalWeakTable<DataHandler, object>();
+        const int MaxTracked = 120;
+        public static void Join(HealthHandler healthHandler, DataHandler data)
         {
-            allcorpsecolliderzzz.RemoveAll(x => x == null);
-            if (allcorpsecolliderzzz.Count >= maxtrackedzzz)
+            corpseColliders.RemoveAll(x => x == null);
+            if (corpseColliders.Count >= MaxTracked)
             {
                 return;
             }
-            if (whojoinedddd.TryGetValue(datazzz, out _))
+            if (joined.TryGetValue(data, out _))
             {
                 return;
             }
-            whojoinedddd.Add(datazzz, new object());
-            Collider[] theircolliderzzz = deadonezzz.GetComponentsInChildren<Collider>();
-            for (int i = 0; i < theircolliderzzz.Length; i++)
+            joined.Add(data, new object());
+            Collider[] colliders = healthHandler.GetComponentsInChildren<Collider>();
+            for (int i = 0; i < colliders.Length; i++)
             {
-                Collider ii = theircolliderzzz[i];
-                if (ii == null)
+                Collider me = colliders[i];
+                if (me == null)
                 {
                     continue;
                 }
-                for (int j = 0; j < allcorpsecolliderzzz.Count; j++)
+                for (int j = 0; j < corpseColliders.Count; j++)
                 {
-                    Collider itiss = allcorpsecolliderzzz[j];
-                    if (itiss == null)
+                    Collider other = corpseColliders[j];
+                    if (other == null)
                     {
                         continue;
                     }
-                    Physics.IgnoreCollision(ii, itiss, true);
+                    Physics.IgnoreCollision(me, other, true);
                 }
             }
-            allcorpsecolliderzzz.AddRange(theircolliderzzz);
+            corpseColliders.AddRange(colliders);
         }
-        public static void leavetheclubbb(DataHandler datazzz)
+        public static void Leave(DataHandler data)
         {
-            if (!whojoinedddd.TryGetValue(datazzz, out _))
+            if (!joined.TryGetValue(data, out _))
             {
                 return;
             }
-            whojoinedddd.Remove(datazzz);
-            Collider[] theircolliderzzz = datazzz.GetComponentsInChildren<Collider>();
-            for (int i = 0; i < theircolliderzzz.Length; i++)
+            joined.Remove(data);
+            Collider[] colliders = data.GetComponentsInChildren<Collider>();
+            for (int i = 0; i < colliders.Length; i++)
             {
-                Collider ii = theircolliderzzz[i];
-                if (ii == null)
+                Collider me = colliders[i];
+                if (me == null)
                 {
                     continue;
                 }
-                for (int j = 0; j < allcorpsecolliderzzz.Count; j++)
+                for (int j = 0; j < corpseColliders.Count; j++)
                 {
-                    Collider other = allcorpsecolliderzzz[j];
-                    if (other == null || other == ii)
+                    Collider other = corpseColliders[j];
+                    if (other == null || other == me)
                     {
                         continue;
                     }
-                    Physics.IgnoreCollision(ii, other, false);
+                    Physics.IgnoreCollision(me, other, false);
                 }
             }
-            allcorpsecolliderzzz.RemoveAll(x => x == null || Array.IndexOf(theircolliderzzz, x) >= 0);
+            corpseColliders.RemoveAll(x => x == null || Array.IndexOf(colliders, x) >= 0);
         }
     }
     [HarmonyPatch(typeof(HealthHandler), "Die", typeof(Landfall.TABS.Unit))]
-    public static class corpsenapzzz
+    public static class CorpseSolver
     {
-        const int lowsolverzzz = 1;
-        const float sleepythresholdzzz = 0.5f;
+        const int LowSolverIterations = 1;
+        const float MinSleepThreshold = 0.5f;
 
-        sealed class oldrigstuff
+        sealed class SavedRigidbody
         {
-            public int solverrr;
-            public int velocitysolverrr;
-            public float sleeppp;
+            public int solverIterations;
+            public int solverVelocityIterations;
+            public float sleepThreshold;
         }
 
-        static readonly ConditionalWeakTable<Rigidbody, oldrigstuff> whatitwasbeforeee = new ConditionalWeakTable<Rigidbody, oldrigstuff>();
+        static readonly ConditionalWeakTable<Rigidbody, SavedRigidbody> saved = new ConditionalWeakTable<Rigidbody, SavedRigidbody>();
         static void Postfix(HealthHandler __instance, bool __result)
         {
-            if (!modconfiggg.corpsechillzzz.Value)
+            if (!ModConfig.corpseSolver.Value)
             {
                 return;
             }
@@ -471,69 +471,69 @@ namespace myfpsmodd
                 return;
             }
             
-            var righoldiii = __instance.GetComponent<RigidbodyHolder>();
-            if (righoldiii == null)
+            var holder = __instance.GetComponent<RigidbodyHolder>();
+            if (holder == null)
             {
                 return;
             }
-            var allriggyyy = righoldiii.AllRigs;
-            if (allriggyyy == null)
+            var rigs = holder.AllRigs;
+            if (rigs == null)
             {
                 return;
             }
-            for (int bbihi = 0; bbihi < allriggyyy.Length; bbihi++)
+            for (int i = 0; i < rigs.Length; i++)
             {
-                Rigidbody temp = allriggyyy[bbihi];
-                if (temp == null)
+                Rigidbody rig = rigs[i];
+                if (rig == null)
                 {
                     continue;
                 }
-                if (!whatitwasbeforeee.TryGetValue(temp, out _))
+                if (!saved.TryGetValue(rig, out _))
                 {
-                    oldrigstuff b = new oldrigstuff();
-                    b.solverrr = temp.solverIterations;
-                    b.velocitysolverrr = temp.solverVelocityIterations;
-                    b.sleeppp = temp.sleepThreshold;
-                    whatitwasbeforeee.Add(temp, b);
+                    SavedRigidbody original = new SavedRigidbody();
+                    original.solverIterations = rig.solverIterations;
+                    original.solverVelocityIterations = rig.solverVelocityIterations;
+                    original.sleepThreshold = rig.sleepThreshold;
+                    saved.Add(rig, original);
                 }
-                temp.solverIterations = lowsolverzzz;
-                temp.solverVelocityIterations = lowsolverzzz;
-                temp.sleepThreshold = Mathf.Max(temp.sleepThreshold, sleepythresholdzzz);
+                rig.solverIterations = LowSolverIterations;
+                rig.solverVelocityIterations = LowSolverIterations;
+                rig.sleepThreshold = Mathf.Max(rig.sleepThreshold, MinSleepThreshold);
             }
-            stopcolondead.jointheclubbb(__instance, data);
+            CorpseCollisions.Join(__instance, data);
         }
-        public static void backtolifeee(DataHandler datazzz)
+        public static void Revive(DataHandler data)
         {
-            if (datazzz.allRigs == null)
+            if (data.allRigs == null)
             {
                 return;
             }
-            var allriggyyy = datazzz.allRigs.AllRigs;
-            if (allriggyyy == null)
+            var rigs = data.allRigs.AllRigs;
+            if (rigs == null)
             {
                 return;
             }
-            for (int bbihi = 0; bbihi < allriggyyy.Length; bbihi++)
+            for (int i = 0; i < rigs.Length; i++)
             {
-                var temp = allriggyyy[bbihi];
-                if (temp == null)
+                var rig = rigs[i];
+                if (rig == null)
                 {
                     continue;
                 }
-                if (!whatitwasbeforeee.TryGetValue(temp, out var nnn))
+                if (!saved.TryGetValue(rig, out var old))
                 {
                     continue;
                 }
-                temp.solverIterations = nnn.solverrr;
-                temp.solverVelocityIterations = nnn.velocitysolverrr;
-                temp.sleepThreshold = nnn.sleeppp;
-                whatitwasbeforeee.Remove(temp);
+                rig.solverIterations = old.solverIterations;
+                rig.solverVelocityIterations = old.solverVelocityIterations;
+                rig.sleepThreshold = old.sleepThreshold;
+                saved.Remove(rig);
             }
             
         }
     }
     [HarmonyPatch(typeof(DataHandler), "Dead", MethodType.Setter)]
-    public static class revivedwatchhh
+    public static class ReviveWatch
     {
         static void Postfix(DataHandler __instance, bool value)
         {
@@ -541,233 +541,233 @@ namespace myfpsmodd
             {
                 return;
             }
-            corpsenapzzz.backtolifeee(__instance);
-            stopcolondead.leavetheclubbb(__instance);
+            CorpseSolver.Revive(__instance);
+            CorpseCollisions.Leave(__instance);
         }
     }
     [HarmonyPatch(typeof(BlobShadowService), "Update")]
-    public static class shadowsnoozeee
+    public static class BlobShadowThrottle
     {
-        const float closerangeeee = 30f;
-        const int farskipzzz = 2;
-        const float tinymoveee = 0.0001f;
+        const float CloseRange = 30f;
+        const int FarSkip = 2;
+        const float TinyMove = 0.0001f;
 
-        sealed class shadowtrackerrr
+        sealed class ShadowTracker
         {
-            public Vector3 lastposs;
-            public bool hasposs;
-            public int versionn;
-            public int lazyframe;
+            public Vector3 lastPosition;
+            public bool hasPosition;
+            public int version;
+            public int skippedFrames;
         }
 
-        static readonly ConditionalWeakTable<Transform, shadowtrackerrr> whosloggingthisss = new ConditionalWeakTable<Transform, shadowtrackerrr>();
-        static readonly FieldInfo castersfieldd = AccessTools.Field(typeof(BlobShadowService), "shadowCasters");
-        static readonly FieldInfo showfieldd = AccessTools.Field(typeof(BlobShadowService), "showShadows");
-        static readonly FieldInfo distfieldd = AccessTools.Field(typeof(BlobShadowService), "castDistance");
-        static readonly FieldInfo offsetfieldd = AccessTools.Field(typeof(BlobShadowService), "offset");
-        static readonly FieldInfo layersfieldd = AccessTools.Field(typeof(BlobShadowService), "allowedLayers");
-        static readonly FieldInfo alignfieldd = AccessTools.Field(typeof(BlobShadowService), "forceAlignUp");
-        static bool lastshowwwww = true;
-        static int versionnn = 0;
+        static readonly ConditionalWeakTable<Transform, ShadowTracker> counters = new ConditionalWeakTable<Transform, ShadowTracker>();
+        static readonly FieldInfo castersField = AccessTools.Field(typeof(BlobShadowService), "shadowCasters");
+        static readonly FieldInfo showField = AccessTools.Field(typeof(BlobShadowService), "showShadows");
+        static readonly FieldInfo distanceField = AccessTools.Field(typeof(BlobShadowService), "castDistance");
+        static readonly FieldInfo offsetField = AccessTools.Field(typeof(BlobShadowService), "offset");
+        static readonly FieldInfo layersField = AccessTools.Field(typeof(BlobShadowService), "allowedLayers");
+        static readonly FieldInfo alignField = AccessTools.Field(typeof(BlobShadowService), "forceAlignUp");
+        static bool lastShowShadows = true;
+        static int currentVersion = 0;
 
         static bool Prefix(BlobShadowService __instance)
         {
-            if (!modconfiggg.shadowsnoozeeee.Value)
+            if (!ModConfig.blobShadowThrottle.Value)
             {
                 return true;
             }
 
-            if (castersfieldd == null || showfieldd == null || distfieldd == null ||
-                offsetfieldd == null || layersfieldd == null || alignfieldd == null)
+            if (castersField == null || showField == null || distanceField == null ||
+                offsetField == null || layersField == null || alignField == null)
             {
                 return true;
             }
 
-            if (!(castersfieldd.GetValue(__instance) is Dictionary<Transform, GameObject> casterrrr))
+            if (!(castersField.GetValue(__instance) is Dictionary<Transform, GameObject> casters))
             {
                 return true;
             }
 
-            bool showwww = (bool)showfieldd.GetValue(__instance);
-            float ffff = (float)distfieldd.GetValue(__instance);
-            float aoffset = (float)offsetfieldd.GetValue(__instance);
-            int youlayerises = (int)(LayerMask)layersfieldd.GetValue(__instance);
-            bool alignnnn = (bool)alignfieldd.GetValue(__instance);
+            bool show = (bool)showField.GetValue(__instance);
+            float castDistance = (float)distanceField.GetValue(__instance);
+            float offset = (float)offsetField.GetValue(__instance);
+            int layerMask = (int)(LayerMask)layersField.GetValue(__instance);
+            bool alignUp = (bool)alignField.GetValue(__instance);
 
-            if (showwww != lastshowwwww)
+            if (show != lastShowShadows)
             {
-                lastshowwwww = showwww;
-                versionnn++;
+                lastShowShadows = show;
+                currentVersion++;
             }
 
-            Camera camwoooww = cameraaaaaa.getmaincammm();
+            Camera camera = CameraCache.GetMainCamera();
 
-            Vector3 holycampos = (camwoooww != null) ? camwoooww.transform.position : Vector3.zero;
+            Vector3 cameraPosition = (camera != null) ? camera.transform.position : Vector3.zero;
 
-            foreach (KeyValuePair<Transform, GameObject> stuff in casterrrr)
+            foreach (KeyValuePair<Transform, GameObject> pair in casters)
             {
-                Transform tf = stuff.Key;
-                GameObject obb = stuff.Value;
+                Transform unit = pair.Key;
+                GameObject shadow = pair.Value;
 
-                if (tf == null || obb == null)
+                if (unit == null || shadow == null)
                 {
                     continue;
                 }
-                if (!showwww)
+                if (!show)
                 {
-                    obb.SetActive(false);
+                    shadow.SetActive(false);
                     continue;
                 }
 
-                shadowtrackerrr dance = whosloggingthisss.GetOrCreateValue(tf);
-                Vector3 startpositionn = tf.position;
+                ShadowTracker tracker = counters.GetOrCreateValue(unit);
+                Vector3 position = unit.position;
 
-                if (dance.hasposs && dance.versionn == versionnn)
+                if (tracker.hasPosition && tracker.version == currentVersion)
                 {
-                    if ((startpositionn - dance.lastposs).sqrMagnitude < tinymoveee)
+                    if ((position - tracker.lastPosition).sqrMagnitude < TinyMove)
                     {
                         continue;
                     }
 
-                    if (camwoooww != null && Vector3.Distance(holycampos, startpositionn) > closerangeeee)
+                    if (camera != null && Vector3.Distance(cameraPosition, position) > CloseRange)
                     {
-                        dance.lazyframe++;
-                        if (dance.lazyframe <= skipmathhh.scaleitupppzzz(farskipzzz))
+                        tracker.skippedFrames++;
+                        if (tracker.skippedFrames <= SkipMath.Scale(FarSkip))
                         {
                             continue;
                         }
-                        dance.lazyframe = 0;
+                        tracker.skippedFrames = 0;
                     }
                 }
-                dance.lastposs = startpositionn;
-                dance.hasposs = true;
-                dance.versionn = versionnn;
+                tracker.lastPosition = position;
+                tracker.hasPosition = true;
+                tracker.version = currentVersion;
 
-                if (Physics.Raycast(startpositionn, Vector3.down, out RaycastHit hiihiihiii, ffff, youlayerises))
+                if (Physics.Raycast(position, Vector3.down, out RaycastHit hit, castDistance, layerMask))
                 {
-                    obb.SetActive(true);
-                    obb.transform.position = new Vector3(startpositionn.x, hiihiihiii.point.y + aoffset, startpositionn.z);
-                    obb.transform.up = alignnnn ? Vector3.up : -hiihiihiii.normal;
+                    shadow.SetActive(true);
+                    shadow.transform.position = new Vector3(position.x, hit.point.y + offset, position.z);
+                    shadow.transform.up = alignUp ? Vector3.up : -hit.normal;
                     continue;
                 }
-                obb.SetActive(false);
+                shadow.SetActive(false);
             }
             return false;
         }
     }
-    sealed class animberunnin : MonoBehaviour
+    sealed class MuscleBatchRunner : MonoBehaviour
     {
-        public static animberunnin onlyoneee;
+        public static MuscleBatchRunner instance;
         void FixedUpdate()
         {
-            animationbatchh.runbatch();
+            MuscleBatch.RunBatch();
         }
     }
-    static class animationbatchh
+    static class MuscleBatch
     {
-        static readonly List<forceentryy> listofforce = new List<forceentryy>();
-        static readonly List<torqueentryy> listoftorque = new List<torqueentryy>();
+        static readonly List<ForceEntry> forces = new List<ForceEntry>();
+        static readonly List<TorqueEntry> torques = new List<TorqueEntry>();
 
-        static readonly System.Action<AnimationForce> callforceup = AccessTools.MethodDelegate<System.Action<AnimationForce>>(AccessTools.Method(typeof(AnimationForce), "FixedUpdate"));
+        static readonly System.Action<AnimationForce> callForceFixedUpdate = AccessTools.MethodDelegate<System.Action<AnimationForce>>(AccessTools.Method(typeof(AnimationForce), "FixedUpdate"));
 
-        static readonly System.Action<AnimationTorque> calltorquedog = AccessTools.MethodDelegate<System.Action<AnimationTorque>>(AccessTools.Method(typeof(AnimationTorque), "FixedUpdate"));
+        static readonly System.Action<AnimationTorque> callTorqueFixedUpdate = AccessTools.MethodDelegate<System.Action<AnimationTorque>>(AccessTools.Method(typeof(AnimationTorque), "FixedUpdate"));
 
         // the part the batch is calling right now: the FixedUpdate prefixes let that call through
-        public static UnityEngine.Object callingnowww;
+        public static UnityEngine.Object callingNow;
 
-        sealed class forceentryy
+        sealed class ForceEntry
         {
-            public AnimationForce whoo;
-            public DataHandler dataaa;
+            public AnimationForce component;
+            public DataHandler data;
         }
-        sealed class torqueentryy
+        sealed class TorqueEntry
         {
-            public AnimationTorque whoo;
-            public DataHandler dataaa;
+            public AnimationTorque component;
+            public DataHandler data;
         }
 
-        public static void betterrun()
+        public static void EnsureRunner()
         {
-            if (animberunnin.onlyoneee != null)
+            if (MuscleBatchRunner.instance != null)
             {
                 return;
             }
-            GameObject objj = new GameObject("animberunnin");
-            UnityEngine.Object.DontDestroyOnLoad(objj);
-            animberunnin.onlyoneee = objj.AddComponent<animberunnin>();
+            GameObject runnerObject = new GameObject("animberunnin");
+            UnityEngine.Object.DontDestroyOnLoad(runnerObject);
+            MuscleBatchRunner.instance = runnerObject.AddComponent<MuscleBatchRunner>();
         }
-        public static void forcer(AnimationForce whoisit)
+        public static void TakeForce(AnimationForce component)
         {
-            animationbatchh.betterrun();
-            forceentryy entry = new forceentryy();
-            entry.whoo = whoisit;
-            entry.dataaa = whoisit.GetComponentInParent<DataHandler>();
-            listofforce.Add(entry);
+            MuscleBatch.EnsureRunner();
+            ForceEntry entry = new ForceEntry();
+            entry.component = component;
+            entry.data = component.GetComponentInParent<DataHandler>();
+            forces.Add(entry);
         }
-        public static void torquer(AnimationTorque whoisit)
+        public static void TakeTorque(AnimationTorque component)
         {
-            betterrun();
-            torqueentryy entry = new torqueentryy();
-            entry.whoo = whoisit;
-            entry.dataaa = whoisit.GetComponentInParent<DataHandler>();
-            listoftorque.Add(entry);
+            EnsureRunner();
+            TorqueEntry entry = new TorqueEntry();
+            entry.component = component;
+            entry.data = component.GetComponentInParent<DataHandler>();
+            torques.Add(entry);
         }
 
-        public static void runbatch()
+        public static void RunBatch()
         {
-            if (!modconfiggg.musclebatchhh.Value)
+            if (!ModConfig.forceBatch.Value)
             {
                 return;
             }
-            bool skipforced = modconfiggg.deadforcesnooozee.Value;
-            bool skiptorqued = modconfiggg.deadtorquesnoozeee.Value;
-            for (int bbihi = listofforce.Count - 1; bbihi >= 0; bbihi--)
+            bool skipDeadForces = ModConfig.skipDeadMuscleForce.Value;
+            bool skipDeadTorques = ModConfig.skipDeadMuscleTorques.Value;
+            for (int i = forces.Count - 1; i >= 0; i--)
             {
-                var entry = listofforce[bbihi];
-                if (entry.whoo == null)
+                var entry = forces[i];
+                if (entry.component == null)
                 {
-                    listofforce.RemoveAt(bbihi);
+                    forces.RemoveAt(i);
                     continue;
                 }
-                if (skipforced && entry.dataaa != null && entry.dataaa.Dead)
+                if (skipDeadForces && entry.data != null && entry.data.Dead)
                 {
                     continue;
                 }
-                callingnowww = entry.whoo;
-                callforceup(entry.whoo);
+                callingNow = entry.component;
+                callForceFixedUpdate(entry.component);
             }
-            for (int bbihii = listoftorque.Count - 1; bbihii >= 0; bbihii--)
+            for (int i = torques.Count - 1; i >= 0; i--)
             {
-                var entryy = listoftorque[bbihii];
-                if (entryy.whoo == null)
+                var entry = torques[i];
+                if (entry.component == null)
                 {
-                    listoftorque.RemoveAt(bbihii);
+                    torques.RemoveAt(i);
                     continue;
                 }
-                if (skiptorqued && entryy.dataaa != null && entryy.dataaa.Dead)
+                if (skipDeadTorques && entry.data != null && entry.data.Dead)
                 {
                     continue;
                 }
-                callingnowww = entryy.whoo;
-                calltorquedog(entryy.whoo);
+                callingNow = entry.component;
+                callTorqueFixedUpdate(entry.component);
             }
-            callingnowww = null;
+            callingNow = null;
         }
     }
     [HarmonyPatch(typeof(AnimationForce), "Start")]
-    static class forcething
+    static class TakeOverForce
     {
         static void Postfix(AnimationForce __instance)
         {
-            animationbatchh.forcer(__instance);
+            MuscleBatch.TakeForce(__instance);
         }
     }
     [HarmonyPatch(typeof(AnimationForce), "FixedUpdate")]
-    static class skipitt
+    static class SkipForceFixedUpdate
     {
         static bool Prefix(AnimationForce __instance)
         {
-            if (modconfiggg.musclebatchhh.Value && __instance != animationbatchh.callingnowww)
+            if (ModConfig.forceBatch.Value && __instance != MuscleBatch.callingNow)
             {
                 return false;
             }
@@ -775,19 +775,19 @@ namespace myfpsmodd
         }
     }
     [HarmonyPatch(typeof(AnimationTorque), "Start")]
-    static class torquestuff
+    static class TakeOverTorque
     {
         static void Postfix(AnimationTorque __instance)
         {
-            animationbatchh.torquer(__instance);
+            MuscleBatch.TakeTorque(__instance);
         }
     }
     [HarmonyPatch(typeof(AnimationTorque), "FixedUpdate")]
-    static class dontdotorquestuff
+    static class SkipTorqueFixedUpdate
     {
         static bool Prefix(AnimationTorque __instance)
         {
-            if (modconfiggg.musclebatchhh.Value && __instance != animationbatchh.callingnowww)
+            if (ModConfig.forceBatch.Value && __instance != MuscleBatch.callingNow)
             {
                 return false;
             }
