@@ -750,18 +750,18 @@ public static class PathfindingSlow
             return true;
         }
 
-        // with dynskip 2 the counter goes 1 and 2, which are skipped, then 3 runs and resets. That
+        // with dynamicSkip 2 the counter goes 1 and 2, which are skipped, then 3 runs and resets. That
         // is one update in three.
         callCount++;
         int dynamicSkip = SkipMath.Scale(SkipEvery);
-        // dynskip is recomputed each call, so if the multiplier drops while the counter is already
+        // dynamicSkip is recomputed each call, so if the multiplier drops while the counter is already
         // past the new limit, the very next call runs.
         if (callCount <= dynamicSkip)
         {
             return false;
         }
 
-        // reset only when the system runs, so the counter never grows past dynskip + 1.
+        // reset only when the system runs, so the counter never grows past dynamicSkip + 1.
         callCount = 0;
         return true;
     }
@@ -873,7 +873,7 @@ public static class NearestFriendTargetSearchSlow
     const int SkipEvery = 2;
     static int callCount;
 
-    // skips up to dynskip calls in a row, then runs one and resets.
+    // skips up to dynamicSkip calls in a row, then runs one and resets.
     static bool Prefix(ref Unity.Jobs.JobHandle __result, Unity.Jobs.JobHandle inputDeps)
     {
         if (!ModConfig.targetSearchSlow.Value || SkipMath.tinyBattle)
